@@ -1,0 +1,12 @@
+namespace Tweaker.Runtime.Benchmark;
+
+/// <summary>Источник записи замера.</summary>
+public interface ICaptureProvider
+{
+    string Name { get; }
+
+    /// <summary>
+    /// The provider reports text progress and should stop when the token is cancelled.
+    /// </summary>
+    Task<CaptureResult> CaptureAsync(CaptureRequest request, IProgress<string> progress, CancellationToken ct);
+}

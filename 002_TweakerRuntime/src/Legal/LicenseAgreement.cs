@@ -1,0 +1,10 @@
+namespace Tweaker.Runtime.Legal;
+
+/// <summary>Лицензионное соглашение.</summary>
+public static class LicenseAgreement
+{
+    /// <summary>
+    /// Compared as text; change it to require a fresh acceptance.
+    /// </summary>
+    public const string Version = "1.0";
+}

@@ -4,15 +4,6 @@ using Tweaker.Core;
 
 namespace Tweaker.Runtime;
 
-public enum RuntimeChangeKind
-{
-    BcdSetting = 1,
-    CpuPower = 2,
-    MemoryTrim = 3,
-    ProcessPriority = 4,
-    ProcessAffinity = 5
-}
-
 public sealed record RuntimeChange
 {
     public required RuntimeChangeKind Kind { get; init; }

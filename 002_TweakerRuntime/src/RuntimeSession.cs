@@ -358,7 +358,7 @@ public sealed class RuntimeSession
         // undone underneath it.
         using var sessionLock = SessionLock.TryAcquire(paths);
         if (sessionLock is null)
-            return new RestoreReport(["The runtime optimizer is running in another Tweaker window; its session was left alone."], 0, 0, InUse: true);
+            return new RestoreReport(["The runtime optimizer is running in another Tweaker window; its session was left alone."], 0, 0, ActiveElsewhere: true);
         var state = Load(paths, log);
         // A file that failed to parse has already been moved aside by Load, so there is nothing to
         // restore.
@@ -456,7 +456,7 @@ public sealed class RuntimeSession
                 remaining.Insert(0, c);
             }
         }
-        return (new RestoreReport(done, restored, remaining.Count, InUse: false), remaining);
+        return (new RestoreReport(done, restored, remaining.Count, ActiveElsewhere: false), remaining);
     }
 
     /// <summary>

@@ -313,7 +313,7 @@ public sealed class AccountViewModel : ObservableObject, IDisposable
         if (!await Shell.ConfirmAsync(
                 "Deactivate this PC?",
                 "MITAREL Tweaker locks on this PC, and the license can then be activated on another PC. You can activate this PC again later, as long as no other PC has taken its place.",
-                "Deactivate", destructive: true))
+                "Deactivate", danger: true))
         {
             return;
         }
@@ -325,9 +325,9 @@ public sealed class AccountViewModel : ObservableObject, IDisposable
         try
         {
             var result = await _account.DeactivateDeviceAsync();
-            // AlreadyLocked counts as success, so no error dialog is shown. A null message from
+            // NoDevice counts as success, so no error dialog is shown. A null message from
             // the service falls back to "Network error".
-            if (result.Outcome is not (DeactivateOutcome.Deactivated or DeactivateOutcome.AlreadyLocked))
+            if (result.Outcome is not (DeactivateOutcome.Deactivated or DeactivateOutcome.NoDevice))
             {
                 await Shell.InfoAsync(
                     "This PC could not be deactivated",
@@ -535,7 +535,7 @@ public sealed class AccountViewModel : ObservableObject, IDisposable
         }
         catch (Exception ex) when (ex is InvalidOperationException or System.ComponentModel.Win32Exception)
         {
-            Shell.Report(ActivityLevel.Error, "Buy / Get MITAREL Tweaker", new(ex.Message));
+            Shell.Report(ActivityLevel.Error, "Buy / Get MITAREL Tweaker", [ex.Message]);
         }
     }
 

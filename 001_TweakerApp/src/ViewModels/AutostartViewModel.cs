@@ -202,7 +202,7 @@ public sealed class AutostartViewModel : PageViewModel, IScanConsumer
 
             var outcome = outcomes.Single();
             // An entry already in the wanted state counts as success, not as a warning.
-            var ok = outcome.Kind is OutcomeKind.Applied or OutcomeKind.AlreadyInDesiredState;
+            var ok = outcome.Kind is OutcomeKind.Applied or OutcomeKind.AlreadyCompliant;
             Shell.Report(
                 ok ? ActivityLevel.Success : ActivityLevel.Warning,
                 ok ? $"{item.Name} {(enable ? "starts" : "no longer starts")} with Windows" : $"Could not apply {item.Name}",

@@ -7,17 +7,6 @@ using Tweaker.App.Infrastructure;
 
 namespace Tweaker.App.ViewModels;
 
-/// <summary>
-/// State of one row in the batch list.
-/// </summary>
-public enum BatchItemState
-{
-    Pending,
-    Running,
-    Done,
-    Failed,
-    Skipped,
-}
 
 /// <summary>
 /// One row in the <see cref="BatchViewModel"/> list. Rendered through <see cref="StatusIndicator"/>

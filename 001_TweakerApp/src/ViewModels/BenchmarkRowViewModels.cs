@@ -55,9 +55,9 @@ public sealed class ExperimentItem(Experiment e)
     public string PhaseText => Experiment.Phase switch
     {
         ExperimentPhase.Baseline => "Measuring baseline",
-        ExperimentPhase.AwaitingChange => "Waiting for the change",
-        ExperimentPhase.WithChange => "Measuring again",
-        ExperimentPhase.Decided => Experiment.Decision == ExperimentDecision.Kept ? "Kept" :
+        ExperimentPhase.TweakPending => "Waiting for the change",
+        ExperimentPhase.AfterChange => "Measuring again",
+        ExperimentPhase.Decide => Experiment.Decision == ExperimentDecision.Kept ? "Kept" :
                                    Experiment.Decision == ExperimentDecision.Reverted ? "Reverted" :
                                    "Result ready",
         _ => "Cancelled",
@@ -65,7 +65,7 @@ public sealed class ExperimentItem(Experiment e)
 
     public StatusKind PhaseKind => Experiment.Phase switch
     {
-        ExperimentPhase.Decided => Experiment.Decision == default(ExperimentDecision)
+        ExperimentPhase.Decide => Experiment.Decision == default(ExperimentDecision)
             ? StatusKind.Signal : StatusKind.Off,
         ExperimentPhase.Cancelled => StatusKind.Off,
         _ => StatusKind.Signal,

@@ -663,10 +663,10 @@ public sealed class BenchmarkViewModel : PageViewModel
         {
             return;
         }
-        // Only failed, pending and admin-blocked outcomes count as problems; any other kind is
+        // Only failed, conflicting and admin-blocked outcomes count as problems; any other kind is
         // treated as restored.
         var problems = (await Task.Run(() => Service.Revert(experiment.Id)))
-            .Where(o => o.Kind is OutcomeKind.Failed or OutcomeKind.Pending or OutcomeKind.RequiresAdmin)
+            .Where(o => o.Kind is OutcomeKind.Failed or OutcomeKind.Conflict or OutcomeKind.RequiresAdmin)
             .ToList();
         if (problems.Count > 0)
         {

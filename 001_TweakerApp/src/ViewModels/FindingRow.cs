@@ -31,7 +31,7 @@ public sealed class FindingRow: ObservableObject
 	{
 		Severity.Problem    => StatusKind.Fault,
 		Severity.Warning    => StatusKind.Warning,
-		Severity.Suggestion => StatusKind.Signal,
+		Severity.Hint       => StatusKind.Signal,
 		_                   => StatusKind.Off,
 	};
 
@@ -39,7 +39,7 @@ public sealed class FindingRow: ObservableObject
 	{
 		Severity.Problem    => "Problem",
 		Severity.Warning    => "Warning",
-		Severity.Suggestion => "Suggestion",
+		Severity.Hint       => "Suggestion",
 		_                   => "Info",
 	};
 

@@ -38,16 +38,16 @@ public sealed class GameRow : Infrastructure.ObservableObject
     /// <summary>Install state caption.</summary>
     public string StateText => Status.State switch
     {
-        GameState.Detected => "Detected",
-        GameState.Invalid => "Path no longer valid",
+        GameState.Installed => "Detected",
+        GameState.PathInvalid => "Path no longer valid",
         _ => "Not detected",
     };
 
     /// <summary>Install state badge/accent colour.</summary>
     public StatusKind StateKind => Status.State switch
     {
-        GameState.Detected => StatusKind.Positive,
-        GameState.Invalid => StatusKind.Warning,
+        GameState.Installed => StatusKind.Positive,
+        GameState.PathInvalid => StatusKind.Warning,
         _ => StatusKind.Off,
     };
 
@@ -55,7 +55,7 @@ public sealed class GameRow : Infrastructure.ObservableObject
     public string Path => Status.ExecutablePath;
 
     /// <summary>True for an accepted install (state Detected).</summary>
-    public bool IsInstalled => Status.State == GameState.Detected;
+    public bool IsInstalled => Status.State == GameState.Installed;
 
     /// <summary>Signal line caption; an action prompt for non-installed rows.</summary>
     public string OptimizeText => IsInstalled

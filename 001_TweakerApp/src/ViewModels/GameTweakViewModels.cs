@@ -32,9 +32,9 @@ public sealed class InsightRow
     /// </summary>
     public StatusKind Kind => _fact.Kind switch
     {
-        InsightKind.Positive => StatusKind.Positive,
-        InsightKind.Warning  => StatusKind.Warning,
-        InsightKind.Off      => StatusKind.Off,
+        InsightKind.Good => StatusKind.Positive,
+        InsightKind.Advice   => StatusKind.Warning,
+        InsightKind.Unavailable => StatusKind.Off,
         _                    => StatusKind.Neutral,
     };
 

@@ -58,7 +58,7 @@ public sealed partial class GamesViewModel
     /// <summary>Why the CPU option matters on this machine.</summary>
     public string CpuNote => !HasHybridCpu
         ? "This processor has one kind of core, so Windows schedules games well on its own. Automatic is the right choice."
-        : _settings.Cpu == CpuScheduling.PerformanceOnly
+        : _settings.Cpu == CpuScheduling.PerformanceCoresOnly
             ? "Experimental. The game's default CPU sets are limited to the performance cores (Windows CPU sets, not a hard affinity mask). Measure before keeping it."
             : "Prefer performance cores uses Windows' high-performance QoS: the game stays on fast cores and is never throttled, also in the background.";
 

@@ -55,7 +55,7 @@ public sealed partial class GamesViewModel
             level == FiveMCacheLevel.Temporary
                 ? "Removes the browser and helper caches FiveM rebuilds on its own. Server list, favourites, settings, mods and GTA V files are kept."
                 : "Also removes the assets downloaded from servers. Each server downloads its resources again on your next join, which can take a while. Use it when a server shows missing or broken content.",
-            $"Remove {TweaksViewModel.Bytes(total)}", danger: false, detail: areas.Select(a => $"{a.RelativePath}  {TweaksViewModel.Bytes(a.Bytes)}  ({a.Description})").ToList(),
+            $"Remove {TweaksViewModel.Bytes(total)}", danger: false, details: areas.Select(a => $"{a.RelativePath}  {TweaksViewModel.Bytes(a.Bytes)}  ({a.Description})").ToList(),
             note: "Maintenance for loading problems, not an FPS improvement. FiveM must be closed.")) return;
         CacheBusy = true;
         try
@@ -96,7 +96,7 @@ public sealed partial class GamesViewModel
         var dvr = Dvr is { IsAvailable: true, AtTarget: false };
         if (dvr) manual.Add("Game Bar background recording off");
         if (!await Shell.ConfirmAsync("Apply recommended", "These changes are made. Each one can be undone with Revert changes.",
-            "Apply", danger: false, detail: manual)) return;
+            "Apply", danger: false, details: manual)) return;
         // The settings are saved before the Windows toggle; the toggle asks for elevation on its
         // own and can be declined alone.
         await SaveSettingsAsync(recommended);
@@ -114,7 +114,7 @@ public sealed partial class GamesViewModel
         manual.AddRange(mitarelWindows.Select(r => $"{r.Title}: restore the previous value"));
         if (!await Shell.ConfirmAsync("Revert changes",
             "Puts this game back to the global runtime settings and undoes the Windows settings MITAREL changed on this page. Settings that were changed outside MITAREL stay as they are.",
-            "Revert", danger: false, detail: manual)) return;
+            "Revert", danger: false, details: manual)) return;
         // Reads the stored entry so the clear starts from the latest save; the selection copy is
         // used if the store has none.
         var cleared = (_service.Store.Find(entry.ProfileId) ?? entry) with { Settings = GameSettings.Default, SettingsSaved = false };

@@ -200,7 +200,7 @@ public sealed partial class HardwareViewModel : PageViewModel, IDisposable
     }, () => !IsChanging && FanSupported);
     private ICommand? _applyCustom;
 
-    public ICommand RestoreAutomaticCommand => _restoreAutomatic ??= new AsyncCommand(() => ApplyFan(FanMode.Automatic, null), () => !IsChanging && FanSupported);
+    public ICommand RestoreAutomaticCommand => _restoreAutomatic ??= new AsyncCommand(() => ApplyFan(FanMode.Balanced, null), () => !IsChanging && FanSupported);
     private ICommand? _restoreAutomatic;
 
     protected override async Task LoadAsync()
@@ -266,7 +266,7 @@ public sealed partial class HardwareViewModel : PageViewModel, IDisposable
         FanModes.Clear();
         // All four modes are always listed, in this order; modes the driver does not offer are
         // added as disabled rows rather than left out.
-        foreach (var mode in new[] { FanMode.Quiet, FanMode.Automatic, FanMode.FullCooling, FanMode.Custom })
+        foreach (var mode in new[] { FanMode.Quiet, FanMode.Balanced, FanMode.FullCooling, FanMode.Custom })
             FanModes.Add(new(this, mode, _fan.Modes.Contains(mode)));
 
         CustomPoints.Clear();
@@ -367,8 +367,8 @@ public sealed partial class HardwareViewModel : PageViewModel, IDisposable
             var explanation = plan.Count > 1 && !alwaysConfirm
                 ? "This setting cannot be combined with others that are on. These changes are needed together:"
                 : "These settings will change. The current values are saved first, so you can revert.";
-            if (!await Shell.ConfirmAsync(label, explanation, "Apply", destructive: false,
-                    itemLines: lines, footnote: "Use \"Revert last change\" on the Hardware page to undo."))
+            if (!await Shell.ConfirmAsync(label, explanation, "Apply", danger: false,
+                    details: lines, note: "Use \"Revert last change\" on the Hardware page to undo."))
             { await ReloadSettingsAsync(); return; }
         }
 
@@ -444,7 +444,7 @@ public sealed partial class HardwareViewModel : PageViewModel, IDisposable
         var name = HardwareTuningService.Name(mode);
         if (!await Shell.ConfirmAsync(string.Format(CultureInfo.CurrentCulture, "Apply {0} cooling?", name),
                 "The current fan setting is saved first. If the driver rejects the change, the previous setting is put back.",
-                "Apply", destructive: false, itemLines: lines, footnote: "\"Restore automatic\" returns the fans to the driver's own control."))
+                "Apply", danger: false, details: lines, note: "\"Restore automatic\" returns the fans to the driver's own control."))
             return;
 
         await ApplyFan(mode, null);

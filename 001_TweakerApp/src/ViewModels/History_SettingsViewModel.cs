@@ -4,14 +4,10 @@ using System.Globalization;
 using Tweaker.App.Controls;
 using Tweaker.App.Infrastructure;
 using Tweaker.App.Updates;
-using Tweaker.Core.Compatibility;
 using Tweaker.Core.Engine;
 using Tweaker.Core.Model;
-using Tweaker.Core.Probing;
 using Tweaker.Core.Safety;
 using Tweaker.Runtime.Apps;
-using Tweaker.Runtime.Clean;
-using Tweaker.Runtime.Watchdog;
 using System.Windows.Input;
 using WpfApplication = System.Windows.Application;
 using IoPath = System.IO.Path;
@@ -108,7 +104,7 @@ public sealed class HistoryViewModel : PageViewModel, IStalePage
         if(e.IsApp && e.App is {} app)
         {
             var result = await Task.Run(()=>new DebloatService(App.Host.Paths,App.Host.Journal).Restore(app));
-            var error = result.Error; var store = result.StorePage;
+            var error = result.Error; var store = result.StoreUri;
             if(error is null)
                 Shell.Report(ActivityLevel.Success, "Restored " + app.DisplayName);
             else
@@ -117,7 +113,7 @@ public sealed class HistoryViewModel : PageViewModel, IStalePage
                 // declining it falls through to the error report.
                 bool fallback = store is not null
                     && await Shell.ConfirmAsync(string.Format(CultureInfo.InvariantCulture, "Could not restore {0}", app.DisplayName), error + " You can reinstall it from the Microsoft Store.",
-                        "Open in Store", destructive: false);
+                        "Open in Store", danger: false);
                 if (fallback) Process.Start(new ProcessStartInfo(store!) { UseShellExecute = true });
                 else Shell.Report(ActivityLevel.Error, string.Format(CultureInfo.InvariantCulture, "Could not restore {0}", app.DisplayName), [error]);
             }
@@ -155,7 +151,7 @@ public sealed class HistoryViewModel : PageViewModel, IStalePage
             var result=await Task.Run(undo);
             // Conflicts, approvals and errors count as incomplete; every other outcome kind is
             // treated as done.
-            var notes=result.Where(o=>o.Kind is OutcomeKind.Conflict or OutcomeKind.ApprovalRequired or OutcomeKind.Error).ToList();
+            var notes=result.Where(o=>o.Kind is OutcomeKind.Conflict or OutcomeKind.RefusedForSafety or OutcomeKind.Failed).ToList();
             var actions = result.SelectMany(o => o.Changes.Select(c => $"{c.Description}: {TweakText.Pretty(c.Before, null)} → {TweakText.Pretty(c.After, null)}")).ToList();
             if(notes.Count>0)
             {
@@ -259,5 +255,3 @@ public sealed class SettingsViewModel : PageViewModel
 }
 
 public sealed record ActionRow(string Description,string Current,string Target,bool AtTarget,bool Admin,string? Error);
-public sealed record TimelineChange(string What,string Before,string After);
-public sealed record JournalRow(string Time,string Operation,string Subject,bool Ok);

@@ -1,8 +1,6 @@
 using Tweaker.App.Controls;
 using Tweaker.App.Infrastructure;
-using Tweaker.Core.ChangeSets;
 using Tweaker.Runtime.Apps;
-using Tweaker.Runtime.Wsl;
 
 namespace Tweaker.App.ViewModels;
 

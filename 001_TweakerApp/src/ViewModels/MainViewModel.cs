@@ -67,7 +67,7 @@ public sealed class MainViewModel : ObservableObject
       new Tweaker.Runtime.Account.DeviceIdentityService(),
       new Tweaker.Runtime.Account.LicenseStateStore(App.Host.Paths.LicenseState, log),
       new Tweaker.Runtime.Account.EntitlementTokenVerifier(
-        "-----BEGIN PUBLIC KEY-----\nPUBLIC_KEY_PLACEHOLDER\n-----END PUBLIC KEY-----"),
+        Tweaker.Runtime.Account.AccountConfig.EntitlementVerifyPublicKey),
       log, null));
     var cfg = App.Host.Config;
     var chosen = cfg.UpdateChannel == "beta"
@@ -156,7 +156,7 @@ public sealed class MainViewModel : ObservableObject
     Account.IsOpen = false;
     ShowActivity = false;
     // The stop task is not awaited; the license loss handler returns while the runtime winds down.
-    if (Runtime.IsRunning) Runtime.StopAsync(snapshot: true);
+    if (Runtime.IsRunning) Runtime.StopAsync();
   }
 
   public ObservableCollection<PageViewModel> Pages { get; }
@@ -318,7 +318,7 @@ public sealed class MainViewModel : ObservableObject
 
     // only after the elevated instance has been launched is a live runtime
     // host stopped and this instance closed through its own window close
-    if (Runtime.IsRunning) await Runtime.StopAsync(snapshot: true);
+    if (Runtime.IsRunning) await Runtime.StopAsync();
     if (Application.Current.MainWindow is MainWindow window) window.CloseWithoutAsking();
     else Application.Current.Shutdown();
   }
@@ -450,7 +450,7 @@ public sealed class MainViewModel : ObservableObject
   async Task<bool> RestartWindowsAsync()
   {
     // stop a live runtime host before the reboot
-    if (Runtime.IsRunning) await Runtime.StopAsync(snapshot: true);
+    if (Runtime.IsRunning) await Runtime.StopAsync();
     try
     {
       // shutdown.exe is taken from the system directory by full path and started without the
@@ -471,7 +471,7 @@ public sealed class MainViewModel : ObservableObject
   }
 
   // value 0..1; a null value that is not indeterminate clears it
-  public void Taskbar(double? value, bool indeterminate = false, bool error = false)
+  public void Taskbar(double? value = null, bool indeterminate = false, bool error = false)
   {
     // Error only shows while a value or indeterminate state is given; a null value without
     // indeterminate always clears the bar, even with error set.

@@ -117,7 +117,7 @@ public sealed class MemoryViewModel : PageViewModel
             {
                 Rows.Add(new MemoryRow(
                     process.Temperature,
-                    process.Temperature switch { Temperature.Active => "Active", Temperature.Occasional => "Occasional", _ => "Idle" },
+                    process.Temperature switch { Temperature.Hot => "Active", Temperature.Warm => "Occasional", _ => "Idle" },
                     process.Process.Name,
                     process.Process.WorkingSetMb.ToString("N0", System.Globalization.CultureInfo.InvariantCulture),
                     process.TrimCandidate ? "Can be trimmed" : process.Reason ?? "",

@@ -59,11 +59,11 @@ public sealed partial class OverviewViewModel : PageViewModel, IStalePage, IScan
     /// </summary>
     public IReadOnlyList<StateRow> State =>
     [
-        new("Administrator", App.Host.Elevated ? "Yes" : "No", App.Host.Elevated ? StatusKind.Ok : StatusKind.Warning),
+        new("Administrator", App.Host.Elevated ? "Yes" : "No", App.Host.Elevated ? StatusKind.Positive : StatusKind.Warning),
         new("Runtime", _main.Runtime.IsRunning ? _main.Runtime.IsResponsive ? "On" : "Not responding" : "Off",
-            _main.Runtime.IsRunning ? _main.Runtime.IsResponsive ? StatusKind.Active : StatusKind.Bad : StatusKind.Off),
-        new("Active optimizations", _main.ActiveChanges.ToString(CultureInfo.InvariantCulture), _main.ActiveChanges > 0 ? StatusKind.Ok : StatusKind.Off),
-        new("Findings", _findingCount.ToString(CultureInfo.InvariantCulture), _findingCount > 0 ? StatusKind.Warning : StatusKind.Ok),
+            _main.Runtime.IsRunning ? _main.Runtime.IsResponsive ? StatusKind.Signal : StatusKind.Fault : StatusKind.Off),
+        new("Active optimizations", _main.ActiveChanges.ToString(CultureInfo.InvariantCulture), _main.ActiveChanges > 0 ? StatusKind.Positive : StatusKind.Off),
+        new("Findings", _findingCount.ToString(CultureInfo.InvariantCulture), _findingCount > 0 ? StatusKind.Warning : StatusKind.Positive),
         new("Last scan", _main.LastScanText, StatusKind.Neutral),
     ];
 

@@ -158,7 +158,7 @@ public sealed class RuntimeViewModel : PageViewModel
             // dispatcher. Its counts decide which log or error message appears.
             var report = await Task.Run(() => watcher.UpdateConfig(config));
             if (report.Restored > 0) { Add($"{report.Restored} processes left efficiency mode", false); }
-            if (report.Failed > 0) { Shell.Report(ActivityLevel.Error, $"{report.Failed} processes could not leave efficiency mode", report.Messages, sticky: true); }
+            if (report.Failed > 0) { Shell.Report(ActivityLevel.Error, $"{report.Failed} processes could not leave efficiency mode", report.Messages, toast: true); }
             if (report.Restored == 0 && report.Failed == 0) { Add("Settings saved and active", false); }
         }
         catch (Exception ex) when (ex is not OutOfMemoryException) { Shell.Error(ex); }
@@ -195,7 +195,7 @@ public sealed class RuntimeViewModel : PageViewModel
                 // Protection wins over exclusion, and exclusion wins over throttling, so a
                 // protected launcher, voice, streaming or capture app stays Protected even when it
                 // is also on the never-touch list.
-                var treatment = p.Protected || known?.Category is ProcessCategory.Launcher or ProcessCategory.Voice or ProcessCategory.Streaming or ProcessCategory.Capture ? Treatment.Protected
+                var treatment = p.Protected || known?.Category is ProcessCategory.Launcher or ProcessCategory.Voice or ProcessCategory.Streaming or ProcessCategory.CaptureTool ? Treatment.Protected
                     : never.Contains(p.Name) ? Treatment.Excluded
                     : eco ? Treatment.Throttled
                     : Treatment.None;
@@ -208,8 +208,8 @@ public sealed class RuntimeViewModel : PageViewModel
                     io < 0.05 ? "–" : io.ToString("F1", System.Globalization.CultureInfo.InvariantCulture) + " MB/s",
                     p.Product ?? (p.Category != ProcessCategory.Normal ? p.Category.ToString() : ""),
                     PriorityName(ProcessControl.GetPriority(p.Pid)), treatment,
-                    cpuHeavy: p.CpuPercent >= 5, memoryHeavy: p.WorkingSetMb >= 2048,
-                    ecoQos: ProcessControl.GetEcoQos(p.Pid) == EcoQosState.On);
+                    CpuOutlier: p.CpuPercent >= 5, RamOutlier: p.WorkingSetMb >= 2048,
+                    EcoNow: ProcessControl.GetEcoQos(p.Pid) == EcoQosState.Eco);
             })
             .ToList());
 
@@ -268,7 +268,7 @@ public sealed class RuntimeViewModel : PageViewModel
         else { never.Add(row.Name); }
         Save(_config with { NeverTouch = never });
 
-        Shell.Report(ActivityLevel.Info, removing ? $"{row.Name} is throttled in games again" : $"{row.Name} is never throttled", sticky: true);
+        Shell.Report(ActivityLevel.Info, removing ? $"{row.Name} is throttled in games again" : $"{row.Name} is never throttled", toast: true);
         await ReloadAsync();
         // The row is looked up by name in the fresh sample because the old row object is gone
         // after the reload. The unfiltered list is the fallback when the new treatment hides it
@@ -328,7 +328,7 @@ public sealed class RuntimeViewModel : PageViewModel
             if (SessionChanges == 0) { Add("No matching background processes, nothing changed", false); }
             Raise(nameof(StateText));
             _main.RuntimeStateChanged();
-            Shell.Report(ActivityLevel.Info, $"Game session started: {g.Title}", sticky: true);
+            Shell.Report(ActivityLevel.Info, $"Game session started: {g.Title}", toast: true);
         });
         _watcher.ChangesApplied += changes => Ui(() =>
         {
@@ -336,10 +336,10 @@ public sealed class RuntimeViewModel : PageViewModel
             {
                 var text = c.Kind switch
                 {
-                    RuntimeChangeKind.Qos => c.After == "High" ? $"{c.Name} runs with high performance QoS" : $"{c.Name} runs in efficiency mode",
+                    RuntimeChangeKind.EcoQos => c.After == "High" ? $"{c.Name} runs with high performance QoS" : $"{c.Name} runs in efficiency mode",
                     RuntimeChangeKind.Priority => $"{c.Name} priority set to {PriorityName(uint.TryParse(c.After, out var p) ? p : null).ToLowerInvariant()}",
                     RuntimeChangeKind.Suspend => $"{c.Name} suspended",
-                    RuntimeChangeKind.Affinity => $"{c.Name} scheduled on the performance cores",
+                    RuntimeChangeKind.CpuSets => $"{c.Name} scheduled on the performance cores",
                     RuntimeChangeKind.MemoryPriority => $"{c.Name} memory priority lowered",
                     _ => $"{c.Name} runs in efficiency mode"
                 };
@@ -353,8 +353,8 @@ public sealed class RuntimeViewModel : PageViewModel
             Add(report.Complete ? $"{g.Title} ended, {report.Restored} changes restored" : $"{g.Title} ended, {report.Failed} changes could not be restored", true);
             Raise(nameof(StateText));
             _main.RuntimeStateChanged();
-            if (report.Complete) { Shell.Report(ActivityLevel.Success, $"Game session ended: {g.Title}", report.Messages, sticky: true); }
-            else { Shell.Report(ActivityLevel.Error, $"Game session ended: {report.Failed} changes could not be restored", report.Messages, sticky: true); }
+            if (report.Complete) { Shell.Report(ActivityLevel.Success, $"Game session ended: {g.Title}", report.Messages, toast: true); }
+            else { Shell.Report(ActivityLevel.Error, $"Game session ended: {report.Failed} changes could not be restored", report.Messages, toast: true); }
         });
         _watcher.HeuristicCandidate += g => Ui(() => Add($"Possible game without a library entry: {g.Name} (not optimized)", false));
         _watcher.Error += ex => Ui(() => Add($"Error: {ex.Message}", true));
@@ -366,7 +366,7 @@ public sealed class RuntimeViewModel : PageViewModel
         // The enabled flag is saved only after a successful start.
         RememberEnabled(true);
         Add($"Started, {_watcher.LibrarySize} games known", true);
-        Shell.Report(ActivityLevel.Info, "Runtime optimizer started", sticky: true);
+        Shell.Report(ActivityLevel.Info, "Runtime optimizer started", toast: true);
     }
 
     /// <summary>Re-reads the game libraries.</summary>
@@ -385,7 +385,7 @@ public sealed class RuntimeViewModel : PageViewModel
         IsRunning = false;
         GameText = ""; GameDetail = null; Hooks = null; SessionChanges = 0;
         Add("Stopped, all changes restored", true);
-        Shell.Report(ActivityLevel.Success, "Runtime optimizer stopped, processes restored", sticky: true);
+        Shell.Report(ActivityLevel.Success, "Runtime optimizer stopped, processes restored", toast: true);
     }
 
     private void Add(string line, bool important)

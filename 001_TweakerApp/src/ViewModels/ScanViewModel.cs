@@ -234,7 +234,7 @@ public sealed class ScanViewModel : ObservableObject
             // Notes are left out of the finding count; one finding and one recommendation give "1
             // finding · 1 recommendation".
             Summary = string.Format(CultureInfo.InvariantCulture, "{0} · {1}",
-                result.Findings.Count(f => f.Severity > Severity.Note) is 1 ? "1 finding" : $"{result.Findings.Count(f => f.Severity > Severity.Note)} findings",
+                result.Findings.Count(f => f.Severity > Severity.Info) is 1 ? "1 finding" : $"{result.Findings.Count(f => f.Severity > Severity.Info)} findings",
                 result.Recommendations is 1 ? "1 recommendation" : $"{result.Recommendations} recommendations");
             _main.Taskbar(null);
 

@@ -1,7 +1,6 @@
 using System.Windows.Input;
 using System.Windows.Threading;
 using Tweaker.App.Infrastructure;
-using Tweaker.Core.System;
 using Tweaker.Runtime.Benchmark;
 
 namespace Tweaker.App.ViewModels;

@@ -8,7 +8,7 @@ namespace Tweaker.App.ViewModels;
 public sealed record TimelineChange(string Description, string Before, string After);
 
 /// <summary>One thing that changed, already phrased for a person.</summary>
-public sealed class TimelineEvent(string id, DateTimeOffset at, string title, string glyph, bool active, IReadOnlyList<TimelineChange> changes, bool isApp, RemovedApp? app) : ObservableObject
+public sealed class TimelineEvent(string id, DateTimeOffset at, string title, string glyph, bool active, IReadOnlyList<TimelineChange> changes, bool isApp = false, RemovedApp? app = null) : ObservableObject
 {
     public string Id { get; } = id;
     public DateTimeOffset At { get; } = at;

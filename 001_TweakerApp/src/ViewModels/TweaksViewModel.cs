@@ -249,7 +249,7 @@ public sealed class TweaksViewModel : PageViewModel, IStalePage, IScanConsumer
                 details.Insert(0, "The value was written, but Windows does not report the new state. Nothing else was changed.");
             }
             string summary = ok ? $"Turned off {item.Name}" : $"Could not turn off {item.Name}";
-            Shell.Report(ok ? ActivityLevel.Success : ActivityLevel.Error, summary, details, detailIsAlreadyPlainLanguage: true);
+            Shell.Report(ok ? ActivityLevel.Success : ActivityLevel.Error, summary, details);
             item.LastResult = new ActivityEntry(DateTime.Now, ok ? ActivityLevel.Success : ActivityLevel.Error, summary, details);
         }
         finally { item.IsApplying = false; }
@@ -263,7 +263,7 @@ public sealed class TweaksViewModel : PageViewModel, IStalePage, IScanConsumer
         bool force = false;
         if (item.Contraindicated)
         {
-            if (!await Shell.ConfirmAsync("Not advised for this PC", "This optimization is contraindicated here. It is still applied with a snapshot and can be undone.", "Apply anyway", destructive: true, item.ActiveContraindications)) return;
+            if (!await Shell.ConfirmAsync("Not advised for this PC", "This optimization is contraindicated here. It is still applied with a snapshot and can be undone.", "Apply anyway", danger: true, item.ActiveContraindications)) return;
             // Force is set only when the user confirms. Cancelling returns before anything is
             // written.
             force = true;
@@ -274,7 +274,7 @@ public sealed class TweaksViewModel : PageViewModel, IStalePage, IScanConsumer
             // result holds one outcome because one tweak is passed.
             var dry = await Task.Run(() => host.Engine.Apply([item.Tweak], host.Facts, new ApplyOptions { DryRun = true, AllowExperimental = true }).Outcomes.Single());
             if (!await Shell.ConfirmAsync($"Apply {item.Name}", "These values will change. The previous state is saved as a snapshot.", "Apply",
-                detail: dry.Changes.Select(c => $"{c.Description}\n{TweakText.Pretty(c.Before)}  →  {TweakText.Pretty(c.After)}").ToList(),
+                details: dry.Changes.Select(c => $"{c.Description}\n{TweakText.Pretty(c.Before)}  →  {TweakText.Pretty(c.After)}").ToList(),
                 note: "This optimization should be measured. Run A/B test is the better path.")) return;
         }
 
@@ -302,7 +302,7 @@ public sealed class TweaksViewModel : PageViewModel, IStalePage, IScanConsumer
                 details.Insert(0, "The value was written, but Windows does not report the new state. Nothing else was changed.");
             }
             string summary = ok ? $"Applied {item.Name}" : $"Could not apply {item.Name}";
-            Shell.Report(ok ? ActivityLevel.Success : ActivityLevel.Error, summary, details, detailIsAlreadyPlainLanguage: true);
+            Shell.Report(ok ? ActivityLevel.Success : ActivityLevel.Error, summary, details);
             item.LastResult = new ActivityEntry(DateTime.Now, ok ? ActivityLevel.Success : ActivityLevel.Error, summary, details);
         }
         finally { item.IsApplying = false; }
@@ -321,23 +321,23 @@ public sealed class TweaksViewModel : PageViewModel, IStalePage, IScanConsumer
             var outcomes = await Task.Run(() => App.Host.Engine.UndoTweak(item.Id, useFactoryDefault: false));
             await MinimumDuration(started);
             // Windows, an app or you changed it later: never overwrite silently
-            if (outcomes.Any(o => o.Kind == OutcomeKind.ConflictRequiresForce)
+            if (outcomes.Any(o => o.Kind == OutcomeKind.Conflict)
                 && await Shell.ConfirmAsync("Value was changed elsewhere",
                     "After the change, Windows, an app or you changed the value again. Undoing overwrites that with the original value.",
-                    "Restore original value", destructive: true, outcomes.Select(o => o.Message ?? "").ToList()))
+                    "Restore original value", danger: true, outcomes.Select(o => o.Message ?? "").ToList()))
             {
                 // The second undo with useFactoryDefault runs only after the user confirms
                 // overwriting. If the user declines, the conflict outcomes remain, so ok is false
                 // and a warning is reported.
                 outcomes = await Task.Run(() => App.Host.Engine.UndoTweak(item.Id, useFactoryDefault: true));
             }
-            // AlreadyApplied counts as success, since the value already equals what undo would
+            // AlreadyCompliant counts as success, since the value already equals what undo would
             // write.
-            bool ok = outcomes.All(o => o.Kind is OutcomeKind.Reverted or OutcomeKind.AlreadyApplied);
+            bool ok = outcomes.All(o => o.Kind is OutcomeKind.Reverted or OutcomeKind.AlreadyCompliant);
             var details = outcomes.SelectMany(o => o.Changes.Select(c => $"{c.Description}: {TweakText.Pretty(c.Before)} → {TweakText.Pretty(c.After)}")
                 .Concat(o.Kind != OutcomeKind.Reverted && o.Message is { } m ? [m] : Array.Empty<string>())).ToList();
             string summary = ok ? $"Undid {item.Name}" : $"Could not undo {item.Name}";
-            Shell.Report(ok ? ActivityLevel.Success : ActivityLevel.Warning, summary, details, detailIsAlreadyPlainLanguage: true);
+            Shell.Report(ok ? ActivityLevel.Success : ActivityLevel.Warning, summary, details);
             item.LastResult = new ActivityEntry(DateTime.Now, ok ? ActivityLevel.Success : ActivityLevel.Warning, summary, details);
             // Here the reassessment follows the report. Undo success is judged from outcomes
             // alone, not from the new state.
@@ -369,8 +369,8 @@ public sealed class TweaksViewModel : PageViewModel, IStalePage, IScanConsumer
         var batch = RecommendedBatch();
         if (batch.Any(i => i.RequiresAdmin) && !await Shell.EnsureElevatedAsync()) return;
         if (!await Shell.ConfirmAsync($"Apply {batch.Count} recommended optimizations", "The previous state is saved as one snapshot, so every change can be undone.",
-            "Apply", detail: batch.Select(i => $"{i.Name}\n{i.Current}  →  {i.Target}").ToList(),
-            note: batch.Any(i => i.Tweak.Restart == RestartRequirement.Restart) ? "Some changes take effect after a restart." : null)) return;
+            "Apply", details: batch.Select(i => $"{i.Name}\n{i.Current}  →  {i.Target}").ToList(),
+            note: batch.Any(i => i.Tweak.Restart == RestartRequirement.Reboot) ? "Some changes take effect after a restart." : null)) return;
 
         var page = new BatchViewModel("Applying optimizations", batch.Select(i => new BatchItem(i.Id, i.Name)));
         await _main.RunBatchAsync(page, async b =>

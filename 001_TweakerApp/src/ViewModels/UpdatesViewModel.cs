@@ -144,7 +144,7 @@ public sealed class UpdatesViewModel : ObservableObject, IDisposable
         // restored so no tweak is left applied across the update.
         var result = await _service.ApplyAsync(async () =>
         {
-            if (_main.Runtime.IsRunning) await _main.Runtime.StopAsync(restoreDefaults: true);
+            if (_main.Runtime.IsRunning) await _main.Runtime.StopAsync();
             App.Host.Log.Info("applying update " + State.LatestVersion);
         });
         // ApplyAndRestart normally ends the process, so reaching here with a message means

@@ -286,7 +286,7 @@ public static class TweakText
         TweakCategory.Background => "Background",
         TweakCategory.Privacy => "Privacy",
         TweakCategory.Debloat => "Debloat",
-        TweakCategory.Customisation => "Customize",
+        TweakCategory.Customize => "Customize",
         TweakCategory.Advanced => "Advanced",
         _ => "Maintenance",
     };
@@ -438,8 +438,8 @@ public static class TweakText
         OutcomeKind.RefusedForSafety => "refused",
         OutcomeKind.Failed => "failed",
         OutcomeKind.RolledBack => "failed and rolled back",
-        OutcomeKind.RestoredToPrevious => "undone",
-        OutcomeKind.Diverged => "changed elsewhere, not overwritten",
+        OutcomeKind.Reverted => "undone",
+        OutcomeKind.Conflict => "changed elsewhere, not overwritten",
         OutcomeKind.NothingToUndo => "nothing to undo",
         _ => k.ToString(),
     };

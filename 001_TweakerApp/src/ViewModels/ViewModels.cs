@@ -40,16 +40,16 @@ public sealed class FactRow(HardwareFact fact)
 
     public string StatusText => fact.Status switch
     {
-        HardwareStatus.Optimal => "Already optimal",
-        HardwareStatus.Recommended => "Action recommended",
+        HardwareStatus.AlreadyOptimal => "Already optimal",
+        HardwareStatus.ActionRecommended => "Action recommended",
         HardwareStatus.Unavailable => "Unavailable",
         _ => "Supported",
     };
 
     public StatusKind Kind => fact.Status switch
     {
-        HardwareStatus.Optimal => StatusKind.Positive,
-        HardwareStatus.Recommended => StatusKind.Warning,
+        HardwareStatus.AlreadyOptimal => StatusKind.Positive,
+        HardwareStatus.ActionRecommended => StatusKind.Warning,
         HardwareStatus.Unavailable => StatusKind.Off,
         _ => StatusKind.Neutral,
     };
@@ -116,7 +116,7 @@ public sealed class GpuSettingItem : ObservableObject
         get => _setting.Value == "true";
         // The setter never writes the value directly. It asks the page to apply it, and IsOn only
         // changes once the page has refreshed the setting. The request task is not awaited.
-        set => _page.RequestAsync([(Id, value ? "true" : "false")], Name, holdForMonitoring: false);
+        set => _page.RequestAsync([(Id, value ? "true" : "false")], Name, alwaysConfirm: false);
     }
 
     // Choice.
@@ -130,7 +130,7 @@ public sealed class GpuSettingItem : ObservableObject
             // A null value or a re-selection of the current choice sends no request.
             if (value is not null && value.Value != _setting.Value)
             {
-                _page.RequestAsync([(Id, value.Value)], Name, holdForMonitoring: false);
+                _page.RequestAsync([(Id, value.Value)], Name, alwaysConfirm: false);
             }
         }
     }
@@ -161,7 +161,7 @@ public sealed class GpuSettingItem : ObservableObject
             _number = snapped;
             Raise(nameof(Number));
             Raise(nameof(NumberText));
-            _page.RequestAsync([(Id, snapped.ToString(CultureInfo.InvariantCulture))], Name, holdForMonitoring: false);
+            _page.RequestAsync([(Id, snapped.ToString(CultureInfo.InvariantCulture))], Name, alwaysConfirm: false);
         }
     }
 
@@ -183,7 +183,7 @@ public sealed class PresetRow(HardwareViewModel page, GpuPresetDefinition preset
         () => page.RequestAsync(
             preset.Targets,
             $"{preset.Name} preset",
-            holdForMonitoring: true),
+            alwaysConfirm: true),
         () => !page.IsChanging);
 }
 

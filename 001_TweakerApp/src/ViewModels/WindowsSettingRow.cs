@@ -46,7 +46,7 @@ public sealed class WindowsSettingRow : ObservableObject
     }
 
     /// <summary>Whether the switch is on in real terms, not merely recorded as being so by us.</summary>
-    public bool AtTarget => _a?.Status.State == TweakState.Desired;
+    public bool AtTarget => _a?.Status.State == TweakState.Applied;
 
     /// <summary>
     /// A missing assessment, Unknown and NotApplicable all count as unavailable, so true here

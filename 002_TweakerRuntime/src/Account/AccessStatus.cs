@@ -5,8 +5,9 @@ public sealed record AccessStatus(
     string? Message = null,
     string? DeviceName = null,
     DateTimeOffset? OfflineUntil = null,
-    DateTimeOffset? LastVerified = null)
+    DateTimeOffset? ServerCheckedAt = null)
 {
-    public bool IsUnlocked => State is AccessState.Unlocked
-                                    or AccessState.Reduced;
+    /// <summary>Entitled, or inside the offline grace period; every other state locks.</summary>
+    public bool IsUnlocked => State is AccessState.EntitledPendingRelease
+                                    or AccessState.TemporarilyOffline;
 }

@@ -1,7 +1,7 @@
 namespace Tweaker.Runtime.Account;
 
 /// <summary>Где сейчас вход: на компьютере или уже вернулись из браузера.</summary>
-public enum AuthStatus { SignedOut, Restoring, WaitingForBrowser, CompletingSignIn, SignedIn }
+public enum AuthStatus { SignedOut, Restoring, WaitingForBrowser, Exchanging, SignedIn, SigningOut }
 
 /// <summary>Поставщик, через которого открывается страница входа.</summary>
 public enum OAuthProvider { Google, Discord }

@@ -102,7 +102,7 @@ public sealed class AccountService : IDisposable
                 return t;
             // Background triggers (timer, resume) respect a deactivated device and a minimum
             // spacing; forced calls skip both.
-            if (!force && (_access.State == AccessState.Deactivated
+            if (!force && (_access.State == AccessState.DeviceNotActivated
                 || _time.GetUtcNow() - _lastVerify < AccountConfig.MinVerifySpacing))
                 return Task.FromResult(_access);
             var task = VerifyCoreAsync(_generation, force);
@@ -122,7 +122,7 @@ public sealed class AccountService : IDisposable
             var user = account.Id;
             // Checked again under the server gate, because a deactivation may have finished while
             // this call was waiting.
-            if (!force && Access.State == AccessState.Deactivated) return Access;
+            if (!force && Access.State == AccessState.DeviceNotActivated) return Access;
 
             DeviceIdentity device;
             try
@@ -197,9 +197,9 @@ public sealed class AccountService : IDisposable
                     // A server answer that fails its own signature check is
                     // treated as no answer - never as a decision.
                     _log.Warn($"license server answer rejected: {problem}");
-                    return new AccessStatus(AccessState.ServerError, "The license server's answer could not be verified.");
+                    return new AccessStatus(AccessState.UntrustedResponse, "The license server's answer could not be verified.");
                 }
-                var grant = new AccessStatus(AccessState.Active, DeviceName: reply.DeviceName ?? device.Name,
+                var grant = new AccessStatus(AccessState.EntitledPendingRelease, DeviceName: reply.DeviceName ?? device.Name,
                     OfflineUntil: claims.IssuedAt + AccountConfig.OfflineGrace,
                     ServerCheckedAt: now);
                 // Records the token together with the server-confirmed time; offline checks later
@@ -213,7 +213,7 @@ public sealed class AccountService : IDisposable
                     "refunded" => AccessState.Refunded,
                     "revoked" => AccessState.Revoked,
                     "expired" => AccessState.Expired,
-                    _ => AccessState.NoLicense,
+                    _ => AccessState.NotEntitled,
                 };
                 // Definitive: whatever the cache said is no longer true.
                 _store.Clear();
@@ -221,7 +221,7 @@ public sealed class AccountService : IDisposable
 
             case AccessReplyKind.DeviceLimit:
                 _store.Clear();
-                return new AccessStatus(AccessState.DeviceLimit, Message: reply.Message);
+                return new AccessStatus(AccessState.LicenseDeviceConflict, Message: reply.Message);
 
             case AccessReplyKind.Unreachable:
                 // A server that answered but could not decide gives ServerError instead of
@@ -229,10 +229,10 @@ public sealed class AccountService : IDisposable
                 return EvaluateOffline(user, device, now, reply.Message, reply.ServerAnswered);
 
             case AccessReplyKind.Unauthorized:
-                return new AccessStatus(AccessState.SessionExpired, Message: reply.Message);
+                return new AccessStatus(AccessState.SessionInvalid, Message: reply.Message);
 
             default:
-                return new AccessStatus(AccessState.ServerError, Message: reply.Message);
+                return new AccessStatus(AccessState.UntrustedResponse, Message: reply.Message);
         }
     }
 
@@ -240,7 +240,7 @@ public sealed class AccountService : IDisposable
         string? reason, bool serverAnswered)
     {
         var unverified = new AccessStatus(
-            serverAnswered ? AccessState.ServerError : AccessState.Unreachable,
+            serverAnswered ? AccessState.ServiceBlocked : AccessState.Offline,
             Message: reason);
 
         if (_store.Load() is not { } cache) return unverified;
@@ -264,7 +264,7 @@ public sealed class AccountService : IDisposable
             || now + AccountConfig.ClockTolerance < cache.LatestLocalTime)
         {
             _log.Warn("system clock is earlier than the last trusted time; offline access needs an online check");
-            return new AccessStatus(AccessState.ClockRollback, Message: reason);
+            return new AccessStatus(AccessState.ClockInvalid, Message: reason);
         }
 
         // Lifetime is judged at the latest time ever seen; moving the clock back cannot extend the
@@ -278,7 +278,7 @@ public sealed class AccountService : IDisposable
 
         // Saving the high-water mark makes it survive restarts.
         _store.Save(cache with { LatestLocalTime = effective });
-        return new AccessStatus(AccessState.Offline, Message: reason, DeviceName: device.Name,
+        return new AccessStatus(AccessState.TemporarilyOffline, Message: reason, DeviceName: device.Name,
             OfflineUntil: claims.ExpiresAt, ServerCheckedAt: cache.TrustedServerTime);
     }
 
@@ -311,20 +311,20 @@ public sealed class AccountService : IDisposable
             access = _access;
         }
         // Nothing to poll for when signed out or deactivated; the timer is disarmed.
-        if (!Auth.State.IsSignedIn || access.State is AccessState.SignedOut or AccessState.Deactivated)
+        if (!Auth.State.IsSignedIn || access.State is AccessState.SignedOut or AccessState.DeviceNotActivated)
         {
             _timer.Change(Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
             return;
         }
         // A verdict that changes on a known date (grace ending) gets checked
         // when that date arrives; otherwise wait out a steady interval.
-        var inBackground = access.State is AccessState.Active or AccessState.Offline
-            or AccessState.NoLicense or AccessState.Expired or AccessState.Revoked
-            or AccessState.DeviceLimit;
+        var inBackground = access.State is AccessState.EntitledPendingRelease or AccessState.TemporarilyOffline
+            or AccessState.NotEntitled or AccessState.Expired or AccessState.Revoked
+            or AccessState.LicenseDeviceConflict;
         // Settled verdicts use the long interval; transient states such as errors or Checking
         // retry sooner.
         var due = inBackground ? AccountConfig.VerifyInterval : AccountConfig.RetryInterval;
-        if (access is { State: AccessState.Offline, OfflineUntil: { } until })
+        if (access is { State: AccessState.TemporarilyOffline, OfflineUntil: { } until })
         {
             // Fires one second after the grace ends; for example 30 minutes left gives 30:01, and
             // a past end is clamped to 1 second.
@@ -342,9 +342,9 @@ public sealed class AccountService : IDisposable
         try
         {
             if (Auth.State is not { IsSignedIn: true, User: not null })
-                return new ActivationResult(ActivationOutcome.SignInRequired);
+                return new ActivationResult(ActivationOutcome.VerificationRejected);
             var token = await Auth.GetAccessTokenAsync();
-            if (token is null) return new ActivationResult(ActivationOutcome.SignInRequired);
+            if (token is null) return new ActivationResult(ActivationOutcome.VerificationRejected);
 
             var redeemed = await Licenses.RedeemAsync(token, key);
             // One refresh and retry when the session looks stale; a second SignInRequired is
@@ -359,13 +359,13 @@ public sealed class AccountService : IDisposable
             switch (redeemed.Outcome)
             {
                 case RedeemOutcome.InvalidKey:
-                    return new ActivationResult(ActivationOutcome.InvalidKey, redeemed.Message);
+                    return new ActivationResult(ActivationOutcome.InvalidCode, redeemed.Message);
                 case RedeemOutcome.AlreadyLinked:
-                    return new ActivationResult(ActivationOutcome.AlreadyLinked, redeemed.Message);
+                    return new ActivationResult(ActivationOutcome.OwnedByAnotherAccount, redeemed.Message);
                 case RedeemOutcome.Refused:
-                    return new ActivationResult(ActivationOutcome.Refused, redeemed.Message);
+                    return new ActivationResult(ActivationOutcome.NotLinked, redeemed.Message);
                 case RedeemOutcome.SignInRequired:
-                    return new ActivationResult(ActivationOutcome.SignInRequired, redeemed.Message);
+                    return new ActivationResult(ActivationOutcome.VerificationRejected, redeemed.Message);
                 case RedeemOutcome.NetworkError or RedeemOutcome.Unavailable:
                     return new ActivationResult(ActivationOutcome.NetworkError, redeemed.Message);
             }
@@ -381,8 +381,8 @@ public sealed class AccountService : IDisposable
             var status = await VerifyAsync();
             return status.State switch
             {
-                AccessState.Active => new ActivationResult(ActivationOutcome.Activated),
-                AccessState.DeviceLimit => new ActivationResult(ActivationOutcome.DeviceLimit, status.Message),
+                AccessState.EntitledPendingRelease => new ActivationResult(ActivationOutcome.Activated),
+                AccessState.LicenseDeviceConflict => new ActivationResult(ActivationOutcome.DeviceActivationLimitReached, status.Message),
                 _ => new ActivationResult(ActivationOutcome.NetworkError,
                     status.Message ?? "The key was accepted, but access could not be confirmed yet. Try again in a moment."),
             };
@@ -431,7 +431,7 @@ public sealed class AccountService : IDisposable
                 Publish(generation, () =>
                 {
                     _store.Clear();
-                    return new AccessStatus(AccessState.Deactivated, DeviceName: device.Name);
+                    return new AccessStatus(AccessState.DeviceNotActivated, DeviceName: device.Name);
                 });
             return result;
         }
@@ -504,8 +504,9 @@ public sealed class AccountService : IDisposable
                 _access = new AccessStatus(AccessState.Checking);
             }
             else if (state.IsSignedIn && (_access.State == AccessState.Checking ||
-                     !state.Offline && _access.State is AccessState.Offline or
-                         AccessState.Unreachable or AccessState.ServerError or AccessState.ClockRollback))
+                     !state.Offline && _access.State is AccessState.TemporarilyOffline or AccessState.Offline
+                         or AccessState.ServiceBlocked or AccessState.UntrustedResponse
+                         or AccessState.ServerError or AccessState.ClockInvalid))
             {
                 // Same account came back: re-check in the background while
                 // access is still undecided, or once back online with a

@@ -7,5 +7,6 @@ public sealed record AuthState(
     /// <summary>
     /// States during which the sign-in state is changing and should not be treated as final.
     /// </summary>
-    public bool IsBusy => Status is AuthStatus.Restoring or AuthStatus.SigningIn or AuthStatus.SigningOut;
+    public bool IsBusy => Status is AuthStatus.Restoring or AuthStatus.WaitingForBrowser or AuthStatus.Exchanging
+        or AuthStatus.SigningOut;
 }

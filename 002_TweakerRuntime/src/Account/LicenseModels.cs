@@ -8,18 +8,23 @@ public enum AccessState
 {
     Checking,
     SignedOut,
-    Active,
-    Offline,
-    NoLicense,
+    /// <summary>Entitled, confirmed by the server; this PC holds the seat and can release it.</summary>
+    EntitledPendingRelease,
+    /// <summary>The server cannot be reached; a valid cached licence keeps the app unlocked until it ends.</summary>
+    TemporarilyOffline,
+    NotEntitled,
     Refunded,
     Revoked,
     Expired,
-    DeviceLimit,
-    Deactivated,
-    InternetRequired,
-    ServiceUnavailable,
-    ClockRollback,
-    SessionExpired,
+    LicenseDeviceConflict,
+    DeviceNotActivated,
+    /// <summary>The server cannot be reached and no valid cached licence exists: locked.</summary>
+    Offline,
+    ServiceBlocked,
+    ClockInvalid,
+    SessionInvalid,
+    UntrustedResponse,
+    /// <summary>A failure on this PC (device identity, licence cache).</summary>
     ServerError
 }
 
@@ -27,17 +32,17 @@ public enum AccessState
 public enum ActivationOutcome
 {
     Activated,
-    InvalidKey,
-    AlreadyLinked,
-    Refused,
-    DeviceLimit,
+    InvalidCode,
+    OwnedByAnotherAccount,
+    NotLinked,
+    DeviceActivationLimitReached,
     NetworkError,
-    SignInRequired,
+    VerificationRejected,
     Busy
 }
 
 /// <summary>Итог снятия устройства с аккаунта.</summary>
-public enum DeactivateOutcome { Released, NotThisDevice, NoDevice, Unauthorized, Unreachable, Failed }
+public enum DeactivateOutcome { Deactivated, NotThisDevice, NoDevice, Unauthorized, Unreachable, Failed }
 
 /// <summary>Итог отнесения ключа к аккаунту.</summary>
 public enum RedeemOutcome
@@ -54,7 +59,7 @@ public enum RedeemOutcome
 /// <summary>Почему токен лицензии не принят.</summary>
 public enum TokenProblem
 {
-    None,
+    Ok,
     Malformed,
     WrongAlgorithm,
     BadSignature,

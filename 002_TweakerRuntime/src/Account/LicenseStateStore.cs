@@ -1,4 +1,3 @@
-using Tweaker.Core.Diagnostics;
 using Tweaker.Core.Logging;
 
 namespace Tweaker.Runtime.Account;

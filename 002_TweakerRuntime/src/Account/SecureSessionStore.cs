@@ -1,7 +1,8 @@
 using System.Text.Json;
 using System.Threading;
-using Tweaker.Core.Diagnostics;
 using Tweaker.Core.Logging;
+
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Tweaker.Tests")]
 
 namespace Tweaker.Runtime.Account;
 
@@ -18,6 +19,21 @@ public sealed class SecureSessionStore
     public void Save(AccountSession session) => _file.Save(session);
 
     public void Clear() => _file.Clear();
+}
+
+/// <summary>
+/// The sealing of both protected files: DPAPI for the current user. Tests on a system without DPAPI
+/// put their own pair here.
+/// </summary>
+internal static class FileProtection
+{
+    internal static Func<byte[], byte[], byte[]> Protect = (plain, entropy) =>
+        System.Security.Cryptography.ProtectedData.Protect(plain, entropy,
+            System.Security.Cryptography.DataProtectionScope.CurrentUser);
+
+    internal static Func<byte[], byte[], byte[]> Unprotect = (cipher, entropy) =>
+        System.Security.Cryptography.ProtectedData.Unprotect(cipher, entropy,
+            System.Security.Cryptography.DataProtectionScope.CurrentUser);
 }
 
 /// <summary>JSON-файл, зашифрованный DPAPI для текущего пользователя.</summary>
@@ -60,8 +76,7 @@ where T : class
             try
             {
                 var cipher = File.ReadAllBytes(_path);
-                var plain = System.Security.Cryptography.ProtectedData.Unprotect(cipher, _entropy,
-                    System.Security.Cryptography.DataProtectionScope.CurrentUser);
+                var plain = FileProtection.Unprotect(cipher, _entropy);
                 try
                 {
                     return JsonSerializer.Deserialize<T>(plain, Options);
@@ -94,8 +109,7 @@ where T : class
             var plain = JsonSerializer.SerializeToUtf8Bytes(value, Options);
             try
             {
-                var cipher = System.Security.Cryptography.ProtectedData.Protect(plain, _entropy,
-                    System.Security.Cryptography.DataProtectionScope.CurrentUser);
+                var cipher = FileProtection.Protect(plain, _entropy);
                 // The path is assumed to have a directory part; a bare file name makes this throw.
                 Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
 

@@ -72,7 +72,7 @@ public sealed class SupabaseLicenseService : ILicenseService
 			return status switch
 			{
 				HttpStatusCode.OK when Flag(body, "released") == true
-					=> new DeactivateResult(DeactivateOutcome.Released),
+					=> new DeactivateResult(DeactivateOutcome.Deactivated),
 				// Conflict: the wrong device sent the request. NotFound/NO_DEVICE:
 				// the device is already gone. Either way the server is asking us
 				// to reconcile, not to fail.

@@ -1,6 +1,4 @@
 using System.Text.Json;
-using Tweaker.Core.Tweaks;
-using Tweaker.Windows.Registry;
 
 namespace Tweaker.Runtime.Customize;
 

@@ -480,7 +480,7 @@ public static class CustomSettings
             Effect = new Effect
             {
                 Summary = "Personal preference. No performance effect.",
-                Magnitude = EffectMagnitude.Negligible,
+                Magnitude = EffectMagnitude.None,
             },
             Windows = Math.Max(s.MinBuild ?? 0, option.MinBuild ?? 0) is > 0 and var b
                 ? new WindowsRange { MinBuild = b } : null,

@@ -12,8 +12,6 @@ public enum DetectionSource { Library, UserList, Heuristic }
 
 public enum FiveMCacheLevel { Temporary, Repair }
 
-public enum GameEdition { None, Legacy, Enhanced }
-
 /// <summary>
 /// The string converter keeps stored values tied to member names.
 /// </summary>

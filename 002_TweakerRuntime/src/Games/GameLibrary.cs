@@ -20,7 +20,7 @@ public static class GameLibrary
         void Add(string source, Action action)
         {
             try { action(); }
-            catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException or FormatException)
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException or FormatException or PlatformNotSupportedException)
             { warnings?.Add($"{source}: {e.Message}"); }
         }
         // Each source is enumerated inside its own Add, so errors thrown while iterating are
@@ -133,7 +133,7 @@ public static class GameLibrary
 
     private static IEnumerable<InstalledGame> GameConfigStore()
     {
-        using var children = Registry.CurrentUser.OpenSubKey(@"System\GameConfigStore\Children");
+        using var children = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Default).OpenSubKey(@"System\GameConfigStore\Children");
         if (children is null) yield break;
         foreach (var id in children.GetSubKeyNames())
         {

@@ -5,14 +5,11 @@ using DisplayMode = Tweaker.Windows.DisplayMode;
 
 namespace Tweaker.Runtime.Games;
 
-/// <summary>How a fact should read – judged by the prober, because only the probers know what good looks like.</summary>
-public enum InsightKind { Neutral, Good, Warning }
-
 /// <summary>One line of evidence: a fact about the machine and how it was learned.</summary>
 public sealed record InsightFact(string Label, string Value, InsightKind Kind = InsightKind.Neutral, string? Note = null);
 
 /// <summary>One prober's findings.</summary>
-public sealed record InsightSection(string Title, string Source, IReadOnlyList<InsightFact> Facts);
+public sealed record InsightSection(string Title, string? Source, IReadOnlyList<InsightFact> Facts);
 
 /// <summary>
 /// Where to go looking – resolved from the system, but injected, so a prober can be tested against a

@@ -185,10 +185,10 @@ public sealed class NvidiaGpuTuningProvider : IGpuTuningProvider
         if (fan.Manual)
             note = "The fans are currently under manual control, for example by MSI Afterburner. Choosing a mode here takes over. " + note;
         return new FanControl(
-            CanControl: fan.CanSet,
-            WhyNot: fan.CanSet ? null : "This driver does not offer fan control.",
+            Supported: fan.CanSet,
+            UnsupportedReason: fan.CanSet ? null : "This driver does not offer fan control.",
             // Fixed speed only: Quiet and Custom would have to be a curve, and NVML has no curve.
-            SupportedModes: fan.CanSet
+            Modes: fan.CanSet
                 ? new HashSet<FanMode>
                 {
                     FanMode.Balanced,

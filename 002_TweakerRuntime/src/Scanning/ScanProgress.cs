@@ -14,7 +14,7 @@ public sealed record ScanProgress(
     int PhaseIndex,
     int PhaseCount,
     string Phase,
-    string PhaseItems)
+    string? PhaseItems)
 {
     /// <summary>Progress through the whole queue, 0 to 1.</summary>
     public double Fraction => Total == 0 ? 0 : (double)Completed / Total;
@@ -61,9 +61,9 @@ public sealed record ScanResult
 
 /// <summary>A scan that produced nothing usable. <see cref="Partial"/> still carries the
 /// report.</summary>
-public sealed class ScanFailedException(string phase, SystemReport partial)
-    : Exception($"The system scan failed entirely: {partial.Failures["Summary"]}")
+public sealed class ScanFailedException(string phase, Exception inner, SystemReport? partial)
+    : Exception($"The scan failed during {phase}: {inner.Message}", inner)
 {
     public string Phase { get; } = phase;
-    public SystemReport Partial { get; } = partial;
+    public SystemReport? Partial { get; } = partial;
 }

@@ -221,7 +221,7 @@ public sealed class AccountViewModel : ObservableObject, IDisposable
 
     public bool CanRetry => IsSignedIn && Access.State is AccessState.TemporarilyOffline
         or AccessState.LicenseDeviceConflict or AccessState.Offline or AccessState.ServiceBlocked
-        or AccessState.ClockInvalid or AccessState.UntrustedResponse;
+        or AccessState.ClockInvalid or AccessState.UntrustedResponse or AccessState.ServerError;
 
     public bool ShowEnterKey => IsSignedIn && !Access.IsUnlocked;
 
@@ -265,6 +265,7 @@ public sealed class AccountViewModel : ObservableObject, IDisposable
             AccessState.SessionInvalid => "The license server did not accept your session. Sign out and sign in again.",
             AccessState.UntrustedResponse
                 => "The license server sent an answer MITAREL Tweaker could not verify, so MITAREL Tweaker stays locked. Try again in a few minutes.",
+            AccessState.ServerError => Access.Message,
             _ => null
         };
 
@@ -275,6 +276,7 @@ public sealed class AccountViewModel : ObservableObject, IDisposable
     public string? GatePrimaryText => NeedsLicense ? "Buy / Get MITAREL Tweaker"
         : Access.State is AccessState.LicenseDeviceConflict or AccessState.Offline
             or AccessState.ServiceBlocked or AccessState.ClockInvalid or AccessState.UntrustedResponse
+            or AccessState.ServerError
         ? "Retry"
         : Access.State == AccessState.DeviceNotActivated ? "Activate on this PC"
         : null;
@@ -495,6 +497,7 @@ public sealed class AccountViewModel : ObservableObject, IDisposable
         AccessState.ServiceBlocked => "License server unavailable",
         AccessState.SessionInvalid => "Session expired — sign in again",
         AccessState.UntrustedResponse => "License server problem",
+        AccessState.ServerError => "License check failed on this PC",
         _ => "Not signed in",
     };
 

@@ -26,8 +26,8 @@ public sealed class CustomSettingRow : ObservableObject
     public string Title => Setting.Title;
     public string? Description => Setting.Description;
     public SettingControl Control => Setting.Control;
-    public IReadOnlyList<string> Options => [.. Setting.Options.Select(o => o.MinBuild is { } b
-        ? $"{o.Label} ({CustomSettings.RequiredWindows(b)})" : o.Label)];
+    public IReadOnlyList<CustomOption> Options => [.. Setting.Options.Select((o, i) => new CustomOption(this, i, o.MinBuild is { } b
+        ? $"{o.Label} ({CustomSettings.RequiredWindows(b)})" : o.Label))];
 
     /// <summary>The option Windows uses now; -1 when the value is none of the listed options.</summary>
     public int Current
@@ -43,6 +43,9 @@ public sealed class CustomSettingRow : ObservableObject
 
     public bool IsBusy { get => _busy; set => Set(ref _busy, value); }
 }
+
+/// <summary>One option of a setting, as a button chooses it.</summary>
+public sealed record CustomOption(CustomSettingRow Row, int Index, string Label);
 
 /// <summary>Settings grouped as Windows groups them.</summary>
 public sealed record CustomSettingGroup(string Title, IReadOnlyList<CustomSettingRow> Rows);
@@ -69,12 +72,12 @@ public sealed class CustomizeViewModel : PageViewModel, IScanConsumer
     public string? PendingNote { get => _pending; private set { Set(ref _pending, value); Raise(nameof(ExplorerPending)); } }
     public bool ExplorerPending => _pending == S.ExplorerPending;
 
-    /// <summary>Parameter: (row, option index) as an object array, or a row alone to flip a switch.</summary>
+    /// <summary>Parameter: an option to choose, or a row alone to flip a switch.</summary>
     public ICommand ChooseCommand => field ??= new RelayCommand(p =>
     {
         (CustomSettingRow? row, int index) = p switch
         {
-            object[] { Length: 2 } a when a[0] is CustomSettingRow r && a[1] is int i => (r, i),
+            CustomOption o => (o.Row, o.Index),
             CustomSettingRow r => (r, r.IsOn ? 0 : 1),
             _ => (null, -1),
         };

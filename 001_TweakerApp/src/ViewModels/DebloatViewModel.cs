@@ -25,7 +25,7 @@ public sealed class DebloatAppRow : ObservableObject
     public DebloatApp App { get; }
     public string Name => App.DisplayName;
     public string? Description => App.Description;
-    public string Publisher => App.Package.Publisher;
+    public string? Publisher => App.Package.Publisher;
 
     public string Recommendation => App.Group switch
     {

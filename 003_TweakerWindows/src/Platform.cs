@@ -16,8 +16,7 @@ public static class Platform
     public static object? ReadValue(string hive, string key, string name)
     {
         if (!OperatingSystem.IsWindows()) return null;
-        using var root = RegistryKey.OpenBaseKey(Hive(hive), RegistryView.Registry64);
-        using var sub = root.OpenSubKey(key);
+        using var sub = Handlers.RegValue.Open(hive, key, writable: false);
         return sub?.GetValue(name);
     }
 

@@ -37,6 +37,7 @@ public sealed class SafetyTests : IDisposable
             store.Add(snapshot.Id, new SnapshotEntry { TweakId = id, Action = action, Description = id, Before = ActionState.Absent, After = new(true, "DWORD", "1") });
         store.MarkReverted(snapshot.Id, 0);
         File.WriteAllText(Path.Combine(dir, "broken.json"), "{ \"Id\": ");
+        File.WriteAllText(Path.Combine(dir, "nokind.json"), "{\"Id\":\"nokind\",\"Entries\":[{\"Action\":{\"Hive\":\"HKCU\"}}]}");
 
         var reopened = new SnapshotStore(dir);
 
@@ -45,6 +46,7 @@ public sealed class SafetyTests : IDisposable
         Assert.Equal(JsonSerializer.Serialize<TweakAction>(action, Json.Options), JsonSerializer.Serialize(entry.Action, Json.Options));
         Assert.False(owner.FullyReverted);
         Assert.Single(Directory.GetFiles(dir, "broken.json.damaged-*"));
+        Assert.Single(Directory.GetFiles(dir, "nokind.json.damaged-*"));
         reopened.MarkReverted(snapshot.Id, 1);
         Assert.True(Assert.Single(store.All()).FullyReverted);
     }

@@ -32,10 +32,8 @@ public class ScanTests
                 Assert.Contains(seen, p => p.Phase == phase);
             Assert.Equal(1.0, seen[^1].Fraction);
             // Registry, WMI and the system calls do not exist here: recorded, not thrown.
-            Assert.Contains("Processor", result.Report.Failures.Keys);
-            Assert.Contains("Graphics", result.Report.Failures.Keys);
-            Assert.Contains("Summary", result.Report.Failures.Keys);
-            Assert.NotEmpty(result.Report.Warnings);
+            Assert.Contains(result.Report.Warnings, w => w.StartsWith("Processor: "));
+            Assert.Contains(result.Report.Warnings, w => w.StartsWith("Graphics: "));
             Assert.Same(result.Report, host.Report);
         });
     }
@@ -88,11 +86,11 @@ public class ScanTests
             .SelectMany(t => t.Contraindications.Concat(t.RecommendWhen).Concat(t.OnByDefaultWhen))
             .Select(rule => rule.Fact).Append("windows.build").Append("system.isAdmin").Distinct();
         foreach (var key in read)
-            Assert.True(facts.Has(key), key);
-        Assert.Equal(26100, facts.Get<int>("windows.build"));
-        Assert.Equal(40, facts.Get<int>("gpu.nvidiaRtxSeries"));
-        Assert.Equal(1, facts.Get<int>("timer.bcdOptions"));
-        Assert.True(facts.Get<bool>("cpu.dualCcdX3d"));
+            Assert.True(facts.All.ContainsKey(key), key);
+        Assert.Equal(26100, facts.All["windows.build"]);
+        Assert.Equal(40, facts.All["gpu.nvidiaRtxSeries"]);
+        Assert.Equal(1, facts.All["timer.bcdOptions"]);
+        Assert.Equal(true, facts.All["cpu.dualCcdX3d"]);
         // Unknown stays unknown (null), which no condition matches.
         Assert.Null(facts.All["gaming.hagsSupported"]);
     }

@@ -41,7 +41,8 @@ public sealed class CustomSettingRow : ObservableObject
     public bool IsCustomValue => Current < 0;
     public string CustomValueText => S.NotOneOfOurs;
 
-    public bool IsBusy { get => _busy; set => Set(ref _busy, value); }
+    /// <summary>Raises IsOn when it ends, so a switch the user flipped shows the real state again after a refusal.</summary>
+    public bool IsBusy { get => _busy; set { if (Set(ref _busy, value) && !value) Raise(nameof(IsOn)); } }
 }
 
 /// <summary>One option of a setting, as a button chooses it.</summary>
@@ -109,11 +110,11 @@ public sealed class CustomizeViewModel : PageViewModel, IScanConsumer
     private async Task ChooseAsync(CustomSettingRow row, int index)
     {
         var setting = row.Setting;
-        if (setting.RequiresAdmin && !await Shell.EnsureElevatedAsync()) return;
         var option = setting.Options[index];
         row.IsBusy = true;
         try
         {
+            if (setting.RequiresAdmin && !await Shell.EnsureElevatedAsync()) return;
             var tweak = CustomSettings.ToTweak(setting, option);
             var (_, outcomes) = await Task.Run(() => App.Host.Engine.Apply([tweak], App.Host.LightFacts,
                 new ApplyOptions { Label = tweak.Name }));
@@ -150,7 +151,10 @@ public sealed class CustomizeViewModel : PageViewModel, IScanConsumer
     {
         try
         {
-            foreach (var p in Process.GetProcessesByName("explorer")) using (p) p.Kill();
+            // Only this session's shell: an elevated process would otherwise also reach other signed-in users' Explorer.
+            var session = Process.GetCurrentProcess().SessionId;
+            foreach (var p in Process.GetProcessesByName("explorer"))
+                using (p) if (p.SessionId == session) { p.Kill(); p.WaitForExit(5000); }
             Process.Start(new ProcessStartInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "explorer.exe")) { UseShellExecute = false });
             PendingNote = null;
         }

@@ -118,18 +118,17 @@ public sealed class DebloatViewModel : PageViewModel, IScanConsumer
 
     public void Accept(ScanResult result)
     {
-        Fill(result.Apps, Service().Removed());
+        Fill(result.Apps, Service.Removed());
         MarkLoaded();
     }
 
     protected override async Task LoadAsync()
     {
-        var service = Service();
-        var (apps, removed) = await Task.Run(() => (service.Scan(), service.Removed()));
+        var (apps, removed) = await Task.Run(() => (Service.Scan(), Service.Removed()));
         Fill(apps, removed);
     }
 
-    private static DebloatService Service() => new(App.Host.Paths, App.Host.Journal);
+    private DebloatService Service => field ??= new(App.Host.Paths, App.Host.Journal);
 
     private void Fill(IReadOnlyList<DebloatApp> apps, IReadOnlyList<RemovedApp> removed)
     {
@@ -160,16 +159,15 @@ public sealed class DebloatViewModel : PageViewModel, IScanConsumer
         if (!await Shell.ConfirmAsync(string.Format(CultureInfo.InvariantCulture, S.ReviewTitle, picked.Count), S.ReviewBody,
                 S.RemoveSelected, danger: true, details: [.. picked.Select(a => a.Name)])) return;
 
-        var service = Service();
-        var batch = new BatchViewModel("Removing apps",
-            picked.Select(a => new BatchItem(a.App.Package.FullName, a.Name) { RunningText = "Removing" }));
+        var batch = new BatchViewModel(S.RemovingApps,
+            picked.Select(a => new BatchItem(a.App.Package.FullName, a.Name) { RunningText = S.ItemRemoving }));
         await _main.RunBatchAsync(batch, async b =>
         {
             int removed = 0;
             foreach (var row in picked)
             {
                 b.Start(row.App.Package.FullName);
-                var error = await Task.Run(() => service.Remove(row.App));
+                var error = await Task.Run(() => Service.Remove(row.App));
                 if (error is null) removed++;
                 b.Complete(row.App.Package.FullName, error is null, error);
             }
@@ -178,12 +176,13 @@ public sealed class DebloatViewModel : PageViewModel, IScanConsumer
             Shell.Report(removed == picked.Count ? ActivityLevel.Success : ActivityLevel.Warning, summary,
                 picked.Select(a => a.Name));
         });
+        _main.SystemChanged();
         await ReloadAsync();
     }
 
     private async Task RestoreAsync(RemovedAppRow row)
     {
-        var (error, store) = await Task.Run(() => Service().Restore(row.App));
+        var (error, store) = await Task.Run(() => Service.Restore(row.App));
         if (error is null)
             Shell.Report(ActivityLevel.Success, "Restored " + row.Name);
         else if (store is not null && await Shell.ConfirmAsync(string.Format(CultureInfo.InvariantCulture, S.RestoreFailed, row.Name),
@@ -191,6 +190,7 @@ public sealed class DebloatViewModel : PageViewModel, IScanConsumer
             Process.Start(new ProcessStartInfo(store) { UseShellExecute = true });
         else
             Shell.Report(ActivityLevel.Error, string.Format(CultureInfo.InvariantCulture, S.RestoreFailed, row.Name), [error]);
+        _main.SystemChanged();
         await ReloadAsync();
     }
 }

@@ -57,10 +57,10 @@ public sealed partial class GamesViewModel : PageViewModel, IStalePage
         _main = main;
         Dvr = new WindowsSettingRow("gamedvr.background-recording.off", "Game Bar background recording",
             "\"Record what happened\" encodes the game image all the time. Turning it off keeps manual recordings and screenshots, and does not change Game Mode.",
-            onText: "Recording", offText: "Off");
+            offText: "Recording", onText: "Off");
         Pcie = new WindowsSettingRow("power.pcie-aspm.off-ac", "PCI Express power saving",
             "Experimental. Link State Power Management off on AC power: may reduce wake-up latency of the GPU and SSD, increases power draw.",
-            onText: "On (power saving)", offText: "Off");
+            offText: "On (power saving)", onText: "Off");
     }
     public bool IsDetail => _selected is not null;
     public bool IsList => _selected is null;

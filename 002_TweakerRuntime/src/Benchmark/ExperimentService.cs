@@ -128,7 +128,7 @@ public sealed class ExperimentService(TweakerHost host, Func<ICaptureProvider?> 
         if (e.Phase is not (ExperimentPhase.AfterChange or ExperimentPhase.Decide) || e.Decision != ExperimentDecision.Pending)
             throw new InvalidOperationException("There is no change to revert in this experiment.");
         IReadOnlyList<TweakOutcome> outcomes = e.SnapshotId is { } snapshot ? host.Engine.UndoSnapshot(snapshot) : [];
-        if (outcomes.All(o => o.Kind is OutcomeKind.Reverted or OutcomeKind.NothingToUndo))
+        if (outcomes.All(o => o.Kind is OutcomeKind.Reverted or OutcomeKind.AlreadyCompliant or OutcomeKind.NothingToUndo))
             Update(id, x => x with { Phase = ExperimentPhase.Decide, Decision = ExperimentDecision.Reverted, RebootPending = false });
         return outcomes;
     }

@@ -140,15 +140,15 @@ public sealed class NvidiaGpuTuningProvider : IGpuTuningProvider
             TemperatureC: t.TemperatureC is { } temp ? temp : null,
             null,
             UtilizationPercent: t.UtilizationPercent is { } util ? util : null,
-            GpuClockMhz: t.GraphicsClockMhz is { } gpu ? (int)gpu : null,
-            MemoryClockMhz: t.MemoryClockMhz is { } mem ? (int)mem : null,
+            ClockMhz: t.GraphicsClockMhz is { } gpu ? (int)gpu : null,
+            VramClockMhz: t.MemoryClockMhz is { } mem ? (int)mem : null,
             VramUsedMb: t.VramUsedMb is { } used ? (long)used : null,
             VramTotalMb: t.VramTotalMb is { } total ? (long)total : null,
             FanRpm: t.FanRpm is { } rpm ? (int)rpm : null,
             FanPercent: t.FanPercent is { } pct ? pct : null,
             PowerWatts: t.PowerWatts,
             PowerLimitWatts: t.PowerLimitWatts,
-            ThermalLimitC: t.SlowdownTemperatureC is { } slowdown ? slowdown : null,
+            SlowdownTemperatureC: t.SlowdownTemperatureC is { } slowdown ? slowdown : null,
             Throttling: DescribeThrottling(t.ThrottleReasons));
     });
 

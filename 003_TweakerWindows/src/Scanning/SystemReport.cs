@@ -30,6 +30,4 @@ public sealed record SystemReport
     /// Starts as an empty list, so callers can append warnings without a null check.
     /// </summary>
     public List<string> Warnings { get; init; } = [];
-    /// <summary>Collectors that failed, by name, with the error; "Summary" names them all when any failed.</summary>
-    public IReadOnlyDictionary<string, string> Failures { get; init; } = new Dictionary<string, string>();
 }

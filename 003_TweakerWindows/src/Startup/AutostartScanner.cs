@@ -1,4 +1,3 @@
-using Microsoft.Win32;
 using Tweaker.Core.Knowledge;
 using Tweaker.Core.Model;
 using Tweaker.Windows.Handlers;
@@ -29,8 +28,7 @@ public sealed class AutostartScanner(KnowledgeBase knowledge)
 
     private void RunKey(List<AutostartEntry> entries, string hive, string path, StartupLocation location, string approvedFolder)
     {
-        using var root = RegistryKey.OpenBaseKey(Platform.Hive(hive), RegistryView.Registry64);
-        using var key = root.OpenSubKey(path);
+        using var key = RegValue.Open(hive, path, writable: false);
         if (key is null) return;
         foreach (var name in key.GetValueNames().Where(n => n.Length > 0))
             if (key.GetValue(name) is string command)

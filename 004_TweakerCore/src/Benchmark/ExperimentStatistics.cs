@@ -8,7 +8,7 @@ namespace Tweaker.Core.Benchmark;
 /// </summary>
 public static class ExperimentStatistics
 {
-    public const double Significance = 0.05;
+    private const double Significance = 0.05;
     private const double MinRelativeChange = 1, MinStutterChange = 0.1;
 
     public static IReadOnlyList<MetricComparison> Compare(IReadOnlyList<RunRecord> baseline, IReadOnlyList<RunRecord> variant) =>

@@ -5,12 +5,10 @@ namespace Tweaker.Core.Benchmark;
 public sealed record FrameStats
 {
     public int FrameCount { get; init; }
-    public double DurationSeconds { get; init; }
     public double AvgFps { get; init; }
     public double Low1Average { get; init; }
     public double Low01Average { get; init; }
     public double P99FrameTimeMs { get; init; }
-    public double MedianFrameTimeMs { get; init; }
     /// <summary>Standard deviation over mean of the frame times; near zero when a cap paces every frame.</summary>
     public double FrameTimeVariation { get; init; }
     /// <summary>Share of the time spent in frames longer than twice the median.</summary>
@@ -32,12 +30,10 @@ public sealed record FrameStats
         return new FrameStats
         {
             FrameCount = ft.Length,
-            DurationSeconds = total / 1000,
             AvgFps = 1000 * ft.Length / total,
             Low1Average = 1000 / SlowestMean(sorted, 0.01),
             Low01Average = 1000 / SlowestMean(sorted, 0.001),
             P99FrameTimeMs = Percentile(sorted, 0.99),
-            MedianFrameTimeMs = median,
             FrameTimeVariation = sd / mean,
             StutterTimePercent = 100 * ft.Where(x => x > 2 * median).Sum() / total,
             GpuBusyPercent = BusyPercent(ft, series.GpuBusyMs),
@@ -49,7 +45,7 @@ public sealed record FrameStats
     private static double SlowestMean(double[] sorted, double share)
     {
         var n = Math.Max(1, (int)Math.Ceiling(sorted.Length * share));
-        return sorted.AsSpan(sorted.Length - n).ToArray().Average();
+        return sorted[^n..].Average();
     }
 
     /// <summary>Linear interpolation between the closest ranks.</summary>

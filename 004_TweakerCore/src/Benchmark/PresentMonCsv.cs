@@ -3,10 +3,10 @@ using System.Globalization;
 namespace Tweaker.Core.Benchmark;
 
 /// <summary>One present from a PresentMon CSV. The busy times are null when the capture has no such column.</summary>
-public sealed record PresentMonFrame(string Application, int ProcessId, double FrameTimeMs, double? GpuBusyMs, double? CpuBusyMs);
+public sealed record PresentMonFrame(string Application, double FrameTimeMs, double? GpuBusyMs, double? CpuBusyMs);
 
 /// <summary>The frames of one application, in capture order.</summary>
-public sealed record FrameSeries(string Application, int ProcessId, double[] FrameTimesMs, double?[] GpuBusyMs, double?[] CpuBusyMs);
+public sealed record FrameSeries(string Application, double[] FrameTimesMs, double?[] GpuBusyMs, double?[] CpuBusyMs);
 
 /// <summary>Reads PresentMon CSV captures, 1.x (<c>msBetweenPresents</c>, <c>msGPUActive</c>) and
 /// 2.x (<c>MsBetweenPresents</c>, <c>MsGPUBusy</c>, <c>MsCPUBusy</c>; 2.0's <c>FrameTime</c>, <c>GPUBusy</c>,
@@ -26,7 +26,7 @@ public static class PresentMonCsv
         var names = header.Split(',').Select(h => h.Trim().Trim('"')).ToArray();
         int Find(params string[] candidates) =>
             candidates.Select(c => Array.FindIndex(names, n => n.Equals(c, StringComparison.OrdinalIgnoreCase))).FirstOrDefault(i => i >= 0, -1);
-        int app = Find("Application"), pid = Find("ProcessID"), ft = Find(FrameTimeColumns),
+        int app = Find("Application"), ft = Find(FrameTimeColumns),
             gpu = Find(GpuBusyColumns), cpu = Find(CpuBusyColumns);
         if (app < 0 || ft < 0)
             throw new InvalidDataException($"{Path.GetFileName(csvPath)} is not a PresentMon capture (no Application or frame time column).");
@@ -40,7 +40,6 @@ public static class PresentMonCsv
             if (cells.Length < names.Length || Number(cells[ft]) is not { } frameTime || frameTime <= 0) continue;
             frames.Add(new PresentMonFrame(
                 cells[app].Trim().Trim('"'),
-                pid >= 0 && int.TryParse(cells[pid], NumberStyles.Integer, CultureInfo.InvariantCulture, out var p) ? p : 0,
                 frameTime,
                 gpu >= 0 ? Number(cells[gpu]) : null,
                 cpu >= 0 ? Number(cells[cpu]) : null));
@@ -59,7 +58,7 @@ public static class PresentMonCsv
             .MaxBy(g => g.Count())
             ?.ToList()
             ?? throw new InvalidDataException(wanted is null ? "The capture holds no frames." : $"The capture holds no frames of {process}.");
-        return new FrameSeries(main[0].Application, main[0].ProcessId,
+        return new FrameSeries(main[0].Application,
             [.. main.Select(f => f.FrameTimeMs)], [.. main.Select(f => f.GpuBusyMs)], [.. main.Select(f => f.CpuBusyMs)]);
     }
 

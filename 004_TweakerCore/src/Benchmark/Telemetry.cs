@@ -7,24 +7,19 @@ public sealed record TelemetrySample(DateTimeOffset At, double CpuTotal, double 
 public sealed record TelemetrySummary
 {
     public int SampleCount { get; init; }
-    public double CpuTotalAverage { get; init; }
     /// <summary>Average of the busiest core in each sample: the main thread's limit.</summary>
     public double CpuMaxCoreAverage { get; init; }
     public double? Gpu3DAverage { get; init; }
-    public double MemoryUsedPercent { get; init; }
 
     public static TelemetrySummary From(IReadOnlyList<TelemetrySample> samples)
     {
         if (samples.Count == 0) return new TelemetrySummary();
         var gpu = samples.Where(s => s.Gpu3D is not null).Select(s => s.Gpu3D!.Value).ToList();
-        var mem = samples.Where(s => s.TotalMb > 0).ToList();
         return new TelemetrySummary
         {
             SampleCount = samples.Count,
-            CpuTotalAverage = samples.Average(s => s.CpuTotal),
             CpuMaxCoreAverage = samples.Average(s => s.CpuMaxCore),
             Gpu3DAverage = gpu.Count > 0 ? gpu.Average() : null,
-            MemoryUsedPercent = mem.Count > 0 ? mem.Average(s => 100.0 * (s.TotalMb - s.AvailableMb) / s.TotalMb) : 0,
         };
     }
 }

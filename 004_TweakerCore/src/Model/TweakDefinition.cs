@@ -1,3 +1,5 @@
+using System.Globalization;
+
 namespace Tweaker.Core.Model;
 
 /// <summary>The immutable description of one optimisation: its text, evidence, actions and rules.</summary>
@@ -55,17 +57,16 @@ public sealed record SourceRef
     public string? Kind { get; init; }
 }
 
-/// <summary>Inclusive range of Windows build numbers; an open end is null.</summary>
+/// <summary>The Windows builds a tweak applies to: from MinBuild on (every build when null).</summary>
 public sealed record WindowsRange
 {
     public int? MinBuild { get; init; }
-    public int? MaxBuild { get; init; }
 
-    public bool Contains(int build) => (MinBuild is null || build >= MinBuild) && (MaxBuild is null || build <= MaxBuild);
+    public bool Contains(int build) => MinBuild is null || build >= MinBuild;
 }
 
 /// <summary>
-/// A condition on one system fact (a key of SystemFacts). With neither <see cref="Is"/> nor a bound it
+/// A condition on one system fact (a key of SystemFacts). With neither <see cref="Is"/> nor <see cref="AtLeast"/> it
 /// holds when the fact is true: a true bool, a non-zero number, a non-empty string. A missing fact
 /// never holds.
 /// </summary>
@@ -75,27 +76,21 @@ public sealed record FactRule
     /// <summary>Holds when the fact, as text, equals this (case-insensitive).</summary>
     public string? Is { get; init; }
     public double? AtLeast { get; init; }
-    public double? AtMost { get; init; }
     /// <summary>Plain words shown to the user; the fact key is shown when null.</summary>
     public string? Reason { get; init; }
 
     public bool Holds(object? value)
     {
         if (value is null) return false;
-        var text = Convert.ToString(value, global::System.Globalization.CultureInfo.InvariantCulture) ?? "";
+        var text = Convert.ToString(value, CultureInfo.InvariantCulture) ?? "";
         if (Is is not null && !string.Equals(text, Is, StringComparison.OrdinalIgnoreCase)) return false;
-        if (AtLeast is not null || AtMost is not null)
-        {
-            if (!double.TryParse(text, global::System.Globalization.NumberStyles.Float,
-                    global::System.Globalization.CultureInfo.InvariantCulture, out var number)) return false;
-            return (AtLeast is null || number >= AtLeast) && (AtMost is null || number <= AtMost);
-        }
+        var isNumber = double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var number);
+        if (AtLeast is not null) return isNumber && number >= AtLeast;
         return Is is not null || value switch
         {
             bool b => b,
             string s => s.Length > 0,
-            _ => double.TryParse(text, global::System.Globalization.NumberStyles.Float,
-                     global::System.Globalization.CultureInfo.InvariantCulture, out var n) && n != 0,
+            _ => isNumber && number != 0,
         };
     }
 }

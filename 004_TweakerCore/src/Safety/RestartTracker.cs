@@ -24,14 +24,7 @@ public sealed class RestartTracker(string path)
 
     public IReadOnlyList<PendingRestart> Pending()
     {
-        using (_lock.EnterScope())
-        {
-            var all = Load();
-            var boot = DateTimeOffset.Now - TimeSpan.FromMilliseconds(Environment.TickCount64);
-            var live = all.Where(p => p.At > boot).ToList();
-            if (live.Count != all.Count) Save(live);
-            return live;
-        }
+        using (_lock.EnterScope()) return Load();
     }
 
     /// <summary>Records a change for the next restart. An undo of a change still waiting cancels both.</summary>
@@ -52,12 +45,14 @@ public sealed class RestartTracker(string path)
         }
     }
 
+    /// <summary>The entries recorded since the last boot; older ones have taken effect and are left out.</summary>
     private List<PendingRestart> Load()
     {
         if (!File.Exists(path)) return [];
         try
         {
-            return JsonSerializer.Deserialize<List<PendingRestart>>(File.ReadAllText(path), Json.Options) ?? [];
+            var boot = DateTimeOffset.Now - TimeSpan.FromMilliseconds(Environment.TickCount64);
+            return (JsonSerializer.Deserialize<List<PendingRestart>>(File.ReadAllText(path), Json.Options) ?? []).Where(p => p.At > boot).ToList();
         }
         catch (JsonException)
         {

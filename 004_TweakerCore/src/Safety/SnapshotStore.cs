@@ -103,9 +103,10 @@ public sealed class SnapshotStore(string directory)
             return JsonSerializer.Deserialize<Snapshot>(File.ReadAllText(path), Json.Options)
                 ?? throw new JsonException("empty snapshot");
         }
-        catch (JsonException)
+        catch (Exception ex) when (ex is JsonException or NotSupportedException)
         {
-            // Kept aside under its own name, never overwritten, like the other stores do.
+            // An action without its "$kind" throws NotSupportedException. Kept aside under its own
+            // name, never overwritten, like the other stores do.
             try { File.Move(path, $"{path}.damaged-{DateTime.Now:yyyyMMdd-HHmmss}"); } catch (IOException) { }
             return null;
         }

@@ -26,8 +26,12 @@ public sealed class CustomSettingRow : ObservableObject
     public string Title => Setting.Title;
     public string? Description => Setting.Description;
     public SettingControl Control => Setting.Control;
-    public IReadOnlyList<CustomOption> Options => [.. Setting.Options.Select((o, i) => new CustomOption(this, i, o.MinBuild is { } b
-        ? $"{o.Label} ({CustomSettings.RequiredWindows(b)})" : o.Label))];
+    public IReadOnlyList<CustomOption> Options => [.. Setting.Options.Select((o, i) => new CustomOption(this, i, o.Label))];
+
+    /// <summary>False when the setting needs a newer Windows build than this PC runs.</summary>
+    public bool Supported => Setting.SupportedOn(Environment.OSVersion.Version.Build);
+    public string? RequiredText => !Supported && Setting.MinBuild is { } b ? CustomSettings.RequiredWindows(b) : null;
+    public bool CanChoose => Supported && !IsBusy;
 
     /// <summary>The option Windows uses now; -1 when the value is none of the listed options.</summary>
     public int Current
@@ -42,7 +46,7 @@ public sealed class CustomSettingRow : ObservableObject
     public string CustomValueText => S.NotOneOfOurs;
 
     /// <summary>Raises IsOn when it ends, so a switch the user flipped shows the real state again after a refusal.</summary>
-    public bool IsBusy { get => _busy; set { if (Set(ref _busy, value) && !value) Raise(nameof(IsOn)); } }
+    public bool IsBusy { get => _busy; set { if (Set(ref _busy, value)) { Raise(nameof(CanChoose)); if (!value) Raise(nameof(IsOn)); } } }
 }
 
 /// <summary>One option of a setting, as a button chooses it.</summary>
@@ -82,7 +86,7 @@ public sealed class CustomizeViewModel : PageViewModel, IScanConsumer
             CustomSettingRow r => (r, r.IsOn ? 0 : 1),
             _ => (null, -1),
         };
-        if (row is not null && !row.IsBusy && index >= 0 && index != row.Current) _ = ChooseAsync(row, index);
+        if (row is not null && row.CanChoose && index >= 0 && index != row.Current) _ = ChooseAsync(row, index);
     });
 
     public ICommand RestartExplorerCommand => field ??= new RelayCommand(RestartExplorer, () => ExplorerPending);

@@ -83,7 +83,8 @@ public partial class MainWindow : Window
         _vm.Updates.Dispose();
         _vm.Hardware.Dispose();
         _closing = true;
-        Close();
+        // After the current closing has returned: WPF refuses Close() while the window is closing.
+        Dispatcher.BeginInvoke(Close);
     }
 
     [DllImport("user32.dll", SetLastError = true)]

@@ -166,6 +166,17 @@ public sealed class EngineTests : IDisposable
     }
 
     [Fact]
+    public void PageFileHasNoOffSideSoItIsLockedAndNeverDeleted()
+    {
+        var pageFile = TweakCatalog.LoadBuiltIn().Get("repair.pagefile-system-managed");
+        _engine.Apply([pageFile], _facts);
+
+        Assert.False(_engine.Assess(pageFile, _facts).CanTurnOff);
+        Assert.Equal(OutcomeKind.RefusedForSafety, _engine.TurnOff(pageFile, _facts).Outcome.Kind);
+        Assert.True(_reg.Get((RegistryAction)pageFile.Actions[0]).Exists);
+    }
+
+    [Fact]
     public void ReplayPolicyRefusalStopsTheUndo()
     {
         _engine.Apply([Tweak("test.not-in-catalogue", Dword("p", 1))], _facts);

@@ -42,7 +42,7 @@ public sealed class CustomSettingRow : ObservableObject
 
     /// <summary>A switch is on when its second option (the non-default one) is current.</summary>
     public bool IsOn => Current == 1;
-    public bool IsCustomValue => Current < 0;
+    public bool IsCustomValue => Supported && Current < 0;
     public string CustomValueText => S.NotOneOfOurs;
 
     /// <summary>Raises IsOn when it ends, so a switch the user flipped shows the real state again after a refusal.</summary>

@@ -288,6 +288,13 @@ public static class TweakText
         TweakCategory.Debloat => "Debloat",
         TweakCategory.Customize => "Customize",
         TweakCategory.Advanced => "Advanced",
+        TweakCategory.Cpu => "CPU",
+        TweakCategory.Hardware => "Hardware",
+        TweakCategory.Gpu => "GPU",
+        TweakCategory.Memory => "Memory",
+        TweakCategory.Storage => "Storage",
+        TweakCategory.Network => "Network",
+        TweakCategory.System => "System",
         _ => "Maintenance",
     };
 
@@ -302,6 +309,13 @@ public static class TweakText
         TweakCategory.Privacy => "Data sent to Microsoft. No effect on frame rate.",
         TweakCategory.Debloat => "Promoted content and built-in AI features.",
         TweakCategory.Advanced => "Real trade-offs. Read the details first.",
+        TweakCategory.Cpu => "Processor scheduling, core parking and power plans.",
+        TweakCategory.Hardware => "Power saving of devices and buses.",
+        TweakCategory.Gpu => "Graphics scheduling and game capture.",
+        TweakCategory.Memory => "Page file and memory management.",
+        TweakCategory.Storage => "Drives and the file system.",
+        TweakCategory.Network => "Network adapters and their power saving.",
+        TweakCategory.System => "Boot options and Windows security features.",
         _ => "Repairs of harmful leftovers from old tweak guides.",
     };
 

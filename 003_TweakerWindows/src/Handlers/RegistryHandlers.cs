@@ -41,7 +41,7 @@ public sealed class RegistryValueHandler : ActionHandler<RegistryAction>
 
 /// <summary>
 /// A registry key present or absent. Read as KEY, or as KEY_DEFAULT with the unnamed value when the
-/// action sets one.
+/// action sets one or removes the key (so that an undo puts the key back with its default value).
 /// </summary>
 public sealed class RegistryKeyHandler : ActionHandler<RegistryKeyAction>
 {
@@ -49,7 +49,7 @@ public sealed class RegistryKeyHandler : ActionHandler<RegistryKeyAction>
     {
         using var key = RegValue.Open(a.Hive, a.Key, writable: false);
         if (key is null) return ActionState.Absent;
-        return a.DefaultValue is not null && key.GetValue("") is string d
+        return (a.DefaultValue is not null || !a.Present) && key.GetValue("") is string d
             ? new(true, "KEY_DEFAULT", d) : new(true, "KEY");
     }
 

@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Tweaker.Core.Model;
 
 namespace Tweaker.Core.Engine;
@@ -9,6 +10,7 @@ public static class TweakInverse
     public static TweakAction? Invert(TweakAction action) => action switch
     {
         RegistryAction { Delete: false, OffValue: null } r => r with { Value = null, Delete = true },
+        RegistryAction { OffValue: { } same, Value: { } value } when JsonElement.DeepEquals(same, value) => null,
         RegistryAction { OffValue: { } off } r => r with { Value = off, Delete = false, OffValue = null },
         RegistryKeyAction k => k with { Present = !k.Present, DefaultValue = k.Present ? null : "" },
         PowerSettingAction p when p.OffAc is not null || p.OffDc is not null =>

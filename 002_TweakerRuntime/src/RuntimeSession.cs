@@ -389,20 +389,21 @@ public sealed class RuntimeSession
         // Newest first: a change stacks on the one before it.
         foreach (var c in state.Changes.Reverse<RuntimeChange>())
         {
+            var identity = ProcessControl.Identify(c.Pid, c.StartTimeUtc);
+            // A reused PID means a different process now holds it. Its settings aren't ours, so
+            // the record counts as done. An ended process has no session left for IsReplayable to
+            // check, so this comes first.
+            if (identity is ProcessControl.Identity.Gone or ProcessControl.Identity.Reused)
+            {
+                done.Add($"{c.Name} ({c.Pid}): process ended, nothing to restore");
+                continue;
+            }
             if (!IsReplayable(c))
             {
                 // The session file is plain JSON on the user's disk; a record that doesn't match what
                 // Tweaker writes is not acted on.
                 done.Add($"{c.Name} ({c.Pid}): not a change Tweaker makes; ignored");
                 log.Warn($"runtime restore ignored an invalid record: {c.Kind} {c.Name} ({c.Pid}) before={c.Before}");
-                continue;
-            }
-            var identity = ProcessControl.Identify(c.Pid, c.StartTimeUtc);
-            // A reused PID means a different process now holds it. Its settings aren't ours, so
-            // the record counts as done.
-            if (identity is ProcessControl.Identity.Gone or ProcessControl.Identity.Reused)
-            {
-                done.Add($"{c.Name} ({c.Pid}): process ended, nothing to restore");
                 continue;
             }
             if (identity == ProcessControl.Identity.Unknown)

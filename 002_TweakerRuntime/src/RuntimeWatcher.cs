@@ -13,7 +13,8 @@ public sealed class RuntimeWatcher
 {
 	private readonly TweakerHost _host;
 	private RuntimeConfig _config;
-	private readonly GameDetector _detector;
+	private GameDetector _detector;
+	private readonly List<InstalledGame> _library;
 	private readonly ProcessSampler _sampler;
 	private readonly OverlayDetector _overlays;
 	private string? _lastHeuristic;
@@ -40,9 +41,8 @@ public sealed class RuntimeWatcher
 
 		// Entries whose executable no longer exists are left out.
 		_games = host.GameStore.Load().Where(g => File.Exists(g.ExecutablePath)).ToList();
-		var installed = GameLibrary.Scan(null).Concat(_games.Select(g =>
-			new InstalledGame(g.DisplayName, "MITAREL Tweaker", g.InstallDir, g.ExecutablePath, g.ProfileId)))
-			.ToList();
+		_library = GameLibrary.Scan(null).ToList();
+		var installed = _library.Concat(Installed(_games)).ToList();
 		LibrarySize = installed.Count;
 
 		_topology = CpuTopology.Read();
@@ -52,6 +52,9 @@ public sealed class RuntimeWatcher
 	}
 
 	public int LibrarySize { get; }
+
+	private static IEnumerable<InstalledGame> Installed(IEnumerable<GameEntry> games) => games.Select(g =>
+		new InstalledGame(g.DisplayName, "MITAREL Tweaker", g.InstallDir, g.ExecutablePath, g.ProfileId));
 
 	private readonly CpuTopology _topology;
 
@@ -161,9 +164,10 @@ public sealed class RuntimeWatcher
 	public void ReloadGames()
 	{
 		// The store is read outside the gate so a slow load cannot hold up a tick; only the swap
-		// is guarded.
+		// is guarded. The detector is rebuilt too, so a game added or moved is detected.
 		var games = _host.GameStore.Load().Where(g => File.Exists(g.ExecutablePath)).ToList();
-		using (_gate.EnterScope()) _games = games;
+		var detector = new GameDetector(_library.Concat(Installed(games)).ToList(), _host.Knowledge, _config.CustomGames);
+		using (_gate.EnterScope()) { _games = games; _detector = detector; }
 	}
 
 	internal GameSettings? SettingsFor(RunningGame game)

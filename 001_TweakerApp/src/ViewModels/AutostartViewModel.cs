@@ -154,7 +154,12 @@ public sealed class AutostartViewModel : PageViewModel, IScanConsumer
             Items.Add(new AutostartItem(entry));
         }
 
-        Summary = $"{entries.Count(e => e.Enabled)} of {entries.Count} programs start with Windows. Turning one off works like Task Manager: the entry stays and can be turned on again.";
+        UpdateSummary();
+    }
+
+    private void UpdateSummary()
+    {
+        Summary = $"{Items.Count(i => i.IsOn)} of {Items.Count} programs start with Windows. Turning one off works like Task Manager: the entry stays and can be turned on again.";
         Raise(nameof(Summary));
     }
 
@@ -167,6 +172,7 @@ public sealed class AutostartViewModel : PageViewModel, IScanConsumer
         if (item.Entry.Hive == "HKLM" && !App.Host.Elevated)
         {
             await Shell.EnsureElevatedAsync();
+            item.Update(item.Entry);
             return;
         }
 
@@ -185,6 +191,7 @@ public sealed class AutostartViewModel : PageViewModel, IScanConsumer
 
         if (locked)
         {
+            item.Update(item.Entry);
             return;
         }
 
@@ -215,6 +222,7 @@ public sealed class AutostartViewModel : PageViewModel, IScanConsumer
             if (fresh is not null)
             {
                 item.Update(fresh);
+                UpdateSummary();
             }
         }
         catch (Exception e) when (e is not OutOfMemoryException)

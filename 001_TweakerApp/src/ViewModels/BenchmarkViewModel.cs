@@ -663,10 +663,10 @@ public sealed class BenchmarkViewModel : PageViewModel
         {
             return;
         }
-        // Only failed, conflicting and admin-blocked outcomes count as problems; any other kind is
-        // treated as restored.
+        // Every outcome the service does not count as restored is a problem (a refusal for safety
+        // too), so the experiment is reported as reverted only when the service marked it so.
         var problems = (await Task.Run(() => Service.Revert(experiment.Id)))
-            .Where(o => o.Kind is OutcomeKind.Failed or OutcomeKind.Conflict or OutcomeKind.RequiresAdmin)
+            .Where(o => o.Kind is not (OutcomeKind.Reverted or OutcomeKind.AlreadyCompliant or OutcomeKind.NothingToUndo))
             .ToList();
         if (problems.Count > 0)
         {

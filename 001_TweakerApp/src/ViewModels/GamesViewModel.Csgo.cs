@@ -38,6 +38,7 @@ public sealed partial class GamesViewModel
                 LastValidatedUtc = DateTimeOffset.UtcNow
             };
             await Task.Run(() => _service.Store.Save(entry));
+            _main.Runtime.ReloadGames();
             await ReloadAsync();
             return;
         }

@@ -85,6 +85,7 @@ public sealed partial class GamesViewModel : PageViewModel, IStalePage
         try
         {
             var entry = await Task.Run(() => _service.AddCustom(exe));
+            _main.Runtime.ReloadGames();
             await ReloadAsync();
             var row = Games.FirstOrDefault(g => g.Status.Profile.Id == entry.ProfileId);
             if (row is not null) Select(row.Status);

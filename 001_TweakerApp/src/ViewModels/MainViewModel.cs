@@ -93,6 +93,8 @@ public sealed class MainViewModel : ObservableObject
     _selected = OpenPageArgument() is int page && page >= 0 && page < Pages.Count
       ? Pages[page]
       : Overview;
+    // As the SelectedPage setter does, so a Hardware page opened here samples too.
+    Hardware.IsVisible = ReferenceEquals(_selected, Hardware);
 
     Shell.StatusSink = s => Status = s;
     Shell.ProgressSink = (text, p) => { Activity = text; ActivityProgress = p; };

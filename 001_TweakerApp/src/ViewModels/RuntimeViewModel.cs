@@ -112,31 +112,31 @@ public sealed class RuntimeViewModel : PageViewModel
     public bool EcoQosBackground
     {
         get => _config.EcoQosBackground;
-        set => Save(_config with { EcoQosBackground = value });
+        set => Save(App.Host.Config with { EcoQosBackground = value });
     }
 
     public bool EcoQosBrowsers
     {
         get => _config.EcoQosBrowsers;
-        set => Save(_config with { EcoQosBrowsers = value });
+        set => Save(App.Host.Config with { EcoQosBrowsers = value });
     }
 
     public bool GamePriority
     {
         get => _config.GamePriorityAboveNormal;
-        set => Save(_config with { GamePriorityAboveNormal = value });
+        set => Save(App.Host.Config with { GamePriorityAboveNormal = value });
     }
 
     public bool GameHighQos
     {
         get => _config.GameHighQos;
-        set => Save(_config with { GameHighQos = value });
+        set => Save(App.Host.Config with { GameHighQos = value });
     }
 
     public bool InspectModules
     {
         get => _config.InspectGameModules;
-        set => Save(_config with { InspectGameModules = value });
+        set => Save(App.Host.Config with { InspectGameModules = value });
     }
 
     private void Save(RuntimeConfig config)
@@ -302,7 +302,8 @@ public sealed class RuntimeViewModel : PageViewModel
         if (IsRunning || _starting) { return; }
         _starting = true;
         try { await StartCoreAsync(); }
-        catch (Exception ex) when (ex is not OutOfMemoryException) { Shell.Error(ex); }
+        // IsRunning is raised again, so the switch the user flipped shows Off after a failed start.
+        catch (Exception ex) when (ex is not OutOfMemoryException) { Shell.Error(ex); Raise(nameof(IsRunning)); }
         finally { _starting = false; }
     }
 

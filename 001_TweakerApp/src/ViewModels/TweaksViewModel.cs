@@ -68,8 +68,8 @@ public sealed class TweaksViewModel : PageViewModel, IStalePage, IScanConsumer
 
     public ICommand ToggleCommand => _toggleCommand ??= new RelayCommand(p =>
     {
-        // RunToggle is not awaited. Its own catch reports errors and clears IsApplying, so a
-        // failed toggle does not leave the row busy.
+        // RunToggle is not awaited. It reports errors itself and clears IsApplying, so a failed
+        // toggle does not leave the row busy and a cancelled one shows the real state again.
         if (p is not TweakItem item || !item.CanToggle) return;
         _ = RunToggle(item);
     });
@@ -77,7 +77,8 @@ public sealed class TweaksViewModel : PageViewModel, IStalePage, IScanConsumer
     private async Task RunToggle(TweakItem item)
     {
         try { await ToggleAsync(item); }
-        catch (Exception ex) when (ex is not OutOfMemoryException) { item.IsApplying = false; Shell.Error(ex); }
+        catch (Exception ex) when (ex is not OutOfMemoryException) { Shell.Error(ex); }
+        finally { item.IsApplying = false; }
     }
 
     public ICommand ApplyRecommendedCommand => _applyRecommendedCommand ??= new AsyncCommand(ApplyRecommendedAsync, () => RecommendedBatch().Count > 0);

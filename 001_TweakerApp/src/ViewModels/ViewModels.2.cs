@@ -51,9 +51,10 @@ public sealed class TweakItem : ObservableObject
 
     /// <summary>
     /// CanToggle depends on IsApplying, so it is raised alongside it; without this the switch stays
-    /// enabled during an apply.
+    /// enabled during an apply. IsOn is raised when it ends, so a switch flipped by a click that
+    /// changed nothing shows the real state again.
     /// </summary>
-    public bool IsApplying { get => _applying; set { Set(ref _applying, value); Raise(nameof(CanToggle)); } }
+    public bool IsApplying { get => _applying; set { Set(ref _applying, value); Raise(nameof(CanToggle)); if (!value) Raise(nameof(IsOn)); } }
     public bool IsExpanded { get => _expanded; set => Set(ref _expanded, value); }
     /// <summary>What this tweak last did, surfaced on its own card.</summary>
     public ActivityEntry LastResult { get => _lastResult; set => Set(ref _lastResult, value); }

@@ -86,7 +86,7 @@ public static class GameLibrary
         if (!Directory.Exists(dir)) yield break;
         foreach (var item in Directory.EnumerateFiles(dir, "*.item"))
         {
-            var m = JsonSerializer.Deserialize<EpicManifest>(File.ReadAllText(item));
+            var m = JsonSerializer.Deserialize<EpicManifest>(File.ReadAllText(item), Core.Json.Options);
             // Skips manifests with no install location or marked as an incomplete install.
             if (m?.InstallLocation is null || m.BIsIncompleteInstall == true) continue;
             yield return new InstalledGame(m.DisplayName ?? m.AppName ?? "?", "Epic", m.InstallLocation,

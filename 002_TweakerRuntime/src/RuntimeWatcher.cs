@@ -42,19 +42,20 @@ public sealed class RuntimeWatcher
 		// Entries whose executable no longer exists are left out.
 		_games = host.GameStore.Load().Where(g => File.Exists(g.ExecutablePath)).ToList();
 		_library = GameLibrary.Scan(null).ToList();
-		var installed = _library.Concat(Installed(_games)).ToList();
-		LibrarySize = installed.Count;
+		LibrarySize = _library.Count + _games.Count;
 
 		_topology = CpuTopology.Read();
-		_detector = new GameDetector(installed, host.Knowledge, config.CustomGames);
+		_detector = DetectorFor(_games);
 		_sampler = new ProcessSampler(host.Knowledge);
 		_overlays = new OverlayDetector(host.Knowledge);
 	}
 
 	public int LibrarySize { get; }
 
-	private static IEnumerable<InstalledGame> Installed(IEnumerable<GameEntry> games) => games.Select(g =>
-		new InstalledGame(g.DisplayName, "MITAREL Tweaker", g.InstallDir, g.ExecutablePath, g.ProfileId));
+	/// <summary>A detector over the scanned libraries plus the stored games.</summary>
+	private GameDetector DetectorFor(IEnumerable<GameEntry> games) => new(_library.Concat(games.Select(g =>
+		new InstalledGame(g.DisplayName, "MITAREL Tweaker", g.InstallDir, g.ExecutablePath, g.ProfileId))).ToList(),
+		_host.Knowledge, _config.CustomGames);
 
 	private readonly CpuTopology _topology;
 
@@ -166,7 +167,7 @@ public sealed class RuntimeWatcher
 		// The store is read outside the gate so a slow load cannot hold up a tick; only the swap
 		// is guarded. The detector is rebuilt too, so a game added or moved is detected.
 		var games = _host.GameStore.Load().Where(g => File.Exists(g.ExecutablePath)).ToList();
-		var detector = new GameDetector(_library.Concat(Installed(games)).ToList(), _host.Knowledge, _config.CustomGames);
+		var detector = DetectorFor(games);
 		using (_gate.EnterScope()) { _games = games; _detector = detector; }
 	}
 

@@ -9,7 +9,7 @@ public sealed record ActivityEntry(DateTime At, ActivityLevel Kind, string Title
     /// <summary>
     /// 24-hour clock with seconds, e.g. 14:05:09, whatever the regional time format.
     /// </summary>
-    public string Time => At.ToString("HH:mm:ss");
+    public string Time => At.ToString("HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
 }
 
 /// <summary>What is being asked of the user before something irreversible happens.</summary>

@@ -29,9 +29,10 @@ public sealed class VelopackUpdateBackend : IUpdateBackend
         if (Uri.TryCreate(source, UriKind.Absolute, out var uri)
             && string.Equals(uri.Scheme, Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase))
             return true;
-        // Relative paths are refused; a path beginning with two backslashes is refused as UNC.
+        // Relative paths are refused; a path beginning with two slashes of either kind is refused
+        // as UNC.
         return Path.IsPathFullyQualified(source)
-            && !source.StartsWith(@"\\", StringComparison.Ordinal);
+            && !source.Replace('/', '\\').StartsWith(@"\\", StringComparison.Ordinal);
     }
 
     public bool IsInstalled => _manager.IsInstalled;

@@ -347,7 +347,8 @@ public sealed class BenchmarkViewModel : PageViewModel
     {
         Runs.Clear();
         Comparison.Clear();
-        Readouts.Clear();
+        // A standalone capture analysis keeps its readouts, since nothing below rebuilds them.
+        if (!ShowAnalysis) Readouts.Clear();
         Steps.Clear();
         var experiment = Current;
         if (experiment is not null)
@@ -409,10 +410,10 @@ public sealed class BenchmarkViewModel : PageViewModel
             DotAvgVariant = experiment.Variant.Select(r => r.Stats.AvgFps).ToArray();
             DotLowBaseline = experiment.Baseline.Select(r => r.Stats.Low1Average).ToArray();
             DotLowVariant = experiment.Variant.Select(r => r.Stats.Low1Average).ToArray();
-            // Variant runs come first, so LastOrDefault picks the newest baseline run whenever one
-            // exists, and a variant run only when there is no baseline. With no runs at all the
+            // Baseline runs come first, so LastOrDefault picks the newest after-change run whenever
+            // one exists, and the newest baseline run before that. With no runs at all the
             // bottleneck is null.
-            LastBottleneck = experiment.Variant.Concat(experiment.Baseline).LastOrDefault()?.Bottleneck;
+            LastBottleneck = experiment.Baseline.Concat(experiment.Variant).LastOrDefault()?.Bottleneck;
 
             // Only the newest run of each side is charted. The CSV is parsed off the UI thread
             // because recordings can hold many thousands of frames.

@@ -96,7 +96,8 @@ public sealed class GameVisual
         {
             // Checking the resource stream first turns a missing pack resource into null without
             // going through the exception path.
-            if (Application.GetResourceStream(new(uri)) is null) return null;
+            if (Application.GetResourceStream(new(uri)) is not { } resource) return null;
+            resource.Stream.Dispose();
             var img = new BitmapImage();
             // OnLoad reads the whole image during EndInit, so the bitmap does not depend on the
             // stream afterwards and can be frozen.

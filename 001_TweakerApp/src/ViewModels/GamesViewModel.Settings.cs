@@ -75,12 +75,13 @@ public sealed partial class GamesViewModel
         {
             var saved = await Task.Run(() => _service.SaveSettings(entry, settings));
             // Entries are records; the selection is replaced with the saved copy so the next
-            // SettingsSaved check sees it.
-            _selected = _selected! with { Entry = saved };
+            // SettingsSaved check sees it, unless another game was selected during the save.
+            var current = _selected?.Profile.Id == entry.ProfileId;
+            if (current) _selected = _selected! with { Entry = saved };
             _main.Runtime.ReloadGames();
             App.Host.Log.Info($"games: {entry.ProfileId} settings {settings}");
             // The note depends on the runtime state read now, after the save.
-            SettingsNote = _main.Runtime.IsRunning ? "Saved. Applies from the next start of the game." : "Saved. Turn on the runtime optimizer to use these settings.";
+            if (current) SettingsNote = _main.Runtime.IsRunning ? "Saved. Applies from the next start of the game." : "Saved. Turn on the runtime optimizer to use these settings.";
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {

@@ -180,7 +180,8 @@ public sealed partial class GamesViewModel : PageViewModel, IStalePage
         // Clears old insights at once so that the previous game's insights never show while the
         // new ones load.
         Insights = [];
-        if (status is { State: GameState.Installed }) LoadInsightsAsync(status);
+        // Any other selection advances the load counter too, so a pending load is dropped.
+        if (status is { State: GameState.Installed }) LoadInsightsAsync(status); else _insightLoad++;
         // Unsaved entries show the global config; they do not show GameSettings.Default, which is
         // what an unsaved entry stores.
         _settings = status?.Entry is { SettingsSaved: true } e ? e.Settings : GameSettings.FromGlobal(App.Host.Config);

@@ -321,12 +321,13 @@ public sealed partial class HardwareViewModel : PageViewModel, IDisposable
                 for (var i = 0; i < rows.Length; i++) Telemetry[i].Value = rows[i].Item2;
 
             FanCurrent = FanText(t);
+            // A read that succeeds after a failed one goes back to one-second polling and clears
+            // the read error.
+            if (_telemetryTimer.Interval != TimeSpan.FromSeconds(1)) { _telemetryTimer.Interval = TimeSpan.FromSeconds(1); Message = null; }
         }
         catch (GpuTuningException ex)
         {
             Message = ex.Message;
-            // The interval is never set back to one second in this class, so after the first
-            // failed read polling stays at five seconds for the life of the page.
             _telemetryTimer.Interval = TimeSpan.FromSeconds(5); // a driver that is busy should not be asked once a second
         }
         finally { _reading = false; }

@@ -445,7 +445,7 @@ public sealed class MainViewModel : ObservableObject
     Details = [.. App.Host.Restarts.Pending()
       .Select(p => p.Undo ? $"{p.Name} (undone)" : p.Name)],
     ConfirmText = "Restart now",
-    CancelText = closing ? "Close" : "Later",
+    CancelText = closing ? "Cancel" : "Later",
     AlternateText = closing ? "Close anyway" : null
   });
 

@@ -203,16 +203,17 @@ public sealed partial class OverviewViewModel : PageViewModel, IStalePage, IScan
                 .Select(t => host.Engine.Assess(t, host.Facts))
                 .Count(a => a.Recommended && a.Status.State is not TweakState.Applied));
 
-            OpenRecommendations = open;
-            UpdateHeadline();
-            RaiseState();
-
             // Only fills the page when Accept has not already shown a scan, so a newer result is
-            // not overwritten by LastScan.
+            // not overwritten by LastScan. It runs before the fresh count is set, so the count
+            // stored with that scan does not replace it.
             if (System.Count == 0)
             {
                 Show(last);
             }
+
+            OpenRecommendations = open;
+            UpdateHeadline();
+            RaiseState();
         }
     }
 

@@ -383,6 +383,8 @@ public sealed class RuntimeViewModel : PageViewModel
         // Waiting for the loop to finish lets the watcher restore its changes before the page
         // reports that everything was restored.
         if (_loop is not null) { await _loop; }
+        // The stopped watcher is dropped, so option changes are no longer pushed to it.
+        _watcher = null;
         IsRunning = false;
         GameText = ""; GameDetail = null; Hooks = null; SessionChanges = 0;
         Add("Stopped, all changes restored", true);
@@ -391,7 +393,7 @@ public sealed class RuntimeViewModel : PageViewModel
 
     private void Add(string line, bool important)
     {
-        Log.Insert(0, new LogLine(DateTime.Now.ToString("HH:mm:ss"), line, important));
+        Log.Insert(0, new LogLine(DateTime.Now.ToString("HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture), line, important));
         // The newest line sits at the top, and the log is capped at 200 lines by dropping the
         // oldest.
         while (Log.Count > 200) { Log.RemoveAt(Log.Count - 1); }

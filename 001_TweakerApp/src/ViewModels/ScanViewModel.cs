@@ -183,7 +183,7 @@ public sealed class ScanViewModel : ObservableObject
 
         // A fresh token source per run, so a cancel left over from an earlier run can never stop
         // this one.
-        _cts = new CancellationTokenSource();
+        var run = _cts = new CancellationTokenSource();
         Raise(nameof(IsCancelling));
 
         State = ScanState.Running;
@@ -240,9 +240,10 @@ public sealed class ScanViewModel : ObservableObject
 
             await _main.ApplyScanAsync(result, generation);
 
-            // The finished strip stays readable briefly before it collapses.
+            // The finished strip stays readable briefly before it collapses, unless a scan started
+            // in the meantime owns it.
             await Task.Delay(700);
-            await HideAsync();
+            if (_cts == run) await HideAsync();
         }
         catch (OperationCanceledException)
         {
@@ -277,6 +278,8 @@ public sealed class ScanViewModel : ObservableObject
     {
         IsShown = false;
         await Task.Delay(230);
+        // A scan started during the animation has shown the strip again and keeps it.
+        if (IsShown) return;
         IsVisible = false;
         _main.Taskbar(null);
         CommandManager.InvalidateRequerySuggested();

@@ -102,12 +102,12 @@ public sealed class TweaksViewModel : PageViewModel, IStalePage, IScanConsumer
 
     public void SelectById(string id)
     {
-        // The field is set directly and only Filter is raised, because Rebuild runs later in Build
-        // or below once the item is found. An item that is not loaded yet leaves _focusId pending
+        // The field is set directly and only Filter and ShowMaintenance are raised, because Rebuild
+        // runs later in Build or below once the item is found. An item that is not loaded yet leaves _focusId pending
         // for Build.
-        _focusId = id; _filter = Filters[0]; Raise(nameof(Filter));
+        _focusId = id; _filter = Filters[0]; Raise(nameof(Filter)); Raise(nameof(ShowMaintenance));
         var item = _all.FirstOrDefault(i => i.Id == id);
-        if (item is not null) { item.IsExpanded = true; _focusId = null; FocusRequested?.Invoke(item); }
+        if (item is not null) { item.IsExpanded = true; _focusId = null; Rebuild(); FocusRequested?.Invoke(item); }
     }
 
     public event Action<TweakItem>? FocusRequested;
@@ -377,9 +377,14 @@ public sealed class TweaksViewModel : PageViewModel, IStalePage, IScanConsumer
         await _main.RunBatchAsync(page, async b =>
         {
             foreach (var i in batch) i.IsApplying = true;
-            var result = await Task.Run(() => host.Engine.Apply(batch.Select(i => i.Tweak).ToList(), host.Facts,
-                new ApplyOptions { Label = "Recommended for this PC", Progress = (id, outcome) => Shell.OnUi(() => { if (outcome is null) b.Start(id); else b.Complete(id, outcome is { Kind: OutcomeKind.Applied or OutcomeKind.PendingRestart }, outcome.Kind is OutcomeKind.Applied or OutcomeKind.PendingRestart ? null : outcome.Message); }).Wait() }));
-            foreach (var i in batch) i.IsApplying = false;
+            (Snapshot? Snapshot, IReadOnlyList<TweakOutcome> Outcomes) result;
+            // Cleared in finally, so an apply that throws does not leave every row busy.
+            try
+            {
+                result = await Task.Run(() => host.Engine.Apply(batch.Select(i => i.Tweak).ToList(), host.Facts,
+                    new ApplyOptions { Label = "Recommended for this PC", Progress = (id, outcome) => Shell.OnUi(() => { if (outcome is null) b.Start(id); else b.Complete(id, outcome is { Kind: OutcomeKind.Applied or OutcomeKind.PendingRestart }, outcome.Kind is OutcomeKind.Applied or OutcomeKind.PendingRestart ? null : outcome.Message); }).Wait() }));
+            }
+            finally { foreach (var i in batch) i.IsApplying = false; }
 
             int ok = result.Outcomes.Count(o => o.Kind is OutcomeKind.Applied or OutcomeKind.PendingRestart);
             // When some tweaks fail, the summary shows both counts, for example "Applied 3 of 5

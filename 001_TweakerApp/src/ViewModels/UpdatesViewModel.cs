@@ -157,9 +157,9 @@ public sealed class UpdatesViewModel : ObservableObject, IDisposable
     public async Task StartBackgroundCheckAsync()
     {
         // Skipped when auto-check is off, outside an installed build, or with an update already
-        // Ready.
-        if (!_autoCheck || !IsInstalled || State.Status == UpdateStatus.Ready) return;
+        // Ready or an operation running, as they stand after the delay.
         await Task.Delay(StartupDelay);
+        if (!_autoCheck || !IsInstalled || State.Status == UpdateStatus.Ready || State.IsBusy) return;
         await _service.CheckAsync();
     }
 

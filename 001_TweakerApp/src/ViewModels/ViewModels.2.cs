@@ -38,7 +38,8 @@ public sealed class TweakItem : ObservableObject
             // Every property derived from the assessment is raised here, so a row updates in place
             // when a newer read is swapped in. A new property that reads _a has to be added to
             // this list, or its binding keeps the old value.
-            foreach (var p in new[] { nameof(IsOn), nameof(CanToggle), nameof(ToggleEnabled), nameof(NextAction), nameof(OnByTmf), nameof(SetOutside), nameof(OffByTmf), nameof(OutsideLocked), nameof(CurrentStateText), nameof(ManagedText), nameof(CanExperiment), nameof(Current), nameof(Target), nameof(Actions), nameof(Status), nameof(StatusKind), nameof(StatusText), nameof(Recommended), nameof(IsActive), nameof(ToggleHint), nameof(Verdict) }) Raise(p);
+            foreach (var p in new[] { nameof(IsOn), nameof(CanToggle), nameof(ToggleEnabled), nameof(NextAction), nameof(OnByTmf), nameof(SetOutside), nameof(OffByTmf), nameof(OutsideLocked), nameof(CurrentStateText), nameof(ManagedText), nameof(CanExperiment), nameof(Current), nameof(Target), nameof(Actions), nameof(Status), nameof(StatusKind), nameof(StatusText), nameof(Recommended), nameof(IsActive), nameof(ToggleHint), nameof(Verdict),
+                nameof(OnByDefault), nameof(PendingRestart), nameof(RequiresAdmin), nameof(Contraindicated), nameof(ActiveContraindications) }) Raise(p);
         }
     }
 

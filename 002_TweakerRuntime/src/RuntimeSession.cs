@@ -174,7 +174,7 @@ public sealed class RuntimeSession
             if (p.StartTimeUtc is null || _config.NeverTouch.Contains(p.Name, StringComparer.OrdinalIgnoreCase))
                 continue;
             // Helpers inside the game's install folder count as part of the game.
-            if (game.InstallDir is not null && p.Path?.StartsWith(game.InstallDir, StringComparison.OrdinalIgnoreCase) == true)
+            if (game.InstallDir is not null && p.Path?.StartsWith(game.InstallDir.TrimEnd('\\', '/') + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) == true)
                 continue;
             var known = _knowledge.Find(p.Name);
             // Antivirus, browsers, drivers, system and background categories are never changed

@@ -92,8 +92,10 @@ public sealed partial class DebloatService
 
         var error = Remover(app.Package.FullName);
 
+        // A success writes the settled record whole, so one that a scan dropped while the
+        // removal ran is put back.
         Update(error is null
-            ? list => list.Select(r => Same(r, record.Name) ? r with { Pending = false } : r)
+            ? list => list.Where(r => !Same(r, record.Name)).Append(record with { Pending = false })
             : list => list.Where(r => !Same(r, record.Name)));
 
         Record(new JournalEntry { Operation = "app-remove", TweakId = "app:" + app.Package.Name,

@@ -95,7 +95,7 @@ public static class GameInsights
             "Beta gets changes before Release; switch back in FiveM › Settings if a server misbehaves."),
         "canary" => new InsightFact("Update channel", "Latest (unstable)", InsightKind.Advice,
             "FiveM's newest and least tested changes. For stable sessions choose Release in FiveM › Settings › Game."),
-        var other => new InsightFact("Update channel", other, InsightKind.Neutral),
+        _ => new InsightFact("Update channel", channel!, InsightKind.Neutral),
     };
 
     // ------------------------------------------------------------------ GTA V

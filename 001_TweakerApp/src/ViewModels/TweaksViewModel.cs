@@ -103,8 +103,8 @@ public sealed class TweaksViewModel : PageViewModel, IStalePage, IScanConsumer
     public void SelectById(string id)
     {
         // The field is set directly and only Filter and ShowMaintenance are raised, because Rebuild
-        // runs later in Build or below once the item is found. An item that is not loaded yet leaves _focusId pending
-        // for Build.
+        // runs later in Build or below once the item is found. An item that is not loaded yet
+        // leaves _focusId pending for Build.
         _focusId = id; _filter = Filters[0]; Raise(nameof(Filter)); Raise(nameof(ShowMaintenance));
         var item = _all.FirstOrDefault(i => i.Id == id);
         if (item is not null) { item.IsExpanded = true; _focusId = null; Rebuild(); FocusRequested?.Invoke(item); }

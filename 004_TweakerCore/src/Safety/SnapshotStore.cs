@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Tweaker.Core.Model;
@@ -65,7 +66,7 @@ public sealed class SnapshotStore(string directory)
     {
         var snapshot = new Snapshot
         {
-            Id = DateTime.UtcNow.ToString("yyyyMMdd-HHmmss", global::System.Globalization.CultureInfo.InvariantCulture)
+            Id = DateTime.UtcNow.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture)
                 + "-" + Guid.NewGuid().ToString("N")[..6],
             CreatedAt = DateTimeOffset.Now,
             Label = label,

@@ -67,10 +67,10 @@ public sealed unsafe class NvmlSession : INvmlSession
         bool initialised = false;
         try
         {
-            Check(((delegate* unmanaged[Cdecl]<int>)session.Fn("nvmlInit_v2"))(), "nvmlInit_v2");
+            Check(((delegate* unmanaged[Cdecl]<int>)session.RequiredExport("nvmlInit_v2"))(), "nvmlInit_v2");
             initialised = true;
             nint device;
-            Check(((delegate* unmanaged[Cdecl]<uint, nint*, int>)session.Fn("nvmlDeviceGetHandleByIndex_v2"))(0, &device), "nvmlDeviceGetHandleByIndex_v2");
+            Check(((delegate* unmanaged[Cdecl]<uint, nint*, int>)session.RequiredExport("nvmlDeviceGetHandleByIndex_v2"))(0, &device), "nvmlDeviceGetHandleByIndex_v2");
             session._device = device;
             session.GpuName = session.ReadText("nvmlDeviceGetName", 96, withDevice: true);
             session.DriverVersion = session.ReadText("nvmlSystemGetDriverVersion", 80, withDevice: false);
@@ -116,7 +116,7 @@ public sealed unsafe class NvmlSession : INvmlSession
         uint fans, min = 0, max = 0;
         int policy;
         if (!Get("nvmlDeviceGetNumFans", &fans) || fans == 0) return null;
-        bool range = F("nvmlDeviceGetMinMaxFanSpeed") is not 0 and var minMax
+        bool range = Export("nvmlDeviceGetMinMaxFanSpeed") is not 0 and var minMax
             && Ok(((delegate* unmanaged[Cdecl]<nint, uint*, uint*, int>)minMax)(_device, &min, &max), "nvmlDeviceGetMinMaxFanSpeed");
         // NVML_FAN_POLICY_MANUAL = 1; the policy query exists only where the driver also lets NVML set the fans.
         bool policyKnown = Get("nvmlDeviceGetFanControlPolicy_v2", 0, &policy);
@@ -125,14 +125,14 @@ public sealed unsafe class NvmlSession : INvmlSession
 
     public void SetFanSpeed(uint percent)
     {
-        var set = (delegate* unmanaged[Cdecl]<nint, uint, uint, int>)Fn("nvmlDeviceSetFanSpeed_v2");
+        var set = (delegate* unmanaged[Cdecl]<nint, uint, uint, int>)RequiredExport("nvmlDeviceSetFanSpeed_v2");
         for (uint fan = 0, count = FanCount(); fan < count; fan++)
             Check(set(_device, fan, percent), "nvmlDeviceSetFanSpeed_v2");
     }
 
     public void RestoreAutomaticFan()
     {
-        var reset = (delegate* unmanaged[Cdecl]<nint, uint, int>)Fn("nvmlDeviceSetDefaultFanSpeed_v2");
+        var reset = (delegate* unmanaged[Cdecl]<nint, uint, int>)RequiredExport("nvmlDeviceSetDefaultFanSpeed_v2");
         for (uint fan = 0, count = FanCount(); fan < count; fan++)
             Check(reset(_device, fan), "nvmlDeviceSetDefaultFanSpeed_v2");
     }
@@ -146,7 +146,7 @@ public sealed unsafe class NvmlSession : INvmlSession
     public void Dispose()
     {
         if (_disposed) return;
-        if (F("nvmlShutdown") is not 0 and var shutdown) ((delegate* unmanaged[Cdecl]<int>)shutdown)();
+        if (Export("nvmlShutdown") is not 0 and var shutdown) ((delegate* unmanaged[Cdecl]<int>)shutdown)();
         NativeLibrary.Free(_library);
         _disposed = true;
     }
@@ -154,14 +154,14 @@ public sealed unsafe class NvmlSession : INvmlSession
     private uint FanCount()
     {
         uint fans;
-        Check(((delegate* unmanaged[Cdecl]<nint, uint*, int>)Fn("nvmlDeviceGetNumFans"))(_device, &fans), "nvmlDeviceGetNumFans");
+        Check(((delegate* unmanaged[Cdecl]<nint, uint*, int>)RequiredExport("nvmlDeviceGetNumFans"))(_device, &fans), "nvmlDeviceGetNumFans");
         return fans;
     }
 
     private string? ReadText(string name, int size, bool withDevice)
     {
         var buffer = stackalloc byte[size];
-        var f = Fn(name);
+        var f = RequiredExport(name);
         int rc = withDevice
             ? ((delegate* unmanaged[Cdecl]<nint, byte*, uint, int>)f)(_device, buffer, (uint)size)
             : ((delegate* unmanaged[Cdecl]<byte*, uint, int>)f)(buffer, (uint)size);
@@ -171,12 +171,12 @@ public sealed unsafe class NvmlSession : INvmlSession
     // Every getter used here has the shape f(device, out) or f(device, arg, out).
     // A function this driver's NVML lacks reads as an absent sensor.
     private bool Get(string name, void* result) =>
-        F(name) is not 0 and var f && Ok(((delegate* unmanaged[Cdecl]<nint, void*, int>)f)(_device, result), name);
+        Export(name) is not 0 and var f && Ok(((delegate* unmanaged[Cdecl]<nint, void*, int>)f)(_device, result), name);
 
     private bool Get(string name, int arg, void* result) =>
-        F(name) is not 0 and var f && Ok(((delegate* unmanaged[Cdecl]<nint, int, void*, int>)f)(_device, arg, result), name);
+        Export(name) is not 0 and var f && Ok(((delegate* unmanaged[Cdecl]<nint, int, void*, int>)f)(_device, arg, result), name);
 
-    private nint F(string name)
+    private nint Export(string name)
     {
         ObjectDisposedException.ThrowIf(_disposed, this);
         if (!_exports.TryGetValue(name, out var f))
@@ -184,7 +184,7 @@ public sealed unsafe class NvmlSession : INvmlSession
         return f;
     }
 
-    private nint Fn(string name) => F(name) is not 0 and var f ? f : throw new NvmlException(FunctionNotFound, name);
+    private nint RequiredExport(string name) => Export(name) is not 0 and var f ? f : throw new NvmlException(FunctionNotFound, name);
 
     /// <summary>Success is true, an absent sensor or refused query false; a lost GPU throws.</summary>
     private static bool Ok(int rc, string name) => rc == 0 || (rc == GpuIsLost ? throw new NvmlException(rc, name) : false);

@@ -1,34 +1,34 @@
 namespace Tweaker.Windows.Scanning;
 
 /// <summary>
-/// Informasi fitur gaming ringkas.
+/// Gaming features in brief.
 /// </summary>
 public sealed record GamingFeatures
 {
-    /// <summary>AutoGameModeEnabled; 1 = aktif. Null bila tidak terbaca.</summary>
+    /// <summary>AutoGameModeEnabled; 1 = on. Null when it cannot be read.</summary>
     public int? AutoGameModeEnabled { get; init; }
 
-    /// <summary>AllowAutoGameMode; 1 = diizinkan. Null bila tidak terbaca.</summary>
+    /// <summary>AllowAutoGameMode; 1 = allowed. Null when it cannot be read.</summary>
     public int? AllowAutoGameMode { get; init; }
 
-    /// <summary>Game DVR diizinkan berjalan. Null bila tidak terbaca.</summary>
+    /// <summary>Game DVR is allowed to run. Null when it cannot be read.</summary>
     public bool? GameDvr { get; init; }
 
-    /// <summary>Perekaman di background diizinkan.</summary>
+    /// <summary>Background recording is allowed.</summary>
     public bool BackgroundRecording { get; init; }
 
-    /// <summary>HwSchMode; null = nilai HAGS tidak ada.</summary>
+    /// <summary>HwSchMode; null = the HAGS value is absent.</summary>
     public int? HagsSetting { get; init; }
 
-    /// <summary>HAGS didukung; null bila tidak diketahui.</summary>
+    /// <summary>HAGS is supported; null when unknown.</summary>
     public bool? HagsSupported { get; init; }
 
-    /// <summary>HAGS aktif; null bila tidak diketahui.</summary>
+    /// <summary>HAGS is on; null when unknown.</summary>
     public bool? HagsEnabled { get; init; }
 
-    /// <summary>Nilai DirectXUserGlobalSettings; null bila tidak ada.</summary>
+    /// <summary>The DirectXUserGlobalSettings value; null when absent.</summary>
     public string? DirectXUserGlobalSettings { get; init; }
 
-    /// <summary>WindowedOptimizations aktif; null bila tidak terbaca.</summary>
+    /// <summary>WindowedOptimizations is on; null when it cannot be read.</summary>
     public bool? WindowedOptimizations { get; init; }
 }

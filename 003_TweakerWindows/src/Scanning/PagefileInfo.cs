@@ -3,11 +3,11 @@ using System.Collections.Generic;
 namespace Tweaker.Windows.Scanning;
 
 /// <summary>
-/// Informasi pagefile ringkas.
+/// Page file settings in brief.
 /// </summary>
-/// <param name="Entries">Kumpulan pagefile (kosong jika tidak ada).</param>
-/// <param name="SystemManaged">Pagefile dikelola sepenuhnya oleh sistem.</param>
-/// <param name="Disabled">Paging dimatikan.</param>
+/// <param name="Entries">The page files (empty when there are none).</param>
+/// <param name="SystemManaged">The page file is managed entirely by the system.</param>
+/// <param name="Disabled">Paging is off.</param>
 public sealed record PagefileInfo(
     IReadOnlyList<string> Entries,
     bool SystemManaged,

@@ -3,28 +3,28 @@ using System;
 namespace Tweaker.Windows.Scanning;
 
 /// <summary>
-/// Informasi power ringkas.
+/// Power settings in brief.
 /// </summary>
 public sealed record PowerInfo
 {
-    /// <summary>GUID active power scheme.</summary>
+    /// <summary>GUID of the active power scheme.</summary>
     public Guid ActiveScheme { get; init; }
 
-    /// <summary>Nama active power scheme; null bila tak terbaca.</summary>
+    /// <summary>Name of the active power scheme; null when it cannot be read.</summary>
     public string? ActiveSchemeName { get; init; }
 
-    /// <summary>CPMINCORES untuk plugged-in (AC); null kalau tidak terbaca.</summary>
+    /// <summary>CPMINCORES when plugged in (AC); null when it cannot be read.</summary>
     public uint? CpMinCoresAc { get; init; }
 
-    /// <summary>CPMINCORES untuk on-battery (DC); null kalau tidak terbaca.</summary>
+    /// <summary>CPMINCORES on battery (DC); null when it cannot be read.</summary>
     public uint? CpMinCoresDc { get; init; }
 
-    /// <summary>Skema High Performance tersedia.</summary>
+    /// <summary>The High Performance scheme is available.</summary>
     public bool HighPerformanceAvailable { get; init; }
 
-    /// <summary>Ada battery di sistem; false pada desktop.</summary>
+    /// <summary>The system has a battery; false on a desktop.</summary>
     public bool HasBattery { get; init; }
 
-    /// <summary>Sistem sedang berjalan dari baterai.</summary>
+    /// <summary>The system is running on battery.</summary>
     public bool OnBattery { get; init; }
 }

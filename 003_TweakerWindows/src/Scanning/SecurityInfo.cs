@@ -1,16 +1,16 @@
 namespace Tweaker.Windows.Scanning;
 
 /// <summary>
-/// Informasi device security ringkas.
+/// Device security in brief.
 /// </summary>
 public sealed record SecurityInfo
 {
-    /// <summary>Virtualization-based Security sedang jalan; null bila tidak terdeteksi.</summary>
+    /// <summary>Virtualization-based Security is running; null when not detected.</summary>
     public bool? VbsRunning { get; init; }
 
-    /// <summary>HVCI (Memory Integrity) sedang jalan; null bila tidak terdeteksi.</summary>
+    /// <summary>HVCI (Memory Integrity) is running; null when not detected.</summary>
     public bool? HvciRunning { get; init; }
 
-    /// <summary>UEFI Secure Boot aktif; null bila tidak terdeteksi.</summary>
+    /// <summary>UEFI Secure Boot is on; null when not detected.</summary>
     public bool? SecureBoot { get; init; }
 }

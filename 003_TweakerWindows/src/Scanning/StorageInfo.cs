@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace Tweaker.Windows.Scanning;
 
 /// <summary>
-/// Informasi storage ringkas — kombinasi disk fisik dan volume/drive.
+/// Storage in brief: the physical disks and the volumes (drives).
 /// </summary>
 public sealed record StorageInfo(
     IReadOnlyList<PhysicalDisk> Disks,

@@ -125,7 +125,7 @@ public sealed class PresentMonCaptureProvider(string presentMonExe) : ICapturePr
     {
         // --terminate_after_timed stops PresentMon after --timed seconds; the outer timeout
         // adds 60 s headroom so PresentMon normally stops before the timeout triggers.
-        var exe = Authenticode.OpenVerified(presentMonExe, "Intel Corporation", out var verifyError)
+        var exe = Authenticode.OpenVerified(presentMonExe, PresentMonTool.Signer, out var verifyError)
             ?? throw new InvalidOperationException($"PresentMon was not started: {verifyError}");
         // Signature verification happens on every attempt, and the verified handle stays open
         // until the process has been started.

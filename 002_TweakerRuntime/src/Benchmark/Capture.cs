@@ -43,8 +43,8 @@ public static class CaptureAnalysis
     public static CaptureResult Analyze(
         string csv, string process, IReadOnlyList<TelemetrySample>? samples)
     {
-        var rows = Tweaker.Core.Benchmark.PresentMonCsv.Read(csv);
-        var stats = FrameStats.Compute(Tweaker.Core.Benchmark.PresentMonCsv.SelectMain(rows, process));
+        var rows = PresentMonCsv.Read(csv);
+        var stats = FrameStats.Compute(PresentMonCsv.SelectMain(rows, process));
         var tel = samples == null ? null : TelemetrySummary.From(samples);
         return new CaptureResult(csv, stats, tel, BottleneckAnalyzer.Analyze(stats, tel));
     }

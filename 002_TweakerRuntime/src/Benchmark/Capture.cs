@@ -56,17 +56,17 @@ public sealed class PresentMonCaptureProvider(string presentMonExe) : ICapturePr
     public string Name => "PresentMon";
 
     public async Task<CaptureResult> CaptureAsync(
-        CaptureRequest r, IProgress<string>? progress, CancellationToken ct)
+        CaptureRequest request, IProgress<string>? progress, CancellationToken ct)
     {
-        if (!CaptureRequest.IsValidProcessName(r.Process))
-            throw new ArgumentException($"'{r.Process}' is not a valid executable name (for example game.exe).", nameof(r));
-        if (r.DurationSeconds is < 1 or > 3600) throw new ArgumentOutOfRangeException(nameof(r), "Duration must be 1–3600 s.");
+        if (!CaptureRequest.IsValidProcessName(request.Process))
+            throw new ArgumentException($"'{request.Process}' is not a valid executable name (for example game.exe).", nameof(request));
+        if (request.DurationSeconds is < 1 or > 3600) throw new ArgumentOutOfRangeException(nameof(request), "Duration must be 1–3600 s.");
         // The path is resolved to an absolute form before validation, so the quote and extension
         // checks apply to what is actually passed on.
-        var output = Path.GetFullPath(r.OutputFile);
+        var output = Path.GetFullPath(request.OutputFile);
         // Reject paths cmd.exe quoting can't survive; also keeps us from writing arbitrary filenames.
         if (output.Contains('"') || !output.EndsWith(".csv", StringComparison.OrdinalIgnoreCase))
-            throw new ArgumentException("The output must be a .csv file path.", nameof(r));
+            throw new ArgumentException("The output must be a .csv file path.", nameof(request));
         Directory.CreateDirectory(Path.GetDirectoryName(output)!);
         // A stale CSV from an earlier run is deleted first, so the existence check after the run
         // only passes for fresh output.
@@ -74,7 +74,7 @@ public sealed class PresentMonCaptureProvider(string presentMonExe) : ICapturePr
 
         // The countdown is cancellable; with zero or a negative warmup the loop is skipped and
         // capture starts at once.
-        for (var s = r.WarmupSeconds; s > 0; s--)
+        for (var s = request.WarmupSeconds; s > 0; s--)
         {
             progress?.Report($"Warming up, capture starts in {s} s");
             await Task.Delay(1000, ct);
@@ -83,12 +83,12 @@ public sealed class PresentMonCaptureProvider(string presentMonExe) : ICapturePr
         using var monitor = new SystemMonitor();
         // Load is sampled once per second for the whole capture, including any elevation prompt.
         monitor.Start(TimeSpan.FromSeconds(1));
-        progress?.Report($"Capturing {r.Process} ({r.DurationSeconds} s)");
+        progress?.Report($"Capturing {request.Process} ({request.DurationSeconds} s)");
         string[] args =
         [
-            "--process_name", r.Process,
+            "--process_name", request.Process,
             "--output_file", output,
-            "--timed", r.DurationSeconds.ToString(CultureInfo.InvariantCulture),
+            "--timed", request.DurationSeconds.ToString(CultureInfo.InvariantCulture),
             "--terminate_after_timed",
             "--no_console_stats",
             // Clear any leftover ETW session from a crashed previous run.
@@ -96,22 +96,22 @@ public sealed class PresentMonCaptureProvider(string presentMonExe) : ICapturePr
             "--session_name", "TweakerCapture",
         ];
         // Try as a normal user first; if that fails and we are not elevated, retry with elevation.
-        var started = await RunAsync(args, elevate: false, r.DurationSeconds, ct);
+        var started = await RunAsync(args, elevate: false, request.DurationSeconds, ct);
         // Elevation is retried only when the process is not already elevated, since a second
         // elevated attempt could not change the outcome.
         if (!started && !Platform.IsElevated())
         {
             progress?.Report("PresentMon needs administrator rights for ETW. Confirm the UAC prompt");
-            started = await RunAsync(args, elevate: true, r.DurationSeconds, ct);
+            started = await RunAsync(args, elevate: true, request.DurationSeconds, ct);
         }
         // Telemetry is stopped before the output check, so sampling ends even when the capture
         // produced nothing and an exception follows.
         var telemetry = monitor.Stop();
         if (!started || !File.Exists(output))
-            throw new InvalidOperationException($"PresentMon returned no data. Is '{r.Process}' running and rendering frames?");
+            throw new InvalidOperationException($"PresentMon returned no data. Is '{request.Process}' running and rendering frames?");
 
         // The path is passed in as the csv argument and is also stored as the result's File.
-        var result = CaptureAnalysis.Analyze(output, r.Process, telemetry);
+        var result = CaptureAnalysis.Analyze(output, request.Process, telemetry);
 
         // Save the telemetry so it can be merged later (without re-capturing).
         File.WriteAllText(Path.ChangeExtension(output, ".telemetry.json"),

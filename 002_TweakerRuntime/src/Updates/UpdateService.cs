@@ -302,7 +302,7 @@ public sealed class UpdateService : IDisposable
     private static bool IsDiskFull(IOException io)
     {
         // The low 16 bits of an HResult built from a Win32 error hold that Win32 code; 0x27 and
-        // 0x70 are the two codes named above.
+        // 0x70 are the two codes named below.
         var code = io.HResult & 0xFFFF;  // the Win32 code for OS I/O errors
         // ERROR_HANDLE_DISK_FULL and ERROR_DISK_FULL.
         return code is 0x27 or 0x70;

@@ -1,23 +1,23 @@
 namespace Tweaker.Runtime.Account;
 
-/// <summary>Где сейчас вход: на компьютере или уже вернулись из браузера.</summary>
+/// <summary>Where sign-in stands: still on this PC, or already back from the browser.</summary>
 public enum AuthStatus { SignedOut, Restoring, WaitingForBrowser, Exchanging, SignedIn, SigningOut }
 
-/// <summary>Поставщик, через которого открывается страница входа.</summary>
+/// <summary>The provider whose sign-in page is opened.</summary>
 public enum OAuthProvider { Google, Discord }
 
-/// <summary>Итог обновления сессии.</summary>
+/// <summary>The outcome of a session refresh.</summary>
 public enum RefreshOutcome { Refreshed, Rejected, Offline }
 
-/// <summary>Какую страницу показать браузеру после возврата.</summary>
+/// <summary>Which page the browser is shown after the return.</summary>
 public enum CallbackPageKind { Success, Cancelled, Failed, NotFound }
 
-/// <summary>Данные аккаунта без секретов.</summary>
+/// <summary>Account details, without secrets.</summary>
 public sealed record AccountUser(
     string Id, string? Email, string? DisplayName, string? AvatarUrl, string? Provider);
 
-/// <summary>Сессия входа. Сохраняется только зашифрованной через <see cref="SecureSessionStore"/>,
-/// а <see cref="ToString"/> не выводит токены.</summary>
+/// <summary>A sign-in session. It is saved only encrypted, through <see cref="SecureSessionStore"/>,
+/// and <see cref="ToString"/> prints no tokens.</summary>
 public sealed record AccountSession(
     string AccessToken, string RefreshToken, DateTimeOffset ExpiresAt, AccountUser User)
 {

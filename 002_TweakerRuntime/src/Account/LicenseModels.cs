@@ -1,9 +1,9 @@
 namespace Tweaker.Runtime.Account;
 
-/// <summary>Что сервер ответил на проверку доступа.</summary>
+/// <summary>What the server answered to an access check.</summary>
 public enum AccessReplyKind { Allowed, Denied, DeviceLimit, Unauthorized, Unreachable, Malformed }
 
-/// <summary>Состояние доступа, которое видит пользователь.</summary>
+/// <summary>The access state the user sees.</summary>
 public enum AccessState
 {
     Checking,
@@ -28,7 +28,7 @@ public enum AccessState
     ServerError
 }
 
-/// <summary>Итог активации ключа.</summary>
+/// <summary>The outcome of a key activation.</summary>
 public enum ActivationOutcome
 {
     Activated,
@@ -41,10 +41,10 @@ public enum ActivationOutcome
     Busy
 }
 
-/// <summary>Итог снятия устройства с аккаунта.</summary>
+/// <summary>The outcome of removing a device from the account.</summary>
 public enum DeactivateOutcome { Deactivated, NotThisDevice, NoDevice, Unauthorized, Unreachable, Failed }
 
-/// <summary>Итог отнесения ключа к аккаунту.</summary>
+/// <summary>The outcome of linking a key to the account.</summary>
 public enum RedeemOutcome
 {
     Accepted,
@@ -56,7 +56,7 @@ public enum RedeemOutcome
     Unavailable
 }
 
-/// <summary>Почему токен лицензии не принят.</summary>
+/// <summary>Why a licence token was not accepted.</summary>
 public enum TokenProblem
 {
     Ok,
@@ -73,7 +73,7 @@ public enum TokenProblem
     Expired
 }
 
-/// <summary>Сохранённое состояние лицензии. <see cref="ToString"/> не выводит токен.</summary>
+/// <summary>The saved licence state. <see cref="ToString"/> prints no token.</summary>
 public sealed record LicenseCache(
     string UserId,
     string Token,

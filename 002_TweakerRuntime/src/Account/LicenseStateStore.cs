@@ -2,7 +2,7 @@ using Tweaker.Core.Logging;
 
 namespace Tweaker.Runtime.Account;
 
-/// <summary>Хранит состояние лицензии зашифрованным DPAPI для текущего пользователя.</summary>
+/// <summary>Keeps the licence state encrypted with DPAPI for the current user.</summary>
 public sealed class LicenseStateStore
 {
     private readonly ProtectedJsonFile<LicenseCache> _file;

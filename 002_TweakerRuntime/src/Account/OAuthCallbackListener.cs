@@ -5,7 +5,7 @@ using System.Web;
 
 namespace Tweaker.Runtime.Account;
 
-/// <summary>Открывает страницу входа поставщика.</summary>
+/// <summary>Opens the provider's sign-in page.</summary>
 public interface IBrowserLauncher
 {
     /// <summary>
@@ -14,7 +14,7 @@ public interface IBrowserLauncher
     void Open(Uri uri);
 }
 
-/// <summary>Даёт идентификатор этого компьютера.</summary>
+/// <summary>Gives the identity of this PC.</summary>
 public interface IDeviceIdentityService
 {
     /// <summary>
@@ -24,26 +24,26 @@ public interface IDeviceIdentityService
     Task<DeviceIdentity> GetAsync();
 }
 
-/// <summary>Обращения к серверу лицензий.</summary>
+/// <summary>Calls to the licence server.</summary>
 public interface ILicenseService
 {
-    /// <summary>Относит ключ к аккаунту.</summary>
+    /// <summary>Links a key to the account.</summary>
     Task<RedeemResult> RedeemAsync(string accessToken, string licenseKey,
         CancellationToken ct = default);
 
-    /// <summary>Проверяет доступ для аккаунта и устройства <paramref name="device"/>.</summary>
+    /// <summary>Checks access for the account and the device <paramref name="device"/>.</summary>
     Task<AccessReply> VerifyAccessAsync(string accessToken, DeviceIdentity device,
         CancellationToken ct = default);
 
-    /// <summary>Снимает с аккаунта устройство <paramref name="device"/>.</summary>
+    /// <summary>Removes the device <paramref name="device"/> from the account.</summary>
     Task<DeactivateResult> DeactivateDeviceAsync(string accessToken, DeviceIdentity device,
         CancellationToken ct = default);
 }
 
-/// <summary>Слушатель обратного вызова OAuth.</summary>
+/// <summary>Listener for the OAuth callback.</summary>
 /// <remarks>
-/// Поставщик возвращает пользователя на <c>http://127.0.0.1:{порт}{путь}</c>, и в адресной
-/// строке остаётся не пароль, а одноразовый код, который затем обменивают на сессию.
+/// The provider sends the user back to <c>http://127.0.0.1:{port}{path}</c>; the address bar then
+/// holds no password, only a one-time code that is then exchanged for a session.
 /// </remarks>
 public sealed class OAuthCallbackListener : IDisposable
 {
@@ -64,7 +64,7 @@ public sealed class OAuthCallbackListener : IDisposable
         _path = path;
     }
 
-    /// <summary>Слушает loopback. Порт занят — <see cref="CallbackPortInUseException"/>.</summary>
+    /// <summary>Listens on loopback. A port in use gives <see cref="CallbackPortInUseException"/>.</summary>
     public static OAuthCallbackListener Start(int port, string path)
     {
         // Binding to loopback only keeps the callback port unreachable from other machines;
@@ -85,7 +85,7 @@ public sealed class OAuthCallbackListener : IDisposable
         return new OAuthCallbackListener(listener, port, path);
     }
 
-    /// <summary>Ждёт возврата из браузера с таймаутом. Код возвращается, никуда не записывается.</summary>
+    /// <summary>Waits for the return from the browser, with a timeout. The code is returned, never written anywhere.</summary>
     public async Task<OAuthCallback> WaitAsync(TimeSpan timeout, CancellationToken ct)
     {
         using var deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
@@ -120,7 +120,7 @@ public sealed class OAuthCallbackListener : IDisposable
         {
             await using var stream = client.GetStream();
 
-            // Медленный клиент не держит слушатель дольше десяти секунд.
+            // A slow client holds the listener for ten seconds at most.
             using var requestTimeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
             // Ten seconds per connection, also bounded by the overall deadline through the linked
             // token.
@@ -143,8 +143,8 @@ public sealed class OAuthCallbackListener : IDisposable
         }
     }
 
-    /// <summary>Читает запрос до конца заголовков, но не больше <see cref="MaxRequestBytes"/>,
-    /// и возвращает цель из строки GET-запроса.</summary>
+    /// <summary>Reads the request up to the end of its headers, but no more than <see cref="MaxRequestBytes"/>,
+    /// and returns the target of the GET request line.</summary>
     private static async Task<string?> ReadRequestTargetAsync(NetworkStream stream, CancellationToken ct)
     {
         var buffer = new byte[MaxRequestBytes];
@@ -176,7 +176,7 @@ public sealed class OAuthCallbackListener : IDisposable
             .Split("\r\n", 2)[0]
             .Split(' ');
 
-        // Для маршрутизации достаточно одной строки запроса, тела может не быть.
+        // The request line alone is enough for routing; there may be no body.
         return requestLine is { Length: 3 }
                && requestLine[0] == "GET"
                && requestLine[2].StartsWith("HTTP/1.", StringComparison.Ordinal)
@@ -184,7 +184,7 @@ public sealed class OAuthCallbackListener : IDisposable
                    : null;
     }
 
-    /// <summary>Разбирает адрес возврата. Чужой путь и запрос без кода и без ошибки дают <c>null</c>.</summary>
+    /// <summary>Parses the return address. Another path, or a request with neither a code nor an error, gives <c>null</c>.</summary>
     internal static OAuthCallback? Parse(string target, string path)
     {
         var separator = target.IndexOf('?');
@@ -206,7 +206,7 @@ public sealed class OAuthCallbackListener : IDisposable
             return null;
         }
 
-        // Слишком длинный код или код с пробелами не принимается.
+        // A code that is too long or holds white space is not accepted.
         if (code is not null && (code.Length > 512 || code.Any(char.IsWhiteSpace)))
         {
             // Such a code is treated as no callback, so the listener keeps waiting rather than
@@ -218,7 +218,7 @@ public sealed class OAuthCallbackListener : IDisposable
         return new OAuthCallback(code, error, query["error_description"]);
     }
 
-    /// <summary>Отдаёт браузеру страницу результата; соединение после ответа закрывается.</summary>
+    /// <summary>Sends the browser the result page; the connection is closed after the answer.</summary>
     private static async Task RespondAsync(NetworkStream stream, OAuthCallback? callback, CancellationToken ct)
     {
         var kind = CallbackPage.For(callback);

@@ -6,7 +6,7 @@ using Tweaker.Core.Logging;
 
 namespace Tweaker.Runtime.Account;
 
-/// <summary>Хранит сессию входа зашифрованной DPAPI для текущего пользователя.</summary>
+/// <summary>Keeps the sign-in session encrypted with DPAPI for the current user.</summary>
 public sealed class SecureSessionStore
 {
     private readonly ProtectedJsonFile<AccountSession> _file;
@@ -36,7 +36,7 @@ internal static class FileProtection
             System.Security.Cryptography.DataProtectionScope.CurrentUser);
 }
 
-/// <summary>JSON-файл, зашифрованный DPAPI для текущего пользователя.</summary>
+/// <summary>A JSON file encrypted with DPAPI for the current user.</summary>
 public sealed class ProtectedJsonFile<T>
 where T : class
 {
@@ -60,8 +60,8 @@ where T : class
         _entropy = System.Text.Encoding.UTF8.GetBytes(purpose);
     }
 
-    /// <summary>Возвращает <c>null</c>, если файла нет или его не удалось прочитать;
-    /// нечитаемый файл удаляется.</summary>
+    /// <summary>Returns <c>null</c> when the file is missing or could not be read;
+    /// an unreadable file is deleted.</summary>
     public T? Load()
     {
         // One lock covers load, save and clear on this instance, so a read never sees a
@@ -113,7 +113,7 @@ where T : class
                 // The path is assumed to have a directory part; a bare file name makes this throw.
                 Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
 
-                // Запись через временный файл, чтобы не оставить файл записанным наполовину.
+                // Written through a temporary file, so that no file is left half written.
                 var temp = _path + ".tmp";
                 File.WriteAllBytes(temp, cipher);
                 // Replacing in one move means a reader sees either the old file or the new one.

@@ -1,4 +1,4 @@
 namespace Tweaker.Runtime.Apps;
 
-/// <summary>Группа, в которую отнесено приложение.</summary>
+/// <summary>The group an app is placed in.</summary>
 public enum AppGroup { Recommended, Optional, Keep, System }

@@ -1,6 +1,6 @@
 namespace Tweaker.Runtime.Benchmark;
 
-/// <summary>Источник записи замера.</summary>
+/// <summary>The source of a benchmark capture.</summary>
 public interface ICaptureProvider
 {
     string Name { get; }

@@ -1,7 +1,7 @@
 namespace Tweaker.Runtime.Customize;
 
-/// <summary>Каким элементом показывается настройка.</summary>
+/// <summary>Which control a setting is shown with.</summary>
 public enum SettingControl { Switch, Segmented, Dropdown }
 
-/// <summary>Что нужно, чтобы настройка вступила в силу.</summary>
+/// <summary>What it takes for a setting to take effect.</summary>
 public enum SettingRefresh { Live, Explorer, SignOut }

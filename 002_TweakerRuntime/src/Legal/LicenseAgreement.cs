@@ -1,6 +1,6 @@
 namespace Tweaker.Runtime.Legal;
 
-/// <summary>Лицензионное соглашение.</summary>
+/// <summary>The licence agreement.</summary>
 public static class LicenseAgreement
 {
     /// <summary>

@@ -61,19 +61,19 @@ public sealed class GameDetector(IReadOnlyList<InstalledGame> library, Knowledge
 
             // True only for the process owning the foreground window, so it also waives the memory
             // floor below.
-            var pid = foreground?.Pid == p.Pid;
+            var focused = foreground?.Pid == p.Pid;
 
             // A name on the user's own list is taken as it stands, with no memory or focus test,
             // and its folder is where the executable sits.
             if (userGames?.Contains(p.Name, StringComparer.OrdinalIgnoreCase) == true)
-                found.Add(new RunningGame(p.Pid, p.Name, p.Path, p.StartTimeUtc, System.IO.Path.GetDirectoryName(p.Path)!, p.Name, DetectionSource.UserList, pid));
+                found.Add(new RunningGame(p.Pid, p.Name, p.Path, p.StartTimeUtc, System.IO.Path.GetDirectoryName(p.Path)!, p.Name, DetectionSource.UserList, focused));
             else if (library.FirstOrDefault(g => g.Executable is not null
                 && string.Equals(g.Executable, p.Path, StringComparison.OrdinalIgnoreCase)
                     || p.Path.StartsWith(g.InstallDir.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase)) is { } match
                 //The directory is the strongest evidence there is – but it is only evidence that the
                 //process belongs to the game.
-                && (pid || p.WorkingSetMb >= MinGameWorkingSetMb))
-                found.Add(new RunningGame(p.Pid, p.Name, p.Path, p.StartTimeUtc, match.InstallDir, match.Name, DetectionSource.Library, pid));
+                && (focused || p.WorkingSetMb >= MinGameWorkingSetMb))
+                found.Add(new RunningGame(p.Pid, p.Name, p.Path, p.StartTimeUtc, match.InstallDir, match.Name, DetectionSource.Library, focused));
         }
 
         //A library hit outranks a heuristic one outright – a graphics module settles nothing on its

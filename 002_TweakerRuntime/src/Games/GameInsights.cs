@@ -257,12 +257,12 @@ public static class GameInsights
         if (cfg is null)
             return [new InsightSection("Counter-Strike 2", null,
                 [new InsightFact("Settings file", "Not found", InsightKind.Unavailable, "CS2 writes cs2_video.txt after the first start.")])];
-        // Node may return null, and qc then yields null for every key, so each fact below falls to
+        // Node may return null, and Setting then yields null for every key, so each fact below falls to
         // its "Not recorded" or "Needs an NVIDIA GPU" arm.
         var video = Vdf.Parse(File.ReadAllText(Path.Combine(cfg, "cs2_video.txt"))).Node("video.cfg");
         var facts = new List<InsightFact>
         {
-            (qc("r_low_latency"), ctx.Vendor) switch
+            (Setting("r_low_latency"), ctx.Vendor) switch
             {
                 ("2", GpuVendor.Nvidia) => new InsightFact("NVIDIA Reflex", "Enabled + Boost", InsightKind.Good),
                 ("1", GpuVendor.Nvidia) => new InsightFact("NVIDIA Reflex", "Enabled", InsightKind.Good,
@@ -273,7 +273,7 @@ public static class GameInsights
                 _ => new InsightFact("NVIDIA Reflex", "Needs an NVIDIA GPU", InsightKind.Unavailable,
                     "Use the game's or the driver's low-latency option for your GPU."),
             },
-            (qc("fullscreen"), qc("nowindowborder")) switch
+            (Setting("fullscreen"), Setting("nowindowborder")) switch
             {
                 ("1", _) => new InsightFact("Display mode", "Fullscreen", InsightKind.Good),
                 ("0", "1") => new InsightFact("Display mode", "Fullscreen windowed", InsightKind.Neutral,
@@ -282,14 +282,14 @@ public static class GameInsights
                     "Windowed mode can add latency; use Fullscreen."),
                 _ => new InsightFact("Display mode", "Not recorded", InsightKind.Unavailable),
             },
-            qc("mat_vsync") switch
+            Setting("mat_vsync") switch
             {
                 "0" => new InsightFact("V-Sync", "Off", InsightKind.Good),
                 "1" => new InsightFact("V-Sync", "On", InsightKind.Advice, VsyncNote(ctx)),
                 _ => new InsightFact("V-Sync", "Not recorded", InsightKind.Unavailable),
             },
         };
-        if (qc("defaultres") is { } rw && qc("defaultresheight") is { } rh)
+        if (Setting("defaultres") is { } rw && Setting("defaultresheight") is { } rh)
             facts.Add(new InsightFact("Resolution", $"{rw}×{rh}", InsightKind.Neutral));
         // The cap is a per-account convar.
         var convars = Path.Combine(cfg, "cs2_user_convars_0_slot0.vcfg");
@@ -300,7 +300,7 @@ public static class GameInsights
             NumberStyles.Float, CultureInfo.InvariantCulture, out var fps) ? (int?)fps : null;
         facts.Add(new InsightFact("Frame cap (fps_max)",
             fpsMax switch { null => "Default", 0 => "Unlimited", _ => $"{fpsMax} FPS" }, InsightKind.Neutral,
-            CapNote(ctx, reflexCaps: ctx.Vendor == GpuVendor.Nvidia && qc("r_low_latency") is "1" or "2", setting: "fps_max")));
+            CapNote(ctx, reflexCaps: ctx.Vendor == GpuVendor.Nvidia && Setting("r_low_latency") is "1" or "2", setting: "fps_max")));
         // cfg is userdata\<account>\730\local\cfg, so going up three levels gives
         // userdata\<account>. The localconfig.vdf read next is therefore the config of the same
         // account whose cs2_video.txt was picked.
@@ -314,7 +314,7 @@ public static class GameInsights
         return [new InsightSection("Counter-Strike 2", @"Steam\userdata\…\730\local\cfg", facts)];
 
         // Keys in cs2_video.txt are stored with a "setting." prefix, as in "setting.mat_vsync".
-        string? qc(string key) => video?.Get("setting." + key);
+        string? Setting(string key) => video?.Get("setting." + key);
     }
 
     private static string LaunchNote(string options)

@@ -52,14 +52,14 @@ public static class GameInsights
     private static List<InsightSection> FiveM(GameEntry entry, InsightContext ctx)
     {
         var ini = FiveMInstall.ReadIni(entry.InstallDir);
-        var cfg = ReadIniValue(Path.Combine(entry.InstallDir, "FiveM.app", "CitizenFX.ini"), "UpdateChannel");
+        var channel = ReadIniValue(Path.Combine(entry.InstallDir, "FiveM.app", "CitizenFX.ini"), "UpdateChannel");
         var facts = new List<InsightFact>
         {
             new("Game build", ini.SavedBuild?.ToString(CultureInfo.InvariantCulture) ?? "Not set yet",
                 ini.SavedBuild is null ? InsightKind.Unavailable : InsightKind.Neutral,
                 ini.SavedBuild is null ? "FiveM records the build after the first server join."
                     : "The GTA V build FiveM last ran; servers choose it."),
-            Channel(cfg),
+            Channel(channel),
             ini.GtaPath is { } gta
                 ? new InsightFact("GTA V installation", $"{gta}  ({EditionName(GameProfiles.EditionOf(gta))})", InsightKind.Neutral)
                 : new InsightFact("GTA V installation", "Not set in CitizenFX.ini", InsightKind.Unavailable,
@@ -304,9 +304,9 @@ public static class GameInsights
         // cfg is userdata\<account>\730\local\cfg, so going up three levels gives
         // userdata\<account>. The localconfig.vdf read next is therefore the config of the same
         // account whose cs2_video.txt was picked.
-        var steamDir = Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(cfg)))!;
-        var loginUsers = Path.Combine(steamDir, "config", "localconfig.vdf");
-        var launch = File.Exists(loginUsers) ? Vdf.Parse(File.ReadAllText(loginUsers))
+        var accountDir = Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(cfg)))!;
+        var localConfig = Path.Combine(accountDir, "config", "localconfig.vdf");
+        var launch = File.Exists(localConfig) ? Vdf.Parse(File.ReadAllText(localConfig))
             .Node("UserLocalConfigStore")?.Node("Software")?.Node("Valve")?.Node("Steam")?.Node("apps")?.Node("730")?.Get("LaunchOptions") : null;
         // Null when no launch options are set for CS2.
         facts.Add(string.IsNullOrWhiteSpace(launch) ? new InsightFact("Launch options", "None", InsightKind.Good)

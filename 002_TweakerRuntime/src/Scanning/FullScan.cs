@@ -67,18 +67,18 @@ public sealed class FullScan
             }
         }
 
-        report = Phase("System", () => new SystemScanner().Scan(banner =>
+        report = Phase("System", () => new SystemScanner().Scan(systemPhase =>
         {
-            // During the system scan the banner index drives both the phase number and the done
+            // During the system scan the phase index drives both the phase number and the done
             // count, so progress advances once per system phase.
-            phase = banner;
-            done = banner;
+            phase = systemPhase;
+            done = systemPhase;
             // A simulated failure here is raised as a ScanFailedException directly, so the outer
             // Phase rethrows it unwrapped and keeps the system phase name.
-            if (FailAt == SystemScanner.Phases[banner])
-                throw new ScanFailedException(SystemScanner.Phases[banner],
+            if (FailAt == SystemScanner.Phases[systemPhase])
+                throw new ScanFailedException(SystemScanner.Phases[systemPhase],
                     new IOException("Simulated failure (TWEAKER_SCAN_FAIL)."), null);
-            Tell(SystemScanner.Phases[banner]);
+            Tell(SystemScanner.Phases[systemPhase]);
         }, ct));
         // Done and phase are reset to the system phase count after the scan, whatever the callback
         // last reported, so the later counts line up with Phases.

@@ -179,7 +179,7 @@ public sealed class NvidiaGpuTuningProvider : IGpuTuningProvider
         // fan speed.
         var t = session.ReadTelemetry();
         // The range comes from the driver's own minimum and maximum percent with a step of 1.
-        var auto = new AdlxRange((int)fan.MinPercent, (int)fan.MaxPercent, 1);
+        var speedRange = new AdlxRange((int)fan.MinPercent, (int)fan.MaxPercent, 1);
         var note = "NVML can only set a fixed speed, so Quiet and Custom curves are not offered on NVIDIA GPUs. "
                    + "Full Cooling stays until you choose Balanced.";
         if (fan.Manual)
@@ -195,7 +195,7 @@ public sealed class NvidiaGpuTuningProvider : IGpuTuningProvider
                     FanMode.FullCooling
                 }
                 : new HashSet<FanMode>(),
-            SpeedRange: auto,
+            SpeedRange: speedRange,
             default,
             [new FanPoint((int)(t.TemperatureC ?? 0), (int)(t.FanPercent ?? 0))],
             null,

@@ -272,7 +272,7 @@ public sealed class AmdGpuTuningProvider : IGpuTuningProvider, IDisposable
             ? Math.Clamp(100.0 * rpm / m.FanRpmMax!.Value, 0, 100) : (double?)null;
         return new GpuTelemetry(
             m.Temperature, m.HotspotTemperature, m.Usage, m.ClockMhz, m.VramClockMhz,
-            m.VramUsedMb is { } vu ? vu : null,
+            m.VramUsedMb,
             session.Gpu.VramMb > 0 ? session.Gpu.VramMb : null,
             m.FanRpm, fan, m.BoardPowerWatts ?? m.PowerWatts, null, null, null);
     });

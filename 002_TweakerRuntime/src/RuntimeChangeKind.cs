@@ -1,4 +1,4 @@
 namespace Tweaker.Runtime;
 
-/// <summary>Вид изменения, внесённого в работающий процесс.</summary>
+/// <summary>The kind of change made to a running process.</summary>
 public enum RuntimeChangeKind { EcoQos, Priority, Suspend, CpuSets, MemoryPriority }

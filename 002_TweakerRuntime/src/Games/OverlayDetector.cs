@@ -26,8 +26,8 @@ public sealed class OverlayDetector(KnowledgeBase knowledge)
         ["opengl32.dll"] = "OpenGL",
     };
 
-    /// Inspect the process's actual module list. \p processes, when supplied, is used
-    /// to report running overlay products even if we cannot inspect a specific process.
+    /// <summary>Inspect the process's actual module list. <paramref name="processes"/>, when supplied, is used
+    /// to report running overlay products even if we cannot inspect a specific process.</summary>
     public OverlayReport Inspect(int pid, IReadOnlyList<ProcessSample>? processes = null)
     {
         // Computed before the module query so the running overlay list is reported even when the

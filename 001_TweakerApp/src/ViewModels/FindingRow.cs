@@ -7,7 +7,7 @@ using Tweaker.Core.Findings;
 namespace Tweaker.App.ViewModels;
 
 /// <summary>
-/// One root-cause finding row (F-05): a severity-dot + area + title line opening a
+/// One root-cause finding row: a severity-dot + area + title line opening a
 /// "coloured explainer" — what you'd feel, the evidence (facts, or "before → now" paired
 /// numbers), the plain-language next step — and, when a tweak addresses it, an inline apply.
 /// </summary>

@@ -38,11 +38,7 @@ public sealed class InsightRow
         _                    => StatusKind.Neutral,
     };
 
-    #region worker
-
     private readonly InsightFact _fact;
-
-    #endregion worker
 }
 
 /// <summary>
@@ -69,9 +65,5 @@ public sealed class InsightGroup
 
     public IReadOnlyList<InsightRow> Rows { get; }
 
-    #region worker
-
     private readonly InsightSection _section;
-
-    #endregion worker
 }

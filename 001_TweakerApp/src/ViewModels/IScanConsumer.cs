@@ -1,0 +1,8 @@
+using Tweaker.Runtime.Scanning;
+
+namespace Tweaker.App.ViewModels;
+
+public interface IScanConsumer
+{
+    void Accept(ScanResult result);
+}

@@ -1,0 +1,8 @@
+namespace Tweaker.App.ViewModels;
+
+public enum ScanState
+{
+    Running,
+    Complete,
+    Failed,
+}

@@ -11,7 +11,6 @@ using Tweaker.Core.Benchmark;
 using Tweaker.Core.Engine;
 using Tweaker.Runtime.Benchmark;
 using Tweaker.Runtime.Games;
-using CoreCsv = Tweaker.Core.Benchmark.PresentMonCsv;
 
 namespace Tweaker.App.ViewModels;
 
@@ -485,7 +484,7 @@ public sealed class BenchmarkViewModel : PageViewModel
             // The experiment's process name selects which application's frames to chart. An
             // unreadable or malformed file gives no chart, not an error; other exceptions still
             // propagate.
-            return CoreCsv.SelectMain(CoreCsv.Read(run.File), process).FrameTimesMs;
+            return PresentMonCsv.SelectMain(PresentMonCsv.Read(run.File), process).FrameTimesMs;
         }
         catch (Exception ex) when (ex is IOException or InvalidDataException)
         {
@@ -756,7 +755,7 @@ public sealed class BenchmarkViewModel : PageViewModel
         {
             // With no process name given, SelectMain picks the main application from the file
             // itself.
-            var m = CoreCsv.SelectMain(CoreCsv.Read(file));
+            var m = PresentMonCsv.SelectMain(PresentMonCsv.Read(file));
             var s = FrameStats.Compute(m);
             return (m, s, BottleneckAnalyzer.Analyze(s));
         });

@@ -7,7 +7,7 @@ namespace Tweaker.App.Controls;
 /// <summary>Shared plumbing for the chart surfaces: pens and text drawn with the app's brush resources.</summary>
 static class Ink
 {
-    public static Brush Res(string key) => (Brush)System.Windows.Application.Current.Resources[key];
+    public static Brush Res(string key) => (Brush)Application.Current.Resources[key];
 
     public static Pen Pen(string key, double thickness, bool dashed = false)
     {

@@ -94,7 +94,7 @@ public sealed class NotConverter : IValueConverter
         => !(value is bool b && b);
 }
 
-public sealed class AllTrueConverter : System.Windows.Data.IMultiValueConverter
+public sealed class AllTrueConverter : IMultiValueConverter
 {
     public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
         => values.All(v => v is bool b && b) ? Visibility.Visible : Visibility.Collapsed;
@@ -135,7 +135,7 @@ public sealed class PageViewCache : IValueConverter
     {
         // A view already built is left as is, so prewarming never re-lays out a visited page.
         if (_views.ContainsKey(viewModel)) return;
-        if (Convert(viewModel, typeof(object), null, System.Globalization.CultureInfo.InvariantCulture)
+        if (Convert(viewModel, typeof(object), null, CultureInfo.InvariantCulture)
             is not FrameworkElement view) return;
         view.Measure(size);
         view.Arrange(new Rect(size));

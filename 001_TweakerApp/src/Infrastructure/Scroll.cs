@@ -19,7 +19,7 @@ public static class Scroll
     /// </summary>
     static void OnChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
     {
-        if (d is not System.Windows.UIElement el) return;
+        if (d is not UIElement el) return;
         if ((bool)e.NewValue) el.PreviewMouseWheel += Forward;
         else el.PreviewMouseWheel -= Forward;
     }
@@ -28,12 +28,12 @@ public static class Scroll
     {
         // An event another handler already consumed is left alone. Without a logical parent the
         // wheel stays with the element.
-        if (e.Handled || sender is not System.Windows.FrameworkElement f || f.Parent is not System.Windows.UIElement parent) return;
+        if (e.Handled || sender is not FrameworkElement f || f.Parent is not UIElement parent) return;
         // Marking the preview handled stops the element's own scroll handling, such as an inner
         // ScrollViewer, from eating the wheel.
         e.Handled = true;
         // A fresh MouseWheel event is raised on the parent and bubbles up from there, so an outer
         // ScrollViewer scrolls instead.
-        parent.RaiseEvent(new MouseWheelEventArgs(e.MouseDevice, e.Timestamp, e.Delta) { RoutedEvent = System.Windows.UIElement.MouseWheelEvent, Source = sender });
+        parent.RaiseEvent(new MouseWheelEventArgs(e.MouseDevice, e.Timestamp, e.Delta) { RoutedEvent = UIElement.MouseWheelEvent, Source = sender });
     }
 }

@@ -129,14 +129,14 @@ public static class Shell
     /// </summary>
     public static Task OnUi(Action action)
     {
-        Dispatcher disp = System.Windows.Application.Current!.Dispatcher;
+        Dispatcher disp = Application.Current!.Dispatcher;
         return disp.InvokeAsync(action).Task;
     }
 
     /// <summary>Run <paramref name="a"/>&#160;on the UI thread; called from any thread. Does nothing when there is no application.</summary>
     static void Ui(Action a)
     {
-        Dispatcher? disp = System.Windows.Application.Current?.Dispatcher;
+        Dispatcher? disp = Application.Current?.Dispatcher;
         if (disp is null) return;
         // Runs inline on the UI thread to keep ordering with surrounding UI work. Otherwise it is
         // queued without waiting for it.

@@ -217,11 +217,11 @@ public sealed class BenchmarkViewModel : PageViewModel
     public ObservableCollection<string> ProcessSuggestions { get; } = [];
 
     // Commands
-    public System.Windows.Input.ICommand NewCommand => field ??=
+    public ICommand NewCommand => field ??=
         new RelayCommand(() => IsCreating = true);
-    public System.Windows.Input.ICommand CancelNewCommand => field ??=
+    public ICommand CancelNewCommand => field ??=
         new RelayCommand(() => IsCreating = false);
-    public System.Windows.Input.ICommand BackCommand => field ??=
+    public ICommand BackCommand => field ??=
         new RelayCommand(() =>
         {
             Selected = null;
@@ -230,37 +230,37 @@ public sealed class BenchmarkViewModel : PageViewModel
             LastBottleneck = null;
             RaiseDetail();
         });
-    public System.Windows.Input.ICommand OpenCommand => field ??=
+    public ICommand OpenCommand => field ??=
         new RelayCommand(p => { if (p is ExperimentItem i) Selected = i; });
-    public System.Windows.Input.ICommand CreateCommand => field ??=
+    public ICommand CreateCommand => field ??=
         new AsyncCommand(CreateAsync, () => NewProcess.Trim().Length > 0 && (!IsManualChange || NewManual.Trim().Length > 0));
-    public System.Windows.Input.ICommand CaptureCommand => field ??=
+    public ICommand CaptureCommand => field ??=
         new AsyncCommand(CaptureAsync, () => CanCapture);
-    public System.Windows.Input.ICommand ImportCommand => field ??=
+    public ICommand ImportCommand => field ??=
         new AsyncCommand(ImportAsync, () => InCapturePhase && !IsCapturing);
-    public System.Windows.Input.ICommand ApplyChangeCommand => field ??=
+    public ICommand ApplyChangeCommand => field ??=
         new AsyncCommand(ApplyChangeAsync, () => CanApplyTweak);
-    public System.Windows.Input.ICommand ConfirmManualCommand => field ??=
+    public ICommand ConfirmManualCommand => field ??=
         new AsyncCommand(
             () => Do(() => Service.ConfirmManualChange(Current!.Id), "Change confirmed"),
             () => CanConfirmManual);
-    public System.Windows.Input.ICommand ConfirmRebootCommand => field ??=
+    public ICommand ConfirmRebootCommand => field ??=
         new AsyncCommand(
             () => Do(() => Service.ConfirmReboot(Current!.Id), "Restart confirmed"),
             () => CanConfirmReboot);
-    public System.Windows.Input.ICommand FinishCommand => field ??=
+    public ICommand FinishCommand => field ??=
         new AsyncCommand(() => Do(() => Service.Finish(Current!.Id), "Experiment evaluated"), () => CanFinish);
-    public System.Windows.Input.ICommand KeepCommand => field ??=
+    public ICommand KeepCommand => field ??=
         new AsyncCommand(() => Do(() => Service.Keep(Current!.Id), "Change kept"), () => CanDecide);
     /// <summary>
     /// Revert is also allowed during the after-change measurement once a snapshot exists, so a bad
     /// tweak can be undone before the experiment is finished.
     /// </summary>
-    public System.Windows.Input.ICommand RevertCommand => field ??=
+    public ICommand RevertCommand => field ??=
         new AsyncCommand(RevertAsync, () => !IsCapturing && (CanDecide || (Current?.Phase == ExperimentPhase.AfterChange && Current.SnapshotId is not null)));
-    public System.Windows.Input.ICommand DownloadPresentMonCommand => field ??=
+    public ICommand DownloadPresentMonCommand => field ??=
         new AsyncCommand(DownloadAsync, () => !HasPresentMon);
-    public System.Windows.Input.ICommand AnalyzeCsvCommand => field ??=
+    public ICommand AnalyzeCsvCommand => field ??=
         new AsyncCommand(AnalyzeCsvAsync);
 
     public void PrepareForGame(string process)

@@ -77,12 +77,12 @@ public sealed class GameVisual
     {
         // With RemoveEmptyEntries every word has at least one character, so w[0] cannot go out of
         // range.
-        var words = name.Split(new[] { ' ', '-', '_', '.' }, System.StringSplitOptions.RemoveEmptyEntries);
+        var words = name.Split(new[] { ' ', '-', '_', '.' }, StringSplitOptions.RemoveEmptyEntries);
         // Multi-word names give up to three initials, so "Rocket League Pro Edition" becomes
         // "RLP". A single word keeps its first four characters, so "Minecraft" becomes "MINE". An
         // empty name yields an empty caption.
         if (words.Length > 1) return string.Concat(words.Take(3).Select(w => char.ToUpperInvariant(w[0])));
-        return name.Length > 0 ? name[..System.Math.Min(4, name.Length)].ToUpperInvariant() : "";
+        return name.Length > 0 ? name[..Math.Min(4, name.Length)].ToUpperInvariant() : "";
     }
 
     // The MITAREL mark ships in the bundle (Assets/Branding). It fills a custom game's icon slot only when the

@@ -23,7 +23,7 @@ public sealed class BrushConverter : IValueConverter
         // Enum cases are matched by type and value, so two enums sharing a name still map
         // separately; bool true and false come after all enum cases and anything else falls to
         // Dust.
-        var brush = value switch
+        return value switch
         {
             Severity.Problem => Res("Fault"),
             Severity.Warning => Res("Amber"),
@@ -52,7 +52,6 @@ public sealed class BrushConverter : IValueConverter
             false => Res("Faint"),
             _ => Res("Dust"),
         };
-        return brush;
     }
 
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)

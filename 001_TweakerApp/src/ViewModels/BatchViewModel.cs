@@ -9,7 +9,7 @@ namespace Tweaker.App.ViewModels;
 
 
 /// <summary>
-/// One row in the <see cref="BatchViewModel"/> list. Rendered through <see cref="StatusIndicator"/>
+/// One row in the <see cref="BatchViewModel"/> list. Rendered through <see cref="StatusTag"/>
 /// so the batch speaks the same indicator vocabulary as every other surface rather than a private one.
 /// </summary>
 public sealed class BatchItem : ObservableObject

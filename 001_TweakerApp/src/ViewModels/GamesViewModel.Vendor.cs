@@ -110,7 +110,7 @@ public sealed partial class GamesViewModel
         // Only rows at target that this app applied are undone, so settings changed elsewhere are
         // kept as they are.
         var mitarelWindows = new[] { Dvr, Pcie }.OfType<WindowsSettingRow>().Where(r => r.AtTarget && r.Assessment?.AppliedByUs == true).ToList();
-        var manual = new List<string> { $"This game's runtime settings back to the global ones" };
+        var manual = new List<string> { "This game's runtime settings back to the global ones" };
         manual.AddRange(mitarelWindows.Select(r => $"{r.Title}: restore the previous value"));
         if (!await Shell.ConfirmAsync("Revert changes",
             "Puts this game back to the global runtime settings and undoes the Windows settings MITAREL changed on this page. Settings that were changed outside MITAREL stay as they are.",

@@ -62,7 +62,7 @@ public sealed class MainViewModel : ObservableObject
     Account = new AccountViewModel(new Tweaker.Runtime.Account.AccountService(
       new Tweaker.Runtime.Account.AuthService(client,
         new Tweaker.Runtime.Account.SecureSessionStore(App.Host.Paths.AccountSession, log),
-        new Tweaker.Runtime.Account.SystemBrowser(), log, 54389, null),
+        new Tweaker.Runtime.Account.SystemBrowser(), log, Tweaker.Runtime.Account.AccountConfig.CallbackPort, null),
       new Tweaker.Runtime.Account.SupabaseLicenseService(client),
       new Tweaker.Runtime.Account.DeviceIdentityService(),
       new Tweaker.Runtime.Account.LicenseStateStore(App.Host.Paths.LicenseState, log),

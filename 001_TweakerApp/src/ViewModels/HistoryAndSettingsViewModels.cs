@@ -215,7 +215,7 @@ public sealed class SettingsViewModel : PageViewModel
     /// <summary>
     /// Reference comparison against the second tab, matching the order set in the constructor.
     /// </summary>
-    public bool IsResearch=>(object)Tab==Tabs[1];
+    public bool IsResearch=>Tab==Tabs[1];
 
     public RuntimeViewModel Runtime => _main.Runtime;
     public BenchmarkViewModel Benchmark => _main.Benchmark;

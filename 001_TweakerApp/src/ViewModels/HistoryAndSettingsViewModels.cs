@@ -123,8 +123,8 @@ public sealed class HistoryViewModel : PageViewModel, IStalePage
 
         // The admin check runs off the UI thread before prompting, so elevation is asked for only
         // when this snapshot needs it.
-        bool elevated = await Task.Run(()=>App.Host.Engine.UndoRequiresAdmin(null,e.Id));
-        if(elevated && !await Shell.EnsureElevatedAsync("Undoing this change requires administrator privileges."))
+        bool needsAdmin = await Task.Run(()=>App.Host.Engine.UndoRequiresAdmin(null,e.Id));
+        if(needsAdmin && !await Shell.EnsureElevatedAsync("Undoing this change requires administrator privileges."))
             return;
 
         await RunUndoAsync(()=>App.Host.Engine.UndoSnapshot(e.Id),e.Title);
@@ -134,8 +134,8 @@ public sealed class HistoryViewModel : PageViewModel, IStalePage
     {
         // Elevation is settled before the confirmation so the user is not asked to confirm and
         // then blocked.
-        bool elevated = await Task.Run(()=>App.Host.Engine.UndoRequiresAdmin());
-        if(elevated && !await Shell.EnsureElevatedAsync("Undoing this change requires administrator privileges."))
+        bool needsAdmin = await Task.Run(()=>App.Host.Engine.UndoRequiresAdmin());
+        if(needsAdmin && !await Shell.EnsureElevatedAsync("Undoing this change requires administrator privileges."))
             return;
         if(!await Shell.ConfirmAsync("Restore system state","Every change MITAREL Tweaker made is set back to its original value.",
             "Restore everything"))

@@ -389,7 +389,7 @@ public static class TweakText
         switch (s.Kind?.ToUpperInvariant())
         {
             case "STARTTYPE":
-                var svcMode = s.Data switch
+                raw = s.Data switch
                 {
                     "AUTOMATIC" => "Automatic",
                     "AUTOMATIC_DELAYED" => "Automatic (delayed)",
@@ -397,7 +397,6 @@ public static class TweakText
                     "DISABLED" => "Disabled",
                     _ => s.Data ?? "Unknown",
                 };
-                raw = svcMode;
                 break;
             case "SCHEME":
                 // A valid GUID the power API does not name becomes "Other plan". Unparseable data

@@ -21,29 +21,29 @@ public sealed class FilterOption : ObservableObject
 /// </summary>
 public sealed class TweakItem : ObservableObject
 {
-    private Assessment _a;
+    private Assessment _assessment;
     private bool _applying;
     private bool _expanded;
     // What this specific tweak last did, so its row can say it in place.
     private ActivityEntry _lastResult;
 
-    public TweakItem(Assessment a) => _a = a;
+    public TweakItem(Assessment assessment) => _assessment = assessment;
 
     public Assessment Assessment
     {
-        get => _a;
+        get => _assessment;
         set
         {
-            _a = value;
+            _assessment = value;
             // Every property derived from the assessment is raised here, so a row updates in place
-            // when a newer read is swapped in. A new property that reads _a has to be added to
+            // when a newer read is swapped in. A new property that reads _assessment has to be added to
             // this list, or its binding keeps the old value.
             foreach (var p in new[] { nameof(IsOn), nameof(CanToggle), nameof(ToggleEnabled), nameof(NextAction), nameof(OnByTmf), nameof(SetOutside), nameof(OffByTmf), nameof(OutsideLocked), nameof(CurrentStateText), nameof(ManagedText), nameof(CanExperiment), nameof(Current), nameof(Target), nameof(Actions), nameof(Status), nameof(StatusKind), nameof(StatusText), nameof(Recommended), nameof(IsActive), nameof(ToggleHint), nameof(Verdict),
                 nameof(OnByDefault), nameof(PendingRestart), nameof(RequiresAdmin), nameof(Contraindicated), nameof(ActiveContraindications) }) Raise(p);
         }
     }
 
-    public TweakDefinition Tweak => _a.Tweak;
+    public TweakDefinition Tweak => _assessment.Tweak;
     public string Id => Tweak.Id;
     public string Name => Tweak.Name;
     public string Description => Tweak.Description;
@@ -66,39 +66,39 @@ public sealed class TweakItem : ObservableObject
     /// some tweaks means "left at its default", because the value Windows ships can
     /// still be acting while our record is empty.
     /// </summary>
-    public bool IsOn => !IsWindowsManaged && (_a.Status.State == TweakState.Applied || OnByDefault);
+    public bool IsOn => !IsWindowsManaged && (_assessment.Status.State == TweakState.Applied || OnByDefault);
 
     /// <summary>True when the Windows default already delivers the setting's benefit.</summary>
-    public bool OnByDefault => _a.Effective == true && _a.Status.State != TweakState.Applied;
+    public bool OnByDefault => _assessment.Effective == true && _assessment.Status.State != TweakState.Applied;
 
     /// <summary>
     /// Applied but not yet effective counts as waiting on a restart, as does any restart the host
     /// has recorded for this id. The &amp;&amp; binds tighter than ||, so the second test stands
     /// alone.
     /// </summary>
-    public bool PendingRestart => _a.Effective == false && _a.Status.State == TweakState.Applied
+    public bool PendingRestart => _assessment.Effective == false && _assessment.Status.State == TweakState.Applied
                                   || App.Host.Restarts.IsPending(Tweak.Id);
     /// <summary>True when the only way to change it is Windows Settings.</summary>
     public bool IsWindowsManaged => Tweak.IsWindowsManaged;
 
     /// <summary>On, by this tool.</summary>
-    public bool OnByTmf => IsOn && _a.AppliedByUs;
+    public bool OnByTmf => IsOn && _assessment.AppliedByUs;
     /// <summary>On, but set up outside this tool - a Windows update, Windows Update, an OEM app, or by hand.</summary>
-    public bool SetOutside => IsOn && !_a.AppliedByUs;
+    public bool SetOutside => IsOn && !_assessment.AppliedByUs;
     /// <summary>Off, reverted by this tool. Turning it on again restores what it removed.</summary>
-    public bool OffByTmf => !IsOn && _a.TurnedOffByUs;
+    public bool OffByTmf => !IsOn && _assessment.TurnedOffByUs;
 
     /// <summary>
     /// Visible "On" but the switch is locked on: the setting's off state has no single
     /// value, so there is nothing for this tool to do. Turning it off has to be done in
     /// Windows.
     /// </summary>
-    public bool OutsideLocked => SetOutside && !_a.CanTurnOff;
+    public bool OutsideLocked => SetOutside && !_assessment.CanTurnOff;
 
     /// <summary>What flipping the switch will do - the change of state, not one fixed verb.</summary>
     public TweakToggle NextAction => IsWindowsManaged ? TweakToggle.None
         : OnByTmf    ? TweakToggle.Revert
-        : SetOutside ? (_a.CanTurnOff ? TweakToggle.TurnOff : TweakToggle.None)
+        : SetOutside ? (_assessment.CanTurnOff ? TweakToggle.TurnOff : TweakToggle.None)
         : OffByTmf   ? TweakToggle.Restore
         : TweakToggle.Apply;
 
@@ -107,7 +107,7 @@ public sealed class TweakItem : ObservableObject
     /// </summary>
     public bool CanToggle => !IsApplying && ToggleEnabled;
     /// <summary>The switch can be flipped: applicable here, supported, and with something to do.</summary>
-    public bool ToggleEnabled => Tweak.IsApplicableKind && _a.Status.State != TweakState.Unsupported
+    public bool ToggleEnabled => Tweak.IsApplicableKind && _assessment.Status.State != TweakState.Unsupported
         && NextAction != TweakToggle.None;
 
     /// <summary>
@@ -129,7 +129,7 @@ public sealed class TweakItem : ObservableObject
     /// Partial is only reported when the tweak is not on; an on tweak reads "On" even if the state
     /// is Partial.
     /// </summary>
-    public string CurrentStateText => IsOn ? "On" : _a.Status.State == TweakState.Partial ? "Partially set" : "Off";
+    public string CurrentStateText => IsOn ? "On" : _assessment.Status.State == TweakState.Partial ? "Partially set" : "Off";
     public string ManagedText => OnByTmf ? "Yes, TMF turned this on"
         : OffByTmf ? "Yes, TMF turned this off"
         : SetOutside ? "No, set by Windows, another tool or you" : "No";
@@ -168,12 +168,12 @@ public sealed class TweakItem : ObservableObject
     public bool ImpactNotable => Tweak.Effect.Magnitude is EffectMagnitude.High or EffectMagnitude.Medium;
 
     // --- Status ---
-    public bool Recommended => _a.Recommended && !IsOn;
+    public bool Recommended => _assessment.Recommended && !IsOn;
     /// <summary>
     /// Same value as IsOn, under the name the status bindings use.
     /// </summary>
     public bool IsActive => IsOn;
-    public bool Contraindicated => _a.Contraindications.Count > 0;
+    public bool Contraindicated => _assessment.Contraindications.Count > 0;
     /// <summary>
     /// Order decides the word: Windows-managed beats everything, a pending restart beats on or off,
     /// and "On by default" is shown only when this tool did not apply it. For example, a tweak
@@ -181,10 +181,10 @@ public sealed class TweakItem : ObservableObject
     /// </summary>
     public string Status => IsWindowsManaged ? "Set in Windows"
         : PendingRestart ? "Restart required"
-        : OnByDefault && !_a.AppliedByUs ? "On by default"
-        : IsOn ? (_a.AppliedByUs ? "Active" : "Set outside TMF")
+        : OnByDefault && !_assessment.AppliedByUs ? "On by default"
+        : IsOn ? (_assessment.AppliedByUs ? "Active" : "Set outside TMF")
         : OffByTmf ? "Turned off by TMF"
-        : _a.Status.State == TweakState.Partial ? "Partially set"
+        : _assessment.Status.State == TweakState.Partial ? "Partially set"
         : Recommended ? "Recommended"
         : Contraindicated ? "Not advised" : "";
     /// <summary>
@@ -201,7 +201,7 @@ public sealed class TweakItem : ObservableObject
     /// Alias of Status for bindings that expect this name.
     /// </summary>
     public string StatusText => Status;
-    public string Verdict => _a.Verdict;
+    public string Verdict => _assessment.Verdict;
 
     // --- Plain-language current / target ---
     public string Current => Summarize(current: true);
@@ -210,7 +210,7 @@ public sealed class TweakItem : ObservableObject
     /// <summary>
     /// True if any one sub-action needs admin; false when there are no actions.
     /// </summary>
-    public bool RequiresAdmin => _a.Status.Actions.Any(s => s.RequiresAdmin);
+    public bool RequiresAdmin => _assessment.Status.Actions.Any(s => s.RequiresAdmin);
 
     // --- Cause and effect, in ordinary language ---
     public string RestartText => TweakText.Restart(Tweak.Restart);
@@ -225,7 +225,7 @@ public sealed class TweakItem : ObservableObject
 
     /// <summary>The contraindications that hold on this PC right now.</summary>
     public IReadOnlyList<string> ActiveContraindications =>
-        _a.Contraindications.Select(r => r.Reason ?? r.Fact).ToList();
+        _assessment.Contraindications.Select(r => r.Reason ?? r.Fact).ToList();
 
     /// <summary>
     /// Contraindications count here too, so the section shows even with no side effects listed.
@@ -236,13 +236,13 @@ public sealed class TweakItem : ObservableObject
     /// Offered only for a tweak that is off and was not turned off by this tool, so an experiment
     /// never starts from one of its own reverts.
     /// </summary>
-    public bool CanExperiment => Tweak.IsApplicableKind && !IsOn && !_a.TurnedOffByUs;
+    public bool CanExperiment => Tweak.IsApplicableKind && !IsOn && !_assessment.TurnedOffByUs;
     /// <summary>True when this tweak's effect should be measured before keeping it.</summary>
     public bool BenchmarkRequired => Tweak.BenchmarkRequired;
 
     // --- What the expander lists: each sub-action with its own current/target ---
     public IReadOnlyList<ActionRow> Actions =>
-        _a.Status.Actions.Select(s => new ActionRow(
+        _assessment.Status.Actions.Select(s => new ActionRow(
             s.Description,
             s.Current is null ? "?" : TweakText.Pretty(s.Current, ActionAt(s.Index)),
             s.Target is null ? "?" : TweakText.Pretty(s.Target, ActionAt(s.Index)),
@@ -258,7 +258,7 @@ public sealed class TweakItem : ObservableObject
     /// </summary>
     private string Summarize(bool current)
     {
-        var statuses = _a.Status.Actions;
+        var statuses = _assessment.Status.Actions;
         // With no actions there is nothing to read, so a dash is shown instead of a count.
         if (statuses.Count == 0) return "–";
 

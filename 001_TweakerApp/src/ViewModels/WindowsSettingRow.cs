@@ -32,10 +32,10 @@ public sealed class WindowsSettingRow : ObservableObject
 
     public Assessment? Assessment
     {
-        get => _a;
+        get => _assessment;
         set
         {
-            _a = value;
+            _assessment = value;
             // Every property derived from the assessment must be listed here, or the view keeps
             // showing its old value; they are raised even when the value is unchanged.
             foreach (string p in new[] { "StateText", "StateKind", "ActionText", "HasAction", "CanAct", "IsAvailable" })
@@ -46,17 +46,17 @@ public sealed class WindowsSettingRow : ObservableObject
     }
 
     /// <summary>Whether the switch is on in real terms, not merely recorded as being so by us.</summary>
-    public bool AtTarget => _a?.Status.State == TweakState.Applied;
+    public bool AtTarget => _assessment?.Status.State == TweakState.Applied;
 
     /// <summary>
     /// A missing assessment, Unknown and NotApplicable all count as unavailable, so true here
     /// implies the assessment is non-null.
     /// </summary>
-    public bool IsAvailable => _a?.Status is { State: not (TweakState.NotApplicable or TweakState.Unknown) };
+    public bool IsAvailable => _assessment?.Status is { State: not (TweakState.NotApplicable or TweakState.Unknown) };
 
     public string StateText =>
-        _a is null            ? "Measuring"
-        : IsAvailable         ? AtTarget ? (_a.AppliedByUs ? $"{_onText} · set by TMF" : _onText) : _offText
+        _assessment is null   ? "Measuring"
+        : IsAvailable         ? AtTarget ? (_assessment.AppliedByUs ? $"{_onText} · set by TMF" : _onText) : _offText
         :                       "Not available on this PC";
 
     public StatusKind StateKind =>
@@ -64,7 +64,7 @@ public sealed class WindowsSettingRow : ObservableObject
 
     /// <summary>Null when there is nothing to do here, which is not the same as a disabled button.</summary>
     public string? ActionText =>
-        IsAvailable ? AtTarget ? _a!.AppliedByUs ? "Revert" : null : "Turn off" : null;
+        IsAvailable ? AtTarget ? _assessment!.AppliedByUs ? "Revert" : null : "Turn off" : null;
 
     /// <summary>
     /// Only a change applied by this tool and still in effect offers Revert; a target reached some
@@ -77,7 +77,7 @@ public sealed class WindowsSettingRow : ObservableObject
 
     private readonly string _offText;
     private readonly string _onText;
-    private Assessment? _a;
+    private Assessment? _assessment;
     private bool _busy;
 
     #endregion worker

@@ -297,7 +297,7 @@ public sealed partial class HardwareViewModel : PageViewModel, IDisposable
             {
                 ("GPU temperature", t.TemperatureC is { } c ? $"{c:0} °C" + (t.HotspotC is { } h ? $" · hotspot {h:0} °C" : "") : "Unavailable"),
                 ("GPU utilization", t.UtilizationPercent is { } u ? $"{u:0} %" : "Unavailable"),
-                ("GPU clock", t.ClockMhz is { } c2 ? $"{c2} MHz" : "Unavailable"),
+                ("GPU clock", t.ClockMhz is { } clock ? $"{clock} MHz" : "Unavailable"),
                 ("VRAM clock", t.VramClockMhz is { } vram ? $"{vram} MHz" : "Unavailable"),
                 ("VRAM usage", t.VramUsedMb is { } used
                     ? t.VramTotalMb is { } total ? $"{used / 1024.0:0.0} / {total / 1024.0:0.0} GB" : $"{used / 1024.0:0.0} GB"
@@ -305,7 +305,7 @@ public sealed partial class HardwareViewModel : PageViewModel, IDisposable
                 ("Fan", FanText(t)),
                 ("Power draw", t.PowerWatts is { } w ? $"{w:0.0} W" : "Unavailable"),
                 ("Power limit", t.PowerLimitWatts is { } lim ? $"{lim:0} W" : "Unavailable"),
-                ("Throttling", t.Throttling is { } th1 ? th1 + (t.SlowdownTemperatureC is { } s ? $" · slows down at {s:0} °C" : "") : "Unavailable"),
+                ("Throttling", t.Throttling is { } throttling ? throttling + (t.SlowdownTemperatureC is { } s ? $" · slows down at {s:0} °C" : "") : "Unavailable"),
             };
 
             // Update in place so the read-only rows do not flicker on every second.

@@ -222,10 +222,10 @@ public sealed class ScanViewModel : ObservableObject
 
         try
         {
-            var delivery = _cts.Token;
+            var token = _cts.Token;
             // The wrapper is used only when a delay is set; it sleeps on the scan's own thread,
             // which holds the scan back without blocking the UI.
-            var result = await Task.Run(() => scan.Run(delay > TimeSpan.Zero ? new Slowed(progress, delay) : progress, delivery), delivery);
+            var result = await Task.Run(() => scan.Run(delay > TimeSpan.Zero ? new Slowed(progress, delay) : progress, token), token);
 
             Fraction = 1;
             State = ScanState.Complete;

@@ -73,12 +73,8 @@ public sealed class WindowsSettingRow : ObservableObject
     public bool HasAction => ActionText is not null;
     public bool CanAct => HasAction && !IsBusy;
 
-    #region worker
-
     private readonly string _offText;
     private readonly string _onText;
     private Assessment? _assessment;
     private bool _busy;
-
-    #endregion worker
 }

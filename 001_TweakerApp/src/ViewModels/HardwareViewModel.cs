@@ -76,13 +76,13 @@ public sealed partial class HardwareViewModel : PageViewModel, IDisposable
         {
             _provider.Vendor switch
             {
-                Windows.Gpu.GpuVendor.Nvidia => "NVIDIA",
-                Windows.Gpu.GpuVendor.Amd => "AMD",
-                Windows.Gpu.GpuVendor.Intel => "Intel",
+                GpuVendor.Nvidia => "NVIDIA",
+                GpuVendor.Amd => "AMD",
+                GpuVendor.Intel => "Intel",
                 _ => "Unknown vendor",
             },
             _provider.Gpu.DriverVersion is { } d ? "Driver " + d : null,
-            _provider.Vendor switch { Windows.Gpu.GpuVendor.Nvidia => "NVIDIA NVML", Windows.Gpu.GpuVendor.Amd => "AMD ADLX", _ => null },
+            _provider.Vendor switch { GpuVendor.Nvidia => "NVIDIA NVML", GpuVendor.Amd => "AMD ADLX", _ => null },
         }.Where(s => s is not null));
 
     public bool IsReady => _provider?.State == ProviderState.Ready;

@@ -9,9 +9,6 @@ using Tweaker.Core.Model;
 using Tweaker.Core.Safety;
 using Tweaker.Runtime.Apps;
 using System.Windows.Input;
-using WpfApplication = System.Windows.Application;
-using IoPath = System.IO.Path;
-using Environment = System.Environment;
 
 namespace Tweaker.App.ViewModels;
 
@@ -230,7 +227,7 @@ public sealed class SettingsViewModel : PageViewModel
     /// Explorer is started by its full Windows path with the folder as a separate argument, so the
     /// path is not shell-parsed.
     /// </summary>
-    public ICommand OpenFolderCommand => field ??= new RelayCommand(()=>Process.Start(new ProcessStartInfo(IoPath.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows),"explorer.exe")){ArgumentList={DataFolder}}));
+    public ICommand OpenFolderCommand => field ??= new RelayCommand(()=>Process.Start(new ProcessStartInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows),"explorer.exe")){ArgumentList={DataFolder}}));
     public ICommand ExpandCommand=>field ??= new RelayCommand(p=>{if(p is ResearchItem r)r.IsExpanded=!r.IsExpanded;});
     public ICommand OpenSourceCommand=>field ??= new RelayCommand(p=>{
         // Only absolute https links are opened; anything else is silently ignored.

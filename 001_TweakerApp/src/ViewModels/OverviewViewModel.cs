@@ -8,6 +8,7 @@ using Tweaker.App.Controls;
 using Tweaker.App.Infrastructure;
 using Tweaker.Core.Benchmark;
 using Tweaker.Core.Engine;
+using Tweaker.Core.Findings;
 using Tweaker.Runtime.Scanning;
 using Tweaker.Windows.Processes;
 
@@ -230,7 +231,7 @@ public sealed partial class OverviewViewModel : PageViewModel, IStalePage, IScan
             // Only the first suggested tweak is named. An id the catalog does not know gives no
             // name.
             var row = new FindingRow(f, suggested is null ? null : App.Host.Catalog.Find(suggested)?.Name);
-            (f.Severity == FindingSeverity.Info ? Observations : Findings).Add(row);
+            (f.Severity == Severity.Info ? Observations : Findings).Add(row);
         }
 
         _findingCount = Findings.Count;

@@ -96,7 +96,7 @@ public sealed class TweaksViewModel : PageViewModel, IStalePage, IScanConsumer
     public ICommand OpenSourceCommand => _openSourceCommand ??= new RelayCommand(p =>
     {
         // Only absolute https links are opened.
-        if (p is Tweaker.Core.Model.SourceRef s && Uri.TryCreate(s.Url, UriKind.Absolute, out var uri) && uri.Scheme == Uri.UriSchemeHttps)
+        if (p is SourceRef s && Uri.TryCreate(s.Url, UriKind.Absolute, out var uri) && uri.Scheme == Uri.UriSchemeHttps)
             Process.Start(new ProcessStartInfo(uri.ToString()) { UseShellExecute = true });
     });
 

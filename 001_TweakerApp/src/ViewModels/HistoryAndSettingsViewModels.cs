@@ -108,10 +108,10 @@ public sealed class HistoryViewModel : PageViewModel, IStalePage
             {
                 // The Store offer appears only when the restore failed and a Store page is known;
                 // declining it falls through to the error report.
-                bool fallback = store is not null
+                bool openStore = store is not null
                     && await Shell.ConfirmAsync(string.Format(CultureInfo.InvariantCulture, "Could not restore {0}", app.DisplayName), error + " You can reinstall it from the Microsoft Store.",
                         "Open in Store", danger: false);
-                if (fallback) Process.Start(new ProcessStartInfo(store!) { UseShellExecute = true });
+                if (openStore) Process.Start(new ProcessStartInfo(store!) { UseShellExecute = true });
                 else Shell.Report(ActivityLevel.Error, string.Format(CultureInfo.InvariantCulture, "Could not restore {0}", app.DisplayName), [error]);
             }
             // Reload runs after success and failure alike so the Restored flag is shown fresh.

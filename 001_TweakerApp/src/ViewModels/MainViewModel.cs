@@ -408,8 +408,8 @@ public sealed class MainViewModel : ObservableObject
       {
         // Counts distinct tweak ids, so several stored entries for one tweak show as a single
         // active change.
-        var s = host.Snapshots.ActiveEntries().Select(e => e.Item2.TweakId).Distinct().Count();
-        return (s, host.Restarts.Pending().Count > 0);
+        var active = host.Snapshots.ActiveEntries().Select(e => e.Item2.TweakId).Distinct().Count();
+        return (active, host.Restarts.Pending().Count > 0);
       });
       ActiveChanges = changes;
       RebootPending = pending;

@@ -313,8 +313,8 @@ public sealed class TweaksViewModel : PageViewModel, IStalePage, IScanConsumer
     {
         // Whether undo needs admin is decided by the engine for this item's Id, not by
         // item.RequiresAdmin.
-        bool admin = await Task.Run(() => App.Host.Engine.UndoRequiresAdmin(item.Id));
-        if (admin && !await Shell.EnsureElevatedAsync("Undoing this change requires administrator privileges.")) return;
+        bool needsAdmin = await Task.Run(() => App.Host.Engine.UndoRequiresAdmin(item.Id));
+        if (needsAdmin && !await Shell.EnsureElevatedAsync("Undoing this change requires administrator privileges.")) return;
         item.IsApplying = true;
         try
         {

@@ -139,16 +139,16 @@ public sealed partial class HardwareViewModel : PageViewModel, IDisposable
     public bool ShowAutoTuning => AutoTuning is not null;
     public bool AutoTuningInstalled => AutoTuning?.Installed ?? false;
 
-    public ICommand OpenNvidiaAppCommand => _open ??= new RelayCommand(() =>
+    public ICommand OpenNvidiaAppCommand => _openNvidiaAppCommand ??= new RelayCommand(() =>
     {
         try { NvidiaGpuTuningProvider.OpenNvidiaApp(AutoTuning); }
         catch (Exception ex) when (ex is GpuTuningException or System.ComponentModel.Win32Exception or InvalidOperationException)
         { Shell.Report(ActivityLevel.Error, "NVIDIA App could not be opened", [ex.Message], true); }
     }, () => AutoTuningInstalled);
-    private ICommand? _open;
+    private ICommand? _openNvidiaAppCommand;
 
-    public ICommand OpenBenchmarkCommand => _bench ??= new RelayCommand(() => _main.Navigate(_main.Benchmark));
-    private ICommand? _bench;
+    public ICommand OpenBenchmarkCommand => _openBenchmarkCommand ??= new RelayCommand(() => _main.Navigate(_main.Benchmark));
+    private ICommand? _openBenchmarkCommand;
 
     public bool FanSupported => _fan?.Supported ?? false;
     public string? FanMessage

@@ -10,7 +10,7 @@ namespace Tweaker.App.ViewModels;
 
 public sealed class MemoryViewModel : PageViewModel
 {
-    ICommand? trim;
+    ICommand? _trimCommand;
 
     public override string Title => "Memory";
     public override string Icon => "\uE964";
@@ -93,7 +93,7 @@ public sealed class MemoryViewModel : PageViewModel
             new BarSegment(Math.Max(0, Analysis.CommitLimitMb - Analysis.CommitTotalMb), "Plate", "Reserve"),
         };
 
-    public ICommand TrimCommand => trim ??= new AsyncCommand(TrimAsync, () => CanTrim);
+    public ICommand TrimCommand => _trimCommand ??= new AsyncCommand(TrimAsync, () => CanTrim);
 
     public ObservableCollection<MemoryRow> Rows { get; } = new();
 

@@ -129,8 +129,7 @@ public static class Shell
     /// </summary>
     public static Task OnUi(Action action)
     {
-        Dispatcher disp = Application.Current!.Dispatcher;
-        return disp.InvokeAsync(action).Task;
+        return Application.Current!.Dispatcher.InvokeAsync(action).Task;
     }
 
     /// <summary>Run <paramref name="a"/>&#160;on the UI thread; called from any thread. Does nothing when there is no application.</summary>

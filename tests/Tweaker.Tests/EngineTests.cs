@@ -115,7 +115,7 @@ public sealed class EngineTests : IDisposable
         Assert.Equal(OutcomeKind.Conflict, conflict.Kind);
         Assert.Equal("7", _reg.Get(TaskViewValue).Data);
 
-        var forced = _engine.UndoTweak(TaskView("Off").Id, useFactoryDefault: true).Single();
+        var forced = _engine.UndoTweak(TaskView("Off").Id, force: true).Single();
         Assert.Equal(OutcomeKind.Reverted, forced.Kind);
         Assert.False(_reg.Get(TaskViewValue).Exists);
     }

@@ -319,7 +319,7 @@ public sealed class TweaksViewModel : PageViewModel, IStalePage, IScanConsumer
         try
         {
             var started = DateTime.UtcNow;
-            var outcomes = await Task.Run(() => App.Host.Engine.UndoTweak(item.Id, useFactoryDefault: false));
+            var outcomes = await Task.Run(() => App.Host.Engine.UndoTweak(item.Id, force: false));
             await MinimumDuration(started);
             // Windows, an app or you changed it later: never overwrite silently
             if (outcomes.Any(o => o.Kind == OutcomeKind.Conflict)
@@ -327,10 +327,10 @@ public sealed class TweaksViewModel : PageViewModel, IStalePage, IScanConsumer
                     "After the change, Windows, an app or you changed the value again. Undoing overwrites that with the original value.",
                     "Restore original value", danger: true, outcomes.Select(o => o.Message ?? "").ToList()))
             {
-                // The second undo with useFactoryDefault runs only after the user confirms
+                // The second undo with force runs only after the user confirms
                 // overwriting. If the user declines, the conflict outcomes remain, so ok is false
                 // and a warning is reported.
-                outcomes = await Task.Run(() => App.Host.Engine.UndoTweak(item.Id, useFactoryDefault: true));
+                outcomes = await Task.Run(() => App.Host.Engine.UndoTweak(item.Id, force: true));
             }
             // AlreadyCompliant counts as success, since the value already equals what undo would
             // write.

@@ -95,9 +95,9 @@ public sealed class TweakEngine(HandlerRegistry handlers, SnapshotStore snapshot
     }
 
     /// <summary>Puts back every active change of one tweak, newest first. A value changed elsewhere is
-    /// reported as a conflict unless <paramref name="useFactoryDefault"/> overwrites it.</summary>
-    public IReadOnlyList<TweakOutcome> UndoTweak(string tweakId, bool useFactoryDefault = false) =>
-        Undo(Active(e => e.TweakId == tweakId, null), useFactoryDefault, tweakId);
+    /// reported as a conflict unless <paramref name="force"/> overwrites it.</summary>
+    public IReadOnlyList<TweakOutcome> UndoTweak(string tweakId, bool force = false) =>
+        Undo(Active(e => e.TweakId == tweakId, null), force, tweakId);
 
     public IReadOnlyList<TweakOutcome> UndoSnapshot(string snapshotId) => Undo(Active(_ => true, snapshotId), false, snapshotId);
 

@@ -63,7 +63,7 @@ public sealed class NvidiaGpuTuningProvider : IGpuTuningProvider
         {
             // This exact error text is the only thing that separates a missing driver from any
             // other NVML failure; other messages become SdkUnavailable.
-            if (error == "NVIDIA driver not installed")
+            if (error == NvmlSession.DriverNotInstalled)
             {
                 State = ProviderState.DriverMissing;
                 StateMessage = "NVIDIA driver required. Install the current GeForce driver to read and tune this GPU.";

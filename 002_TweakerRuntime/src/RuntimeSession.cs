@@ -162,12 +162,11 @@ public sealed class RuntimeSession
 
     private void ApplyToBackground(RunningGame game, IReadOnlyList<ProcessSample> processes)
     {
-        var session = Process.GetCurrentProcess().SessionId;
         foreach (var p in processes)
         {
             // The game, Tweaker itself, processes in other login sessions and protected processes
             // are never changed.
-            if (p.Pid == game.Pid || p.Pid == Environment.ProcessId || p.SessionId != session || p.Protected)
+            if (p.Pid == game.Pid || p.Pid == Environment.ProcessId || p.SessionId != CurrentSession || p.Protected)
                 continue;
             // Without a start time a process can't be told apart from a later one reusing its PID,
             // so it is left alone.

@@ -6,7 +6,7 @@ namespace Tweaker.Runtime;
 
 /// <summary>
 /// Settings of the runtime agent itself (<c>config.json</c>).
-/// The games the empty-standby toggle may also touch as fullscreen games are user-maintained
+/// The games the runtime and the memory advisor also take as fullscreen games are user-maintained
 /// (<see cref="CustomGames"/>, editable in the file like the rest), the
 /// rest are the process lists the runtime assumes by default.
 /// </summary>
@@ -22,7 +22,7 @@ public sealed record RuntimeConfig
     /// <summary>Processes the runtime must never touch (exe names), regardless of the other lists.</summary>
     public IReadOnlyList<string> NeverTouch { get; init; } = [];
 
-    /// <summary>Executables counted as fullscreen games by the empty-standby toggle, in addition to the built-in game engines.</summary>
+    /// <summary>Executables counted as fullscreen games by the runtime and the memory advisor, in addition to the built-in game engines.</summary>
     public IReadOnlyList<string> CustomGames { get; init; } = [];
 
     public bool RuntimeEnabled { get; init; } = true;

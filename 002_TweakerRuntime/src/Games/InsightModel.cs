@@ -25,5 +25,5 @@ public sealed record InsightPaths(string Documents, string RoamingAppData, strin
         (Platform.ReadValue("HKCU", "Software\\Valve\\Steam", "SteamPath") as string)?.Replace('/', '\\'));
 }
 
-/// <summary>Everything a <see cref="IInsightProber"/> is allowed to consult.</summary>
+/// <summary>Everything a <see cref="GameInsights"/> is allowed to consult.</summary>
 public sealed record InsightContext(DisplayMode Display, GpuVendor Vendor, InsightPaths Paths);

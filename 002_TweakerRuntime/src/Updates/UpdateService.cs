@@ -9,7 +9,7 @@ namespace Tweaker.Runtime.Updates;
 /// <summary>
 /// The auto-update state machine: what the About page renders and how the app restarts into a
 /// new version. Update <i>checking</i> is deliberately not scanning (<see
-/// cref="Tweaker.Runtime.Scanning.ScanOrchestrator"/>): Home is scan-only, this owns its own
+/// cref="Tweaker.Runtime.Scanning.FullScan"/>): Home is scan-only, this owns its own
 /// lifecycle and its own schedule.
 /// </summary>
 /// <remarks>

@@ -66,7 +66,7 @@ public sealed class GameDetector(IReadOnlyList<InstalledGame> library, Knowledge
             // A name on the user's own list is taken as it stands, with no memory or focus test,
             // and its folder is where the executable sits.
             if (userGames?.Contains(p.Name, StringComparer.OrdinalIgnoreCase) == true)
-                found.Add(new RunningGame(p.Pid, p.Name, p.Path, p.StartTimeUtc, System.IO.Path.GetDirectoryName(p.Path)!, p.Name, DetectionSource.UserList, focused));
+                found.Add(new RunningGame(p.Pid, p.Name, p.Path, p.StartTimeUtc, Path.GetDirectoryName(p.Path)!, p.Name, DetectionSource.UserList, focused));
             else if (library.FirstOrDefault(g => g.Executable is not null
                 && string.Equals(g.Executable, p.Path, StringComparison.OrdinalIgnoreCase)
                     || p.Path.StartsWith(g.InstallDir.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase)) is { } match
@@ -90,8 +90,8 @@ public sealed class GameDetector(IReadOnlyList<InstalledGame> library, Knowledge
         if (foreground is { CoversMonitor: true }
             && processes.FirstOrDefault(p => p.Pid == foreground.Pid) is { Protected: false } window
             && knowledge.Find(window.Name) is null or { Category: ProcessCategory.Game }
-            && GetModules(window.Pid)?.Any(m => GraphicsModules.Contains(System.IO.Path.GetFileName(m), StringComparer.OrdinalIgnoreCase)) == true)
-            return new RunningGame(window.Pid, window.Name, window.Path!, window.StartTimeUtc, System.IO.Path.GetDirectoryName(window.Path!)!, window.Name, DetectionSource.Heuristic, true);
+            && GetModules(window.Pid)?.Any(m => GraphicsModules.Contains(Path.GetFileName(m), StringComparer.OrdinalIgnoreCase)) == true)
+            return new RunningGame(window.Pid, window.Name, window.Path!, window.StartTimeUtc, Path.GetDirectoryName(window.Path!)!, window.Name, DetectionSource.Heuristic, true);
 
         // Nothing qualified, so no game is reported rather than a guess.
         return null;

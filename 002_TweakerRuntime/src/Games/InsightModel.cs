@@ -1,7 +1,6 @@
 using Microsoft.Win32;
 using Tweaker.Windows;
 using Tweaker.Windows.Gpu;
-using DisplayMode = Tweaker.Windows.DisplayMode;
 
 namespace Tweaker.Runtime.Games;
 
